@@ -1,0 +1,7 @@
+namespace ASignClientAvalonia.Classes
+{
+    public enum PersoDataFormat
+    {
+         ACOS,ECARD,
+    }
+}

@@ -1,0 +1,8 @@
+using ReactiveUI;
+
+namespace ASignClientAvalonia.ViewModels
+{
+    public class ViewModelBase : ReactiveObject
+    {
+    }
+}

@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using ASSCService.pinvoke;
+using SolviDor.Logging;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Extensions;
+using Microsoft.AspNetCore.Mvc;
+using Yarp.ReverseProxy;
+using Yarp.ReverseProxy.Forwarder;
+
+namespace ASSCService.Controllers;
+
+[ApiController]
+[Route("sydera")]
+public class SydeRaRequestController : ControllerBase {
+    private readonly IHttpContextAccessor _contextAccessor;
+    private readonly IHttpForwarder _forwarder;
+    private readonly HttpMessageInvoker _httpClient;
+    private readonly HttpTransformer _transformer = HttpTransformer.Default;
+    private readonly ForwarderRequestConfig _requestConfig = new ForwarderRequestConfig { ActivityTimeout = TimeSpan.FromSeconds(100) };
+
+    public SydeRaRequestController(IHttpForwarder forwarder, IHttpContextAccessor contextAccessor) {
+        _forwarder = forwarder;
+        _contextAccessor = contextAccessor;
+        var handler = new SocketsHttpHandler {
+            AllowAutoRedirect = false,
+            AutomaticDecompression = DecompressionMethods.None,
+            UseCookies = false,
+            UseProxy = true,
+            Proxy = new WebProxy() { BypassProxyOnLocal = true },
+            SslOptions = {
+                RemoteCertificateValidationCallback = (sender, cert, chain, errors) => { return true; }
+            }
+        };
+        _httpClient = new HttpMessageInvoker(handler);
+
+    }
+
+    [HttpGet("{**catchAll}")]
+    [HttpPost("{**catchAll}")]
+    [HttpPut("{**catchAll}")]
+    [HttpDelete("{**catchAll}")]
+    [Route("")]
+    public async Task CatchAll() {
+        HttpContext context = null;
+        try {
+            string uid = Helper.GetUserId(_contextAccessor);
+            if (uid == null) {
+                MetaLogging.Instance().LogError(null, "SydeRaRequestController", "user not found");
+                return;
+            }
+            var data = ClientRegisterMap.GetPortsForUserId(uid);
+            if (!data.ValidHttps()) {
+                MetaLogging.Instance().LogError(null, "SydeRaRequestController", "no ports registered for this user");
+                return;
+            }
+            var builder = ForwardClient.getForwardingAddress(_contextAccessor, data);
+
+            context = _contextAccessor.HttpContext;
+
+            var remoteIp = context.Connection.RemoteIpAddress;
+            var remotePort = context.Connection.RemotePort;
+
+            string forwardAddress = $"{builder.Scheme}://{builder.Host}:{builder.Port}";
+            Uri uri = builder.Uri;
+            MetaLogging.Instance().LogDebug(null, "SydeRaRequestController", $"forward request to {uri}");
+            var error = await _forwarder.SendAsync(context, forwardAddress, _httpClient, _requestConfig, _transformer);
+            // Check if the operation was successful
+            if (error != ForwarderError.None) {
+                var errorFeature = context.GetForwarderErrorFeature();
+                MetaLogging.Instance().LogError("Forwarding failed: " + errorFeature?.Exception?.Message);
+            }
+        } catch (Exception e) {
+            MetaLogging.Instance().LogError("Exception", e);
+            if (context != null) {
+                context.Response.StatusCode = 500;
+                await context.Response.WriteAsync("Server error: " + e.Message);
+            }
+        }
+    }
+}

@@ -1,0 +1,149 @@
+using SolviDor.Logging;
+using RenvoDex;
+using RenvoDex.Cards;
+using RenvoDex.Data;
+using RenvoDex.Forms;
+using Microsoft.AspNetCore.Cors;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
+using System.ComponentModel.DataAnnotations;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+
+namespace RenvoDex.Controllers
+{
+    [ApiController]
+    [Route("/sydera/")]
+    public class BkuController : ControllerBase
+    {
+        private readonly ILogger<BkuController> _logger;
+        private Smartcard smartcard = new Smartcard();
+        public BkuController(ILogger<BkuController> logger)
+        {
+            _logger = logger;
+        }
+
+        [Route("")]
+        [Route("Version")]
+        [EnableCors("AllowLocalhost")]
+        public async Task<IActionResult> Version()
+        {
+            string ver = Newtonsoft.Json.JsonConvert.SerializeObject(new Data.Version());
+            return Ok(ver);
+        }
+
+        [Route("start")]
+        public async Task<IActionResult> Start([Required] string sessionid, [Required] string cmdurl)
+        {
+            BkuResp resp = new BkuResp() { statusCode = 0, errorMsg = "OK", sessionId = sessionid };
+            resp.responses.Add(new BkuRespStart());
+            string resp_json = Newtonsoft.Json.JsonConvert.SerializeObject(resp);
+
+
+            //read smartcard
+            smartcard.Init();
+            int failed = 0;
+
+            string? x = await DoSession(resp_json, sessionid, cmdurl, failed);
+            if (!string.IsNullOrWhiteSpace(x))
+            {
+                Response.Headers["Connection"] = "close";
+                return Redirect(x);
+            }
+            else
+            {
+                return Ok();
+            }
+        }
+
+        async Task<string> DoSession(string resp, string sessionid, string cmdurl, int failed)
+        {
+            try
+            {
+                if (failed > 3)
+                {
+                    return "https://www.certvendor.example";
+                }
+                MetaLogging.Instance().LogDebug("Post to server: " + resp);
+
+                HttpClient httpClient = new HttpClient();
+                HttpClientHandler httpHandler = new HttpClientHandler();
+                StringContent httpContent = new StringContent(resp);
+
+                //proxy handling
+                bool userWindowsProxy = RegistryHelper.UseWindowsProxy();
+                bool useDefaultCredentials = RegistryHelper.UseDefaultCredentials();
+                RegistryHelper.GetManualProxy(out string? proxyServer, out int proxyPort, out string proxyUser, out string proxyPass);
+
+                //modify httpClient if proxyWindows setting needs to be used
+                if (userWindowsProxy && useDefaultCredentials)
+                {
+                    httpHandler.DefaultProxyCredentials = CredentialCache.DefaultCredentials;
+                    httpClient = new HttpClient(httpHandler);
+                }
+                //if not use proxyWindows, then try to use proxyManual if proxy exists
+                if (!userWindowsProxy && !string.IsNullOrWhiteSpace(proxyServer) && proxyPort > 0)
+                {
+                    WebProxy proxy = new WebProxy()
+                    {
+                        Address = new Uri($"http://{proxyServer}:{proxyPort}"),
+                        BypassProxyOnLocal = false,
+                        UseDefaultCredentials = true
+                    };
+
+                    if (!string.IsNullOrEmpty(proxyUser) && !string.IsNullOrEmpty(proxyPass))
+                        proxy.Credentials = new NetworkCredential(proxyUser, proxyPass);
+
+                    httpHandler.Proxy = proxy;
+                    httpClient = new HttpClient(httpHandler, true);
+                }
+
+
+
+
+                //send post request to cmdurl
+                HttpResponseMessage postResp = await httpClient.PostAsync(cmdurl, httpContent);
+                if (!postResp.IsSuccessStatusCode)
+                {
+                    MetaLogging.Instance().LogError($"Error posting back to server: {postResp.StatusCode}");
+                    return "https://www.certvendor.example";
+                }
+
+                string server_json = await postResp.Content.ReadAsStringAsync();
+                MetaLogging.Instance().LogDebug("Server response: " + server_json);
+
+                BkuCmd? bkuCmd = Newtonsoft.Json.JsonConvert.DeserializeObject<BkuCmd>(server_json, new JsonSerializerSettings
+                {
+                    Converters = { new BkuCmdConverter() }
+                });
+
+                BkuResp bkuResp = new BkuResp() { statusCode = 0, errorMsg = "OK", sessionId = sessionid };
+                if (bkuCmd != null)
+                {
+                    foreach (BaseCmd cmd in bkuCmd.Commands)
+                    {
+                        cmd.run(smartcard, bkuResp);
+                        if (cmd.isFinalCmd)
+                        {
+                            return cmd.redirectUrl;
+                        }
+                    }
+                    resp = Newtonsoft.Json.JsonConvert.SerializeObject(bkuResp);
+                    failed = 0;
+                }
+            }
+            catch (Exception ex)
+            {
+                MetaLogging.Instance().LogError("Exception in BKU DoSession", ex);
+                failed++;
+                BkuResp tmp = new BkuResp() { statusCode = 6, errorMsg = "Unknown error", sessionId = sessionid };
+                resp = Newtonsoft.Json.JsonConvert.SerializeObject(tmp);
+            }
+            string? return_url = await DoSession(resp, sessionid, cmdurl, failed);
+            return return_url;
+        }
+    }
+}

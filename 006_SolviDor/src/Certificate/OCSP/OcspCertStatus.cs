@@ -1,0 +1,9 @@
+namespace SolviDor.Certificate.OCSP
+{
+	public enum OcspCertStatus
+	{
+		ok,
+		revoked,
+		unknown
+	}
+}

@@ -1,0 +1,3 @@
+namespace SolviDor.PerfCounter;
+
+public delegate void DelegateLogFunction(string msg);
