@@ -1,4 +1,3 @@
-using SolviDor.SolviDorUtils;
 using System;
 
 namespace SolviDor

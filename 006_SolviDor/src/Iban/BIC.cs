@@ -1,4 +1,3 @@
-using SolviDor.Localization;
 using System.Text.RegularExpressions;
 
 namespace SolviDor.Iban

@@ -4,7 +4,6 @@ using System.Xml;
 using System.Xml.Schema;
 using SolviDor.Xml;
 using SolviDor.Logging;
-using SolviDor.Tools;
 
 namespace SolviDor.Xml.Schema
 {
