@@ -1,4 +1,3 @@
-using RenvoDex.global;
 using Org.BouncyCastle.Asn1;
 using System;
 using System.Linq;
