@@ -303,7 +303,7 @@ public class MinidriverInstaller
 
         string uniqueSuffix = (nextSuffix == 0 ? "" : nextSuffix.ToString());
 
-        string newMinidriverFilename = $"ASignMinidriver{uniqueSuffix}.dll";
+        string newMinidriverFilename = $"ASignMiniDriver{uniqueSuffix}.dll";
         string newMinidriverFileWithPath = Path.Combine(Sys32Path, newMinidriverFilename);
         MetaLogging.Instance().LogMessage("Creating mindriver file: " + newMinidriverFileWithPath);
 
