@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build Security.slnx
-dotnet test Security.slnx --no-build
+dotnet test Security.slnx --no-build -m:1   # one test project at a time: several start services on fixed ports
 XUNIT=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48*/xunit.console.exe 2>/dev/null | head -1 || true)
 for dll in tests/*/bin/Debug/net48/*.Tests.dll; do
     [ -e "$dll" ] || continue
