@@ -180,7 +180,7 @@ namespace SolviDor.CsvReader
 						if (inQuote)
 						{
 							int nextChar = reader.Peek();
-							if (IsCsvSplit(nextChar))
+							if (IsCsvSplit(nextChar) || 13 == nextChar || 10 == nextChar || nextChar < 0)
 							{
 								ignoreNextToken = true;
 								inQuote = false;
@@ -189,7 +189,7 @@ namespace SolviDor.CsvReader
 					}
 				}
 
-				newLine = false;
+				newLine = (10 == c && 13 == prevChar);
 				if (false == inQuote && IsCsvSplit(c))
 				{
 					EndToken(ref sb);

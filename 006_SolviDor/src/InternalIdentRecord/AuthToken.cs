@@ -336,7 +336,7 @@ namespace SolviDor.InternalIdentRecord
         } set  {
                 m_BindingValue = value;
         } }
-        private eBindingType m_BindingType;
+        private eBindingType m_BindingType = eBindingType.Unknown;
         private string m_BindingValue;
 
         ///<summary>

@@ -87,8 +87,8 @@ namespace SolviDor.InternalIdentRecord
 				MetaLogging.Instance().LogError("start signature");
 				return "";
 			}
-			RSACryptoServiceProvider key = (RSACryptoServiceProvider)Signer.PrivateKey;
-			byte[] signature = key.SignData(toBeSigned, new SHA1CryptoServiceProvider());
+			RSA key = Signer.GetRSAPrivateKey();
+			byte[] signature = key.SignData(toBeSigned, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
 			if (!this.EndSignature(signature)) {
 				MetaLogging.Instance().LogError("start signature");
 				return "";

@@ -91,7 +91,7 @@ namespace SolviDor.Logging
                 logmessage.Append(process_threadinfo);
                 logmessage.Append(": ");
             }
-            if (function.Length  > 0)
+            if (function != null && function.Length  > 0)
             {
                 logmessage.Append(function);
                 logmessage.Append(": ");

@@ -141,6 +141,7 @@ namespace SolviDor.Xml
 			try
 			{
 				this.WriteTo(xwriter);
+				xwriter.Flush();
 				returnValue = strWriter.ToString();
 			}
 			catch

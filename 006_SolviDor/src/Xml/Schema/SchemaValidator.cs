@@ -55,9 +55,9 @@ namespace SolviDor.Xml.Schema
             {
                 // get all schemas
                 // anyway the new SchemaValidator construction seems ot be necessary
+                xml.Schemas = new XmlSchemaSet();
                 foreach (XmlSchema schemafile in schemaList)
                 {
-                    xml.Schemas = new XmlSchemaSet();
                     xml.Schemas.Add(schemafile);
                 }
                 ValidationEventHandler handler = new ValidationEventHandler(ValidationEventHandler);

@@ -106,7 +106,7 @@ namespace SolviDor.Xml.XmlVerify
                     XmlNode sigNode = signDoc.SelectSingleNode("//*[local-name()='CreateXMLSignatureResponse']");
                     if (sigNode != null)
                     {
-                        this.XmlSignature = sigNode.InnerText.Trim(new char[] {' ', '\n', '\r', '\t'});
+                        this.XmlSignature = sigNode.InnerXml.Trim(new char[] {' ', '\n', '\r', '\t'});
                     }
                 }
                 catch (Exception) { }
