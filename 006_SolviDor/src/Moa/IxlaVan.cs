@@ -740,8 +740,8 @@ namespace SolviDor.Moa
 
                     // receive the response
                     Byte[] byteRecv = new Byte[clen * 2];
-                    sock.Receive(byteRecv);
-                    strResponse = System.Text.Encoding.ASCII.GetString(byteRecv);
+                    int received = sock.Receive(byteRecv);
+                    strResponse = System.Text.Encoding.ASCII.GetString(byteRecv, 0, received);
                     sock.Disconnect(true);
                 }
                 // process the responses

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Text;
 using System.DirectoryServices.Protocols;
+using System.Runtime.InteropServices;
 using SolviDor.Logging;
 
 
@@ -26,7 +27,8 @@ namespace SolviDor.Certificate.LDAP {
             try {
                 conn = new LdapConnection(ldapserver);
                 conn.AuthType = AuthType.Anonymous;
-                conn.SessionOptions.AutoReconnect = true;
+                if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) // OpenLDAP has no auto reconnect option
+                    conn.SessionOptions.AutoReconnect = true;
                 conn.SessionOptions.ProtocolVersion = 3;
                 conn.SessionOptions.SecureSocketLayer = false;
                 conn.Timeout = new TimeSpan(0, 0, timeout_sec);
@@ -208,7 +210,7 @@ namespace SolviDor.Certificate.LDAP {
                 // Builder to have more access density
                 UriBuilder builder = new UriBuilder(uri);
                 
-                server = builder.Host;
+                server = uri.IsDefaultPort ? builder.Host : builder.Host + ":" + builder.Port;
                 path = builder.Path.TrimStart(new char[] {'/'});
                 query = builder.Query.TrimStart(new char[] { '?' });
 
