@@ -10,6 +10,7 @@ using System.IO;
 using System.Threading;
 using System.Text;
 using System.Management;
+using System.Runtime.InteropServices;
 
 
 namespace PelmeVex
@@ -163,6 +164,11 @@ namespace PelmeVex
         }
         private bool CheckService()
         {
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                // no service manager to ask (as ASignCards' settings dialog): SydeRaService is started on its own
+                return true;
+            }
             ServiceController sc = new ServiceController("SydeRaService");
             bool started = false;
             try
@@ -244,6 +250,26 @@ namespace PelmeVex
 
             string currentUser = Environment.UserName;
             string currentDomain = Environment.UserDomainName;
+
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                // no WMI here: the owner of a process is the Uid line of /proc/<pid>/status
+                string uid = File.ReadLines("/proc/self/status").First(l => l.StartsWith("Uid:"));
+                foreach (Process p in Process.GetProcessesByName(targetProcessName))
+                {
+                    try
+                    {
+                        if (File.ReadLines("/proc/" + p.Id + "/status").First(l => l.StartsWith("Uid:")) == uid)
+                        {
+                            pids.Add(p.Id);
+                        }
+                    }
+                    catch
+                    {
+                    }
+                }
+                return pids;
+            }
 
             try
             {

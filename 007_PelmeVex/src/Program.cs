@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace PelmeVex
@@ -251,7 +252,13 @@ namespace PelmeVex
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new Program());
+            Program program = new Program();
+            Application.Run(program);
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                // .NET Framework disposes the context when its loop ends (which stops the BKU software), Mono does not
+                program.Dispose();
+            }
         }
     }
 }
