@@ -15,6 +15,11 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Runtime.InteropServices;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Threading;
 
 namespace RenvoDex
 {
@@ -35,33 +40,32 @@ namespace RenvoDex
         static void Main()
         {
             string sessionEventName = EventName + Convert.ToBase64String(Encoding.ASCII.GetBytes(Environment.UserName));
-            stopExisting(sessionEventName);
-            shutdownEvent = new EventWaitHandle(false, EventResetMode.AutoReset, sessionEventName, out _);
-            Thread shutdownListenerThread = new Thread(ShutdownListener);
-            shutdownListenerThread.IsBackground = true;
-            shutdownListenerThread.Start();
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                stopExisting(sessionEventName);
+                shutdownEvent = new EventWaitHandle(false, EventResetMode.AutoReset, sessionEventName, out _);
+                Thread shutdownListenerThread = new Thread(ShutdownListener);
+                shutdownListenerThread.IsBackground = true;
+                shutdownListenerThread.Start();
+            }
 
-            // Start a background STA thread running WinForms
+            // Start a background STA thread running Avalonia
             Thread uiThread = new Thread(() =>
             {
-                // Make sure a form exists
-                var ctrl = new System.Windows.Forms.Control();
-                ctrl.CreateControl();
-
-                // Save the sync context for UI marshaling
-                UISyncContext = SynchronizationContext.Current;
-                uiReady.Set();
-
-                System.Windows.Forms.Application.EnableVisualStyles();
-
-                // Run message loop (Application.Exit should stop it)
-                System.Windows.Forms.Application.Run();
+                // Run the dispatcher (Shutdown of the lifetime should stop it); no main window
+                AppBuilder.Configure<App>().UsePlatformDetect().AfterSetup(_ =>
+                {
+                    // Save the sync context for UI marshaling
+                    UISyncContext = SynchronizationContext.Current;
+                    uiReady.Set();
+                }).StartWithClassicDesktopLifetime(Array.Empty<string>(), ShutdownMode.OnExplicitShutdown);
 
                 // When the message loop exits, release the mutex and exit the program
                 Program.mutex?.ReleaseMutex();
             });
 
-            uiThread.SetApartmentState(ApartmentState.STA);
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+                uiThread.SetApartmentState(ApartmentState.STA);
             uiThread.IsBackground = false;
             uiThread.Start();
 
@@ -100,7 +104,7 @@ namespace RenvoDex
                 }
                 catch (WaitHandleCannotBeOpenedException ex)
                 {
-                    System.Windows.Forms.MessageBox.Show("Failed to shutdown BKU process running in other session");
+                    MetaLogging.Instance().LogError("Failed to shutdown BKU process running in other session");
                 }
                 // Wait for the old instance to exit (with timeout)
                 WaitForOldInstanceToExit();
@@ -111,22 +115,17 @@ namespace RenvoDex
             var shutdownListenerThread = new Thread(ShutdownListener);
             shutdownListenerThread.IsBackground = true;
             shutdownListenerThread.Start();
-            // Start a background STA thread running WinForms
+            // Start a background STA thread running Avalonia
             Thread uiThread = new Thread(() =>
             {
                 
-                // Make sure a form exists
-                var ctrl = new System.Windows.Forms.Control();
-                ctrl.CreateControl();
-
-                // Save the sync context for UI marshaling
-                UISyncContext = SynchronizationContext.Current;
-                uiReady.Set();
-
-                System.Windows.Forms.Application.EnableVisualStyles();
-
-                // Run message loop (Application.Exit should stop it)
-                System.Windows.Forms.Application.Run();
+                // Run the dispatcher (Shutdown of the lifetime should stop it); no main window
+                AppBuilder.Configure<App>().UsePlatformDetect().AfterSetup(_ =>
+                {
+                    // Save the sync context for UI marshaling
+                    UISyncContext = SynchronizationContext.Current;
+                    uiReady.Set();
+                }).StartWithClassicDesktopLifetime(Array.Empty<string>(), ShutdownMode.OnExplicitShutdown);
 
                 // When the message loop exits, release the mutex and exit the program
                 Program.mutex.ReleaseMutex();
@@ -157,7 +156,7 @@ namespace RenvoDex
                 Thread.Sleep(200);
             }
 
-            System.Windows.Forms.MessageBox.Show("BKU process from other session failed to stop within 30 seconds. Exiting.");
+            MetaLogging.Instance().LogError("BKU process from other session failed to stop within 30 seconds. Exiting.");
             Environment.Exit(1);
         }
 
@@ -167,7 +166,7 @@ namespace RenvoDex
             cts.Cancel();
 
             await unregisterPort();
-            System.Windows.Forms.Application.Exit();
+            Dispatcher.UIThread.Post(() => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown());
         }
         public static int FreeTcpPort()
         {

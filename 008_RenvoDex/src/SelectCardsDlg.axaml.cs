@@ -16,6 +16,11 @@ public partial class SelectCardsDlg : Window
     List<CardSelectInfo> cards = new List<CardSelectInfo>();
     public CardSelectInfo? selectedCard = null;
 
+    public SelectCardsDlg() {
+        InitializeComponent();
+        this.smartcard = new Smartcard();
+    }
+
     public SelectCardsDlg(Smartcard smartcard) {
         InitializeComponent();
         this.smartcard = smartcard;

@@ -4,7 +4,6 @@ using Net.Pkcs11Interop.HighLevelAPI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows.Forms;
 using Org.BouncyCastle.Utilities.Encoders;
 using Org.BouncyCastle.Asn1; 
 using System.Text;
@@ -414,6 +413,7 @@ namespace RenvoDex.Cards
         public ISlot? slot { get; set; }
         public string cinCsn { get; set; }
         public string commonName { get; set; }
+        public string displayText { get { return cinCsn; } }
         public CardSelectInfo()
         {
             this.slot = null;

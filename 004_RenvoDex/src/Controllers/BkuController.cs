@@ -2,7 +2,8 @@ using SolviDor.Logging;
 using RenvoDex;
 using RenvoDex.Cards;
 using RenvoDex.Data;
-using RenvoDex.Forms;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Microsoft.AspNetCore.Cors;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
@@ -125,7 +126,7 @@ namespace RenvoDex.Controllers
                 {
                     foreach (BaseCmd cmd in bkuCmd.Commands)
                     {
-                        cmd.run(smartcard, bkuResp);
+                        await cmd.run(smartcard, bkuResp, (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
                         if (cmd.isFinalCmd)
                         {
                             return cmd.redirectUrl;

@@ -9,7 +9,7 @@ namespace RenvoDex.Data
 
     public enum BKU_KEYID
     {
-        QUAL, ENC, AUTH
+        SIG, ENC, AUTH
     }
 
     public enum BKU_CMD

@@ -1,10 +1,12 @@
 using SolviDor.Logging;
 using RenvoDex.Cards;
-using RenvoDex.Forms;
+using Avalonia.Controls;
+using Avalonia.Threading;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Asn1.Icao;
 using System.ComponentModel.DataAnnotations;
 using System.Net.Http.Headers;
@@ -88,7 +90,7 @@ namespace RenvoDex.Data
     public class BkuRespReadAllCards : BaseResp
     {
         [DataMember]
-        public List<SlotData> slots = new List<SlotData>();
+        public List<CardSlot> slots = new List<CardSlot>();
 
         public BkuRespReadAllCards(int id = 0) : base(BKU_CMD.READ_ALL_CARDS, id)
         {
@@ -113,6 +115,10 @@ namespace RenvoDex.Data
     {
         [DataMember]
         public string? certificate { get; set; }
+
+        public BkuRespReadCertificate(int id = 0) : base(BKU_CMD.READ_CERTIFICATE, id)
+        {
+        }
     }
 
     public class BkuRespActivatePin : BaseResp
@@ -140,6 +146,10 @@ namespace RenvoDex.Data
     {
         [DataMember]
         public string? idLink { get; set; }
+
+        public BkuRespReadIdLink(int id = 0) : base(BKU_CMD.READ_ID_LINK, id)
+        {
+        }
     }
 
     [DataContract]
@@ -220,7 +230,7 @@ namespace RenvoDex.Data
         [DataMember]
         public int slotId { get; set; }
  
-        public override bool run(Smartcard sc, BkuResp resp)
+        public override async Task<bool> run(Smartcard sc, BkuResp resp, Window owner)
         {
             BkuRespSelectSlot brsz = new BkuRespSelectSlot();
             if (sc.selectSlot(slotId))
@@ -249,19 +259,23 @@ namespace RenvoDex.Data
         [DataMember(Name = "refUrl")]
         public List<string> RefUrl { get; set; }
         [DataMember(Name = "format")]//PKCS1 or PKCS7
-        public string Format { get; } = "pkcs1";
+        public string Format { get; set; } = "pkcs1";
 
-        public override bool run(Smartcard sc, BkuResp resp)
+        public override async Task<bool> run(Smartcard sc, BkuResp resp, Window owner)
         {
             BkuRespSign brs = new BkuRespSign() { SignatureB64 = new List<string>() };
 
             //open selectCardDlg
             if (!sc.IsSelected)
             {
-                SelectCardsDlg selectCardsDlg = new SelectCardsDlg(sc);
-                selectCardsDlg.StartPosition = FormStartPosition.CenterScreen;
-                selectCardsDlg.TopMost = true;
-                if (selectCardsDlg.ShowDialog() != DialogResult.OK)
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    SelectCardsDlg selectCardsDlg = new SelectCardsDlg(sc);
+                    selectCardsDlg.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                    selectCardsDlg.Topmost = true;
+                    return App.ShowDialog(selectCardsDlg, owner);
+                });
+                if (!sc.IsSelected)
                 {
                     resp.statusCode = 4;
                     resp.errorMsg = "Signer card not found";
@@ -269,9 +283,6 @@ namespace RenvoDex.Data
                 }
             }
 
-            string sigResponse = null;
-            string certResponse = null;
-            DialogResult formResult = DialogResult.Cancel;
             try
             {
                 //RefUrl whitelist
@@ -290,8 +301,8 @@ namespace RenvoDex.Data
                 }
 
                 //RunBrowserViewer
-                RunBrowserViewer(this, sc, out sigResponse, out certResponse , out formResult);
-                if (formResult == DialogResult.OK)
+                var (sigResponse, certResponse, formResult) = await RunBrowserViewer(this, sc, owner);
+                if (formResult)
                 {
                     brs.SignatureB64.Add(sigResponse);
                     brs.SigningCert = certResponse;
@@ -311,18 +322,23 @@ namespace RenvoDex.Data
             }
             return false;
         }
-        public void RunBrowserViewer(BkuCmdSign cmd, Smartcard smartcard , out string sigB64, out string certB64, out DialogResult result)
+        public async Task<(string sigB64, string certB64, bool result)> RunBrowserViewer(BkuCmdSign cmd, Smartcard smartcard, Window owner)
         {
-            result = DialogResult.None;
-            sigB64 = "";
-            certB64 = "";
+            bool result = false;
+            string sigB64 = "";
+            string certB64 = "";
             try
             {
-                BrowserViewer browserViewer = new BrowserViewer(cmd, smartcard);
-                browserViewer.StartPosition = FormStartPosition.CenterScreen;
-                browserViewer.TopMost = true;
+                BrowserViewer browserViewer = null;
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    browserViewer = new BrowserViewer(cmd, smartcard);
+                    browserViewer.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                    browserViewer.Topmost = true;
 
-                result = browserViewer.ShowDialog();
+                    return App.ShowDialog(browserViewer, owner);
+                });
+                result = browserViewer.signed;
                 sigB64 = browserViewer.sigList[0];
                 certB64 = browserViewer.signingCertB64;
             }
@@ -330,14 +346,225 @@ namespace RenvoDex.Data
             {
                 SolviDor.Logging.MetaLogging.Instance().LogError("Exception showing browser viewer", ex);
             }
+            return (sigB64, certB64, result);
         }
     }
 
     public class BkuCmdStop : BaseCmdFinal
     { 
-        public override bool run(Smartcard sc, BkuResp resp)
+        public override async Task<bool> run(Smartcard sc, BkuResp resp, Window owner)
         {
             return true;
+        }
+    }
+    public class BkuCmdRedirect : BaseCmdFinal
+    {
+        [DataMember(Name = "redirectUrl")]
+        public string? url { get; set; }
+
+        public override string? redirectUrl
+        {
+            get { return url; }
+        }
+
+        public override async Task<bool> run(Smartcard sc, BkuResp resp, Window owner)
+        {
+            return true;
+        }
+    }
+
+    public class BkuCmdResetCard : BaseCmd
+    {
+        public override async Task<bool> run(Smartcard sc, BkuResp resp, Window owner)
+        {
+            BkuRespResetCard brrc = new BkuRespResetCard();
+            if (sc.resetCard(out string atr))
+            {
+                brrc.atr = atr;
+                resp.responses.Add(brrc);
+            }
+            else
+            {
+                resp.statusCode = 6;
+                resp.errorMsg = "Error resetting card";
+                return false;
+            }
+            return true;
+        }
+    }
+
+    [DataContract]
+    public class ApduCommand
+    {
+        [DataMember]
+        public string apdu;
+        [DataMember]
+        public string expectedSW;
+    }
+
+    public class BkuCmdApdu : BaseCmd
+    {
+        [DataMember]
+        public List<ApduCommand> apdus { get; set; } = new List<ApduCommand>();
+
+        public override async Task<bool> run(Smartcard sc, BkuResp resp, Window owner)
+        {
+            BkuRespApdu bra = new BkuRespApdu();
+            resp.responses.Add(bra);
+            foreach (ApduCommand apdu in apdus)
+            {
+                bool ok = sc.runApdu(apdu.apdu, apdu.expectedSW, out string result, out string sw, out int rc);
+                bra.results.Add(new ApduResult() { result = result, sw = sw, rc = rc });
+                if (!ok)
+                {
+                    resp.statusCode = 6;
+                    resp.errorMsg = "Error running APDU";
+                    return false;
+                }
+            }
+            return true;
+        }
+    }
+
+    public class BkuCmdReadCertificate : BaseCmd
+    {
+        [DataMember]
+        public int keyId { get; set; }
+
+        public override async Task<bool> run(Smartcard sc, BkuResp resp, Window owner)
+        {
+            BkuRespReadCertificate brrc = new BkuRespReadCertificate();
+            if (sc.getCertificate((BKU_KEYID)keyId, out string certificate))
+            {
+                brrc.certificate = certificate;
+                resp.responses.Add(brrc);
+            }
+            else
+            {
+                resp.statusCode = 6;
+                resp.errorMsg = "Error reading certificate";
+                return false;
+            }
+            return true;
+        }
+    }
+
+    public class BkuCmdReadIdLink : BaseCmd
+    {
+        public override async Task<bool> run(Smartcard sc, BkuResp resp, Window owner)
+        {
+            BkuRespReadIdLink brril = new BkuRespReadIdLink();
+            if (sc.getIdLink(out string idLink))
+            {
+                brril.idLink = idLink;
+                resp.responses.Add(brril);
+            }
+            else
+            {
+                resp.statusCode = 6;
+                resp.errorMsg = "Error reading id link";
+                return false;
+            }
+            return true;
+        }
+    }
+
+    public class BkuCmdNop : BaseCmd
+    {
+        public override async Task<bool> run(Smartcard sc, BkuResp resp, Window owner)
+        {
+            resp.responses.Add(new BkuRespNop());
+            return true;
+        }
+    }
+
+    public class BkuCmdReadChipId : BaseCmd
+    {
+        public override async Task<bool> run(Smartcard sc, BkuResp resp, Window owner)
+        {
+            BkuRespReadChipId brrci = new BkuRespReadChipId();
+            if (sc.GetChipId(out string chipId))
+            {
+                brrci.chipId = chipId;
+                if (sc.GetCardType(out BKU_CHIP_TYPE chipType))
+                {
+                    brrci.chipType = (int)chipType;
+                }
+                resp.responses.Add(brrci);
+            }
+            else
+            {
+                resp.statusCode = 6;
+                resp.errorMsg = "Error reading chip id";
+                return false;
+            }
+            return true;
+        }
+    }
+
+    public class BkuCmdReadAllCards : BaseCmd
+    {
+        public override async Task<bool> run(Smartcard sc, BkuResp resp, Window owner)
+        {
+            BkuRespReadAllCards brrac = new BkuRespReadAllCards();
+            brrac.slots = sc.ReadAllCards();
+            resp.responses.Add(brrac);
+            return true;
+        }
+    }
+
+    public class BkuCmdDeselectSlot : BaseCmd
+    {
+        public override async Task<bool> run(Smartcard sc, BkuResp resp, Window owner)
+        {
+            sc.deselectSlot();
+            resp.responses.Add(new BkuRespDeselectSlot());
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// The JSON "type" of each command gives its command class
+    /// </summary>
+    public class BkuCmdConverter : JsonConverter
+    {
+        public override bool CanConvert(Type objectType)
+        {
+            return objectType == typeof(BaseCmd);
+        }
+
+        public override bool CanWrite
+        {
+            get { return false; }
+        }
+
+        public override object? ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer)
+        {
+            JObject jo = JObject.Load(reader);
+            BaseCmd cmd = (BKU_CMD)(int)jo["type"] switch
+            {
+                BKU_CMD.STOP => new BkuCmdStop(),
+                BKU_CMD.REDIRECT => new BkuCmdRedirect(),
+                BKU_CMD.RESET_CARD => new BkuCmdResetCard(),
+                BKU_CMD.APDU_COMMAND => new BkuCmdApdu(),
+                BKU_CMD.SIGN => new BkuCmdSign(),
+                BKU_CMD.READ_CERTIFICATE => new BkuCmdReadCertificate(),
+                BKU_CMD.READ_ID_LINK => new BkuCmdReadIdLink(),
+                BKU_CMD.NULL_OPERATION => new BkuCmdNop(),
+                BKU_CMD.READ_CHIP_ID => new BkuCmdReadChipId(),
+                BKU_CMD.READ_ALL_CARDS => new BkuCmdReadAllCards(),
+                BKU_CMD.SELECT_SLOT => new BkuCmdSelectSlot(),
+                BKU_CMD.DESELECT_SLOT => new BkuCmdDeselectSlot(),
+                BKU_CMD.ACTIVATE_PIN => new BkuCmdActivatePin(),
+                _ => throw new JsonSerializationException($"Unknown command type: {jo["type"]}")
+            };
+            serializer.Populate(jo.CreateReader(), cmd);
+            return cmd;
+        }
+
+        public override void WriteJson(JsonWriter writer, object? value, JsonSerializer serializer)
+        {
+            throw new NotSupportedException();
         }
     }
     public class Start

@@ -26,6 +26,16 @@ namespace RenvoDex.Cards
 		/// </summary>
 		public enum CERT_TYPE { ENC, SIG };
 
+		static P11Helper()
+		{
+			// Pkcs11Interop loads "libdl", which Linux has as libdl.so.2
+			if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+			{
+				NativeLibrary.SetDllImportResolver(typeof(Pkcs11InteropFactories).Assembly, (name, assembly, path) =>
+					name == "libdl" ? NativeLibrary.Load("libdl.so.2") : IntPtr.Zero);
+			}
+		}
+
 		/// <summary>
 		/// Constructs P11Helper and loads PKCS#11 library
 		/// </summary>

@@ -118,7 +118,7 @@ namespace RenvoDex.Cards
                 foreach (ISlot item in p11.LoadSlotList(true))
                 {
                     LoggingBase instance = MetaLogging.Instance();
-                    ILoggingBase obj = instance;
+                    ILogging obj = instance;
                     obj.LogDebug($"Reading slot {item.SlotId}");
                     try
                     {
@@ -158,7 +158,7 @@ namespace RenvoDex.Cards
                     catch (Exception e)
                     {
                         LoggingBase instance2 = MetaLogging.Instance();
-                        ILoggingBase obj2 = instance2;
+                        ILogging obj2 = instance2;
                         obj2.LogError("Error reading slot", e);
                     }
                 }
@@ -166,7 +166,7 @@ namespace RenvoDex.Cards
             catch (Exception ex)
             {
                 LoggingBase instance3 = MetaLogging.Instance();
-                ILoggingBase obj3 = instance3;
+                ILogging obj3 = instance3;
                 obj3.LogError("Exception reading cards",ex);
             }
         }
