@@ -6,7 +6,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text;
-using ASignClient;
 using SolviDor.Logging;
 using Microsoft.Win32;
 

@@ -21,6 +21,16 @@ namespace ASignClientAvalonia.Classes
 
         private IPkcs11Library? Pkcs11 { get; set; }
 
+        static P11Helper()
+        {
+            // Pkcs11Interop loads "libdl", which Linux has as libdl.so.2
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+            {
+                NativeLibrary.SetDllImportResolver(typeof(Pkcs11InteropFactories).Assembly, (name, assembly, path) =>
+                    name == "libdl" ? NativeLibrary.Load("libdl.so.2") : IntPtr.Zero);
+            }
+        }
+
         /// <summary>
         /// create new instance.
         /// </summary>

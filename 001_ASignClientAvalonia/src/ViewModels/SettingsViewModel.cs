@@ -375,7 +375,7 @@ namespace ASignClientAvalonia.ViewModels
                 {
                     _isMinidriverLoggingEnabled = value;
                     _valChanged = true;
-                    OnPropertyChanged(nameof(_isMinidriverLoggingEnabled));
+                    OnPropertyChanged(nameof(IsMinidriverLoggingEnabled));
                     OnPropertyChanged(nameof(ValChanged));
                 }
             }

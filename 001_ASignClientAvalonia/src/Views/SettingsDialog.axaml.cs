@@ -23,6 +23,8 @@ public partial class SettingsDialog : Window
 {
     private SettingsViewModel model;
 
+    public SettingsDialog() : this("unknown") { }
+
     public SettingsDialog(string p11Version)
     {
         InitializeComponent();

@@ -1,0 +1,16 @@
+using Avalonia;
+using Avalonia.ReactiveUI;
+
+namespace ASignClientAvalonia;
+
+public class Program
+{
+    [STAThread]
+    public static void Main(string[] args) => BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<App>()
+            .UsePlatformDetect()
+            .LogToTrace()
+            .UseReactiveUI();
+}
