@@ -8,6 +8,8 @@
  *  - setting CKA_SECONDARY_AUTH / CKA_AUTH_PIN_FLAGS to false on a private key (the vendor module's PIN change /
  *    PIN unblock / PIN activation, for which it shows its own PIN dialog) is answered as by a holder who
  *    completed that dialog; the SoftHSM PINs stay as they are.
+ *  - a data object (infobox tag) takes a new value, and CKA_PRIVATE set on it (the vendor module's encryption of
+ *    the tag) leaves it readable.
  * The cards are listed in /var/lib/asign-card/cards.conf, one a line:
  *   <SoftHSM token serial> TAB <card serial> TAB <model> TAB <reader name>
  */
@@ -170,7 +172,24 @@ static CK_RV SetAttributeValue(CK_SESSION_HANDLE session, CK_OBJECT_HANDLE objec
         }
         return cls == CKO_PRIVATE_KEY ? CKR_OK : CKR_ATTRIBUTE_TYPE_INVALID;
     }
-    return hsm->C_SetAttributeValue(session, object, templ, count);
+    /* an infobox tag (data object): the vendor module encrypts it when CKA_PRIVATE is set, the stand-in keeps it
+       readable; SoftHSM keeps a data object's value read-only, so the value is written as a new object */
+    CK_OBJECT_CLASS cls;
+    CK_BBOOL yes = CK_TRUE, no = CK_FALSE;
+    char label[256];
+    CK_ATTRIBUTE t[6] = { { CKA_CLASS, &cls, sizeof cls }, { CKA_LABEL, label, sizeof label }, { CKA_TOKEN, &yes, 1 },
+                          { CKA_PRIVATE, &no, 1 }, { CKA_MODIFIABLE, &yes, 1 }, { CKA_VALUE, NULL, 0 } };
+    CK_OBJECT_HANDLE copy;
+    if (hsm->C_GetAttributeValue(session, object, t, 2) != CKR_OK || cls != CKO_DATA) {
+        return hsm->C_SetAttributeValue(session, object, templ, count);
+    }
+    for (CK_ULONG i = 0; i < count; i++) {
+        if (templ[i].type == CKA_VALUE) {
+            t[5] = templ[i];
+        }
+    }
+    CK_RV rv = hsm->C_CreateObject(session, t, 6, &copy);
+    return rv == CKR_OK ? hsm->C_DestroyObject(session, object) : rv;
 }
 
 CK_RV C_GetFunctionList(CK_FUNCTION_LIST_PTR_PTR ppFunctionList)

@@ -170,7 +170,7 @@ def main():
 
     pb = personenbindung(sig_ca, holder, serial)
     infobox = b"AIK\x01" + bytes([1, 0]) + len(pb).to_bytes(2, "big") + pb
-    for label, value in (("PERSONENBINDUNG", pb), ("INFOBOX", infobox)):
+    for label, value in (("PERSONENBINDUNG", pb), ("INFOBOX", infobox), ("0x01", pb)):  # 0x<tag>: one infobox tag
         session.createObject(common + [(PyKCS11.CKA_CLASS, PyKCS11.CKO_DATA), (PyKCS11.CKA_LABEL, label),
                                        (PyKCS11.CKA_APPLICATION, "a.sign"), (PyKCS11.CKA_VALUE, value),
                                        (PyKCS11.CKA_MODIFIABLE, True)])

@@ -3,6 +3,7 @@
 #   bash stubs/card/setup.sh       makes sure card 1 is in reader "Virtual PCD 00 00" (other cards stay as they are)
 #   bash stubs/card/setup.sh 2     cards 1 and 2 ("Virtual PCD 00 00" and "Virtual PCD 00 01")
 #   bash stubs/card/setup.sh 1     card 1 only: card 2 is taken out of its reader (its token is kept)
+#   bash stubs/card/setup.sh 0     no card: both are taken out of their readers
 # Idempotent and safe to run again while programs use the cards: it installs what is missing, starts pcscd and
 # the virtual cards if they are not running, and personalises a card's SoftHSM2 token only once.
 # Leaves: pcscd with vpcd's readers, stubs/card/vicc.py as the card in each reader, SoftHSM2 tokens in
@@ -13,7 +14,7 @@ dir=/var/lib/asign-card
 user_pin=123456
 so_pin=12345678
 wanted="${1:-}"
-case "$wanted" in ""|1|2) ;; *) echo "usage: setup.sh [1|2]  (vpcd has two readers)" >&2; exit 2 ;; esac
+case "$wanted" in ""|0|1|2) ;; *) echo "usage: setup.sh [0|1|2]  (vpcd has two readers)" >&2; exit 2 ;; esac
 export DEBIAN_FRONTEND=noninteractive
 
 packages="pcscd libpcsclite1 libpcsclite-dev vsmartcard-vpcd softhsm2 opensc libp11-kit-dev gcc libc6-dev python3 python3-pykcs11 python3-cryptography"
@@ -45,7 +46,7 @@ library.reset_on_fork = false
 CONF
 export SOFTHSM2_CONF="$dir/softhsm2.conf"
 
-pgrep -x pcscd > /dev/null || pcscd
+pgrep -x pcscd > /dev/null || pcscd 9>&-
 
 if [ -z "$wanted" ]; then cards="1"; else cards="$(seq 1 "$wanted")"; fi
 for n in $cards; do

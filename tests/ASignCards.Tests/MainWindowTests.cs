@@ -118,6 +118,12 @@ public class MainWindowTests
         window.txtTag.Text = "7F";
         Click(window.btnDecryptTag);
         Assert.Equal("The tag could not be decrypted.", Reported(window));
+        window.txtTag.Text = "01";
+        window.chkEncrypt.IsChecked = true;
+        Click(window.btnSaveInfobox);
+        Assert.Equal("Saved.", Reported(window));
+        Click(window.btnDecryptTag);
+        Assert.StartsWith("30 81 FE 02 01 01 ", window.txtInfobox.Text); // the identity link, version 1
     }
 
     [AvaloniaFact]

@@ -27,7 +27,7 @@ public class ParserTests
 
     private static byte[] Infobox(params (byte tag, byte[] data)[] entries) =>
         Encoding.ASCII.GetBytes("AIK").Append((byte)1)
-            .Concat(entries.SelectMany(e => new byte[] { e.tag, 0, (byte)e.data.Length, (byte)(e.data.Length >> 8) }.Concat(e.data))).ToArray();
+            .Concat(entries.SelectMany(e => new byte[] { e.tag, 0, (byte)(e.data.Length >> 8), (byte)e.data.Length }.Concat(e.data))).ToArray();
 
     [Fact]
     public void Personenbindung_ReadsHolderAndHeader()

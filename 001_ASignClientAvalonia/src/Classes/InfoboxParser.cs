@@ -78,7 +78,7 @@ public class InfoboxParser
         Int16 datalen = 0;
         if (BitConverter.IsLittleEndian)
         {
-            datalen = BitConverter.ToInt16(new[] { buffer[idx], buffer[idx + 1] });
+            datalen = BitConverter.ToInt16(new[] { buffer[idx + 1], buffer[idx] });
         }
         else
         {
