@@ -5,7 +5,7 @@ using static RenvoDex.Tests.TestApp;
 
 namespace RenvoDex.Tests;
 
-// The converter and the error path of each command.
+// The converter, the card selection and the error path of each command.
 public class CommandTests
 {
     static BaseCmd Parse(string json) => JsonConvert.DeserializeObject<BkuCmd>(Batch(json), new JsonSerializerSettings { Converters = { new BkuCmdConverter() } })!.Commands[0];
@@ -36,6 +36,22 @@ public class CommandTests
         Assert.Equal((1, "pkcs7", "https://a.certvendor.example"), (sign.KeyId, sign.Format, sign.RefUrl[0]));
         Assert.Equal("https://x.example", Parse("{\"type\":4,\"redirectUrl\":\"https://x.example\"}").redirectUrl);
         Assert.Throws<JsonSerializationException>(() => Parse("{\"type\":99}"));
+    }
+
+    [Fact]
+    public void A_card_picked_from_the_selection_list_gives_its_own_certificates()
+    {
+        var sc = new Smartcard();
+        sc.Init();
+        sc.GetSelectDlgInfo(out var cards);
+        var picked = new Smartcard();
+        Assert.True(sc.selectSlot(cards[0].slot) && picked.selectSlot(cards[0].slot));
+        foreach (var keyId in new[] { BKU_KEYID.SIG, BKU_KEYID.ENC })
+        {
+            Assert.True(picked.getCertificate(keyId, out string own));
+            Assert.True(sc.getCertificate(keyId, out string listed));
+            Assert.Equal(own, listed);
+        }
     }
 
     [Theory]

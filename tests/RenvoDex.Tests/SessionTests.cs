@@ -51,12 +51,12 @@ public class SessionTests
     [AvaloniaFact]
     public async Task Sign_without_a_selected_card_asks_for_one_and_signs_in_BrowserViewer()
     {
-        byte[] hash = SHA256.HashData("document"u8.ToArray());
+        byte[][] hashes = [SHA256.HashData("document"u8.ToArray()), SHA256.HashData("second document"u8.ToArray())];
         var opened = Opened(out var handler);
         using (handler)
         {
             var session = Session(
-                Batch($"{{\"type\":7,\"keyId\":0,\"toBeSignedB64\":[\"{Convert.ToBase64String(hash)}\"],\"refUrl\":[\"https://www.certvendor.example/doc\"]}}"),
+                Batch($"{{\"type\":7,\"keyId\":0,\"toBeSignedB64\":[\"{string.Join("\",\"", hashes.Select(Convert.ToBase64String))}\"],\"refUrl\":[\"https://www.certvendor.example/doc\"]}}"),
                 Batch("{\"type\":3}"));
             var select = await WaitFor<SelectCardsDlg>(opened);
             select.lbCards.SelectedIndex = select.Cards.Count - 1;
@@ -67,7 +67,9 @@ public class SessionTests
             Assert.IsType<OkResult>(result);
             var sign = posted[1]["responses"]![0]!;
             var cert = X509CertificateLoader.LoadCertificate(Convert.FromBase64String((string)sign["signingCert"]!));
-            Assert.True(cert.GetECDsaPublicKey()!.VerifyHash(hash, Convert.FromBase64String((string)sign["signatureB64"]![0]!)));
+            var signatures = sign["signatureB64"]!.Select(s => Convert.FromBase64String((string)s!)).ToList();
+            Assert.Equal(hashes.Length, signatures.Count);
+            Assert.All(hashes.Zip(signatures), hs => Assert.True(cert.GetECDsaPublicKey()!.VerifyHash(hs.First, hs.Second)));
         }
     }
 

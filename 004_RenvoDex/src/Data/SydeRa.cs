@@ -304,7 +304,7 @@ namespace RenvoDex.Data
                 var (sigResponse, certResponse, formResult) = await RunBrowserViewer(this, sc, owner);
                 if (formResult)
                 {
-                    brs.SignatureB64.Add(sigResponse);
+                    brs.SignatureB64.AddRange(sigResponse);
                     brs.SigningCert = certResponse;
                     resp.responses.Add(brs);
                     return true;
@@ -322,10 +322,10 @@ namespace RenvoDex.Data
             }
             return false;
         }
-        public async Task<(string sigB64, string certB64, bool result)> RunBrowserViewer(BkuCmdSign cmd, Smartcard smartcard, Window owner)
+        public async Task<(List<string> sigB64, string certB64, bool result)> RunBrowserViewer(BkuCmdSign cmd, Smartcard smartcard, Window owner)
         {
             bool result = false;
-            string sigB64 = "";
+            List<string> sigB64 = new List<string>();
             string certB64 = "";
             try
             {
@@ -339,7 +339,7 @@ namespace RenvoDex.Data
                     return App.ShowDialog(browserViewer, owner);
                 });
                 result = browserViewer.signed;
-                sigB64 = browserViewer.sigList[0];
+                sigB64 = browserViewer.sigList;
                 certB64 = browserViewer.signingCertB64;
             }
             catch (Exception ex)

@@ -135,12 +135,10 @@ namespace RenvoDex.Cards
                             if (p11.GetCertificateForSlot(item, P11Helper.CERT_TYPE.ENC, out certB64))
                             {
                                 cert = new X509Certificate(Convert.FromBase64String(certB64));
-                                encCertB64 = certB64;
                             }
                             else if (p11.GetCertificateForSlot(item, P11Helper.CERT_TYPE.SIG, out certB64))
                             {
                                 cert = new X509Certificate(Convert.FromBase64String(certB64));
-                                sigCertB64 = certB64;
                             }
                             string commonName = "";
                             if (cert != null)
