@@ -88,13 +88,19 @@ public class SettingsTests
         });
     }
 
-    [Fact]
-    public void ConfigFile_UpdateLogpath_WritesTheFilename()
+    [AvaloniaFact]
+    public void Settings_Apply_WritesTheTypedLogFolderAndDisablesApply()
     {
-        WithConfig(Config("<Trace><LogLevel>1</LogLevel><Filename>/old</Filename></Trace>"), () =>
+        WithConfig(Config("<Trace><LogLevel>3</LogLevel><Filename>/tmp/asign-log</Filename></Trace>"), () =>
         {
-            new ConfigFile().updateLogpath("/new");
-            Assert.Equal("/new", new ConfigFile().logpath);
+            var dialog = new SettingsDialog("2.9.1");
+            dialog.Show();
+            dialog.lblLogDir.Text = "/tmp/asign-new-log";
+            Assert.True(dialog.btnApplyChanges.IsEnabled);
+            dialog.btnApplyChanges.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.False(dialog.btnApplyChanges.IsEnabled);
+            Assert.Equal("/tmp/asign-new-log", new SettingsDialog("2.9.1").lblLogDir.Text);
+            dialog.Close();
         });
     }
 }

@@ -583,6 +583,12 @@ namespace ASignClientAvalonia.ViewModels
                     MetaLogging.Instance().LogError("Unable to update logging settings", e);
                 }
             }
+            else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+            {
+                new ConfigFile().updateLogpath(LogDir);
+                _valChanged = false;
+                OnPropertyChanged(nameof(ValChanged));
+            }
         }
 
         // ✅ File‑independent restart
