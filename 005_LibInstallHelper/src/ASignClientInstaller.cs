@@ -180,6 +180,10 @@ public class ASignClientInstaller
                 File.Copy(sourcePath, destinationPath, true);
                 MetaLogging.Instance().LogMessage($"Installed version {versionSource} of {filenameOfDest}");
             }
+            else
+            {
+                File.Copy(sourcePath, destinationPath);
+            }
         }
         catch (Exception )
         {

@@ -144,6 +144,20 @@ public class InstallHelperTests
         Assert.Empty(Directory.GetFiles(folder));
     }
 
+    // Mono's SystemDirectory is "": the PKCS#11 library is installed relative to the working directory.
+    [Fact]
+    public void InstallASignClientCopiesTheLibraryOnAFreshInstall()
+    {
+        foreach (var arch in new[] { "x64", "x86" })
+            File.Copy(Version1, Path.Combine(Directory.CreateDirectory(Path.Combine(InstallDir, arch)).FullName, "asignp11.dll"), true);
+        var folder = Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
+        var cwd = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = folder;
+        try { Assert.True(new ASignClientInstaller().InstallASignClient()); }
+        finally { Environment.CurrentDirectory = cwd; }
+        Assert.Equal(["asignp11.dll", "asignp11a.dll"], Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(s => s, StringComparer.Ordinal));
+    }
+
     [Theory]
     [InlineData(0)]
     [InlineData(0, "ASignMiniDriver1.dll")]
