@@ -342,7 +342,8 @@ public class MinidriverInstaller
         foreach (Tuple<string, bool> kvp in SmartCardSubkeys)
         {
             string subkeyName = kvp.Item1;
-            if (!UpdateMiniDriverRegKey(regSubKey, subkeyName, MiniDriverFile))
+            bool mandatory = kvp.Item2;
+            if (!UpdateMiniDriverRegKey(regSubKey, subkeyName, MiniDriverFile) && mandatory)
             {
                 res = false;
             }

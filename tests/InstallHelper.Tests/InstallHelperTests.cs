@@ -130,15 +130,17 @@ public class InstallHelperTests
         finally { Environment.CurrentDirectory = cwd; }
     }
 
-    [Fact]
-    public void InstallIntoAFolderWritesEachCardKeyAndUninstallRemovesTheFile()
+    [Theory]
+    [InlineData()]
+    [InlineData("SolviDor ACOSID v2")]   // an optional card key
+    public void InstallIntoAFolderWritesEachCardKeyAndUninstallRemovesTheFile(params string[] missing)
     {
         var folder = Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
-        SetUpCards("old.dll");
+        SetUpCards("old.dll", missing);
         var installer = new MinidriverInstaller();
         Assert.Equal(true, Call(typeof(MinidriverInstaller), "InstallMiniDriver", installer, folder, SmartCards, Architecture.X64));
         Assert.True(File.Exists(Path.Combine(folder, "ASignMiniDriver.dll")));
-        foreach (var card in Cards)
+        foreach (var card in Cards.Except(missing))
             Assert.Equal("ASignMiniDriver.dll", Registry.LocalMachine.OpenSubKey(SmartCards + "\\" + card)!.GetValue("80000001"));
         Call(typeof(MinidriverInstaller), "RemoveUnusedMinidriverFiles", null, folder, true);
         Assert.Empty(Directory.GetFiles(folder));
