@@ -104,6 +104,7 @@ public class ASignClientInstaller
         {
             if (GetPKCS11SourceInstallPathForArch(archType, out string destFile))
             {
+                destFile = Path.Combine(destFile, "asignp11.dll");
                 FileVersionInfo info = FileVersionInfo.GetVersionInfo(destFile);
                 version = info.FileVersion;
                 path = destFile;

@@ -160,6 +160,15 @@ public class InstallHelperTests
         Assert.Equal(["asignp11.dll", "asignp11a.dll"], Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(s => s, StringComparer.Ordinal));
     }
 
+    [Fact]
+    public void GetPathAndVersionForArchReadsTheLibrarysVersion()
+    {
+        var file = Path.Combine(Directory.CreateDirectory(Path.Combine(InstallDir, "x64")).FullName, "asignp11.dll");
+        File.Copy(Version1, file, true);
+        Assert.True(ASignClientInstaller.GetPathAndVersionForArch(Architecture.X64, out string version, out string path));
+        Assert.Equal(("1.0.0.0", file), (version, path));
+    }
+
     [Theory]
     [InlineData(0)]
     [InlineData(0, "ASignMiniDriver1.dll")]
