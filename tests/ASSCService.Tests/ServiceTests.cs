@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using ASSCService;
 using ASSCService.Controllers;
 using ASSCService.DataClasses;
@@ -79,6 +81,29 @@ public class ServiceTests(ServiceFixture f) {
         await f.Client.GetAsync("/terminalserver/unreg");
         Assert.Equal(HttpStatusCode.Created, response.StatusCode);
         Assert.Equal("POST /sydera/start?sessionid=1&cmdurl=x <cmd/>", await response.Content.ReadAsStringAsync());
+    }
+
+    // a server on the registered port that has another certificate than the service's localhost.pfx gets nothing
+    [Fact]
+    public async Task SydeRaIsNotForwardedToAServerWithAnotherCertificate() {
+        using var rsa = RSA.Create(2048);
+        var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var san = new SubjectAlternativeNameBuilder();
+        san.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(san.Build());
+        using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, 0, l => l.UseHttps(cert)));
+        await using var other = builder.Build();
+        int requests = 0;
+        other.Run(context => { Interlocked.Increment(ref requests); return Task.CompletedTask; });
+        await other.StartAsync();
+        await f.Client.GetAsync($"/terminalserver/reg/0/{new Uri(other.Urls.First()).Port}");
+        var response = await f.Client.GetAsync("/sydera/Version");
+        await f.Client.GetAsync("/terminalserver/unreg");
+        await other.StopAsync();
+        Assert.Equal(HttpStatusCode.BadGateway, response.StatusCode);
+        Assert.Equal(0, requests);
     }
 
     [Fact]

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http;
+using System.Net.Security;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using ASSCService.pinvoke;
 using SolviDor.Logging;
@@ -22,6 +24,8 @@ public class SydeRaRequestController : ControllerBase {
     private readonly HttpMessageInvoker _httpClient;
     private readonly HttpTransformer _transformer = HttpTransformer.Default;
     private readonly ForwarderRequestConfig _requestConfig = new ForwarderRequestConfig { ActivityTimeout = TimeSpan.FromSeconds(100) };
+    // the localhost.pfx that Program creates and the users' BKU interfaces listen with
+    private static readonly X509Certificate2 _localhostCert = X509CertificateLoader.LoadPkcs12FromFile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SolviDor GmbH", Program.ServiceName, "certs", "localhost.pfx"), "");
 
     public SydeRaRequestController(IHttpForwarder forwarder, IHttpContextAccessor contextAccessor) {
         _forwarder = forwarder;
@@ -33,7 +37,7 @@ public class SydeRaRequestController : ControllerBase {
             UseProxy = true,
             Proxy = new WebProxy() { BypassProxyOnLocal = true },
             SslOptions = {
-                RemoteCertificateValidationCallback = (sender, cert, chain, errors) => { return true; }
+                RemoteCertificateValidationCallback = (sender, cert, chain, errors) => { return errors == SslPolicyErrors.None || cert?.GetCertHashString(HashAlgorithmName.SHA256) == _localhostCert.GetCertHashString(HashAlgorithmName.SHA256); }
             }
         };
         _httpClient = new HttpMessageInvoker(handler);
