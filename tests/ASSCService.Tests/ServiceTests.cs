@@ -83,6 +83,25 @@ public class ServiceTests(ServiceFixture f) {
         Assert.Equal("POST /sydera/start?sessionid=1&cmdurl=x <cmd/>", await response.Content.ReadAsStringAsync());
     }
 
+    // the forwarded requests don't each leave a connection to the backend open
+    [Fact]
+    public async Task SydeRaForwardingLeavesNoConnectionPerRequest() {
+        await f.Client.GetAsync($"/terminalserver/reg/0/{f.BackendPort}");
+        for (int i = 0; i < 5; i++) {
+            Assert.Equal(HttpStatusCode.Created, (await f.Client.GetAsync("/sydera/Version")).StatusCode);
+        }
+        await f.Client.GetAsync("/terminalserver/unreg");
+        string port = $":{f.BackendPort:X4} ";
+        int open = 0;
+        for (int i = 0; i < 30; i++) {
+            await Task.Delay(100);
+            open = File.ReadLines("/proc/net/tcp").Skip(1).Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                .Count(c => (c[1] + " ").EndsWith(port) && c[3] == "01");
+            if (open <= 1) break;
+        }
+        Assert.InRange(open, 0, 1);
+    }
+
     // a server on the registered port that has another certificate than the service's localhost.pfx gets nothing
     [Fact]
     public async Task SydeRaIsNotForwardedToAServerWithAnotherCertificate() {

@@ -18,7 +18,7 @@ namespace ASSCService.Controllers;
 
 [ApiController]
 [Route("sydera")]
-public class SydeRaRequestController : ControllerBase {
+public class SydeRaRequestController : ControllerBase, IDisposable {
     private readonly IHttpContextAccessor _contextAccessor;
     private readonly IHttpForwarder _forwarder;
     private readonly HttpMessageInvoker _httpClient;
@@ -42,6 +42,11 @@ public class SydeRaRequestController : ControllerBase {
         };
         _httpClient = new HttpMessageInvoker(handler);
 
+    }
+
+    // the controller lives for one request: its handler's connections go with it
+    public void Dispose() {
+        _httpClient.Dispose();
     }
 
     [HttpGet("{**catchAll}")]
