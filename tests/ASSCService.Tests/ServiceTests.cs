@@ -13,7 +13,9 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using Yarp.ReverseProxy.Forwarder;
 
 namespace ASSCService.Tests;
 
@@ -130,7 +132,7 @@ public class ServiceTests(ServiceFixture f) {
         await f.Client.GetAsync("/terminalserver/unreg");
         int before = f.BackendRequests;
         var response = await f.Client.GetAsync("/sydera/Version");
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
         Assert.Equal("", await response.Content.ReadAsStringAsync());
         Assert.Equal(before, f.BackendRequests);
     }
@@ -145,13 +147,16 @@ public class ServiceTests(ServiceFixture f) {
 
     // a connection that is in no process's table: the user can't be found
     [Fact]
-    public void UnknownUserIsNotFound() {
+    public async Task UnknownUserIsNotFound() {
         var context = new DefaultHttpContext();
         context.Connection.RemotePort = 1;
         context.Connection.LocalPort = 13832;
         var accessor = new HttpContextAccessor { HttpContext = context };
         Assert.IsType<NotFoundResult>(new ClientRegisterController(accessor).Reg(0, 4711));
         Assert.IsType<NotFoundResult>(new ClientRegisterController(accessor).Unreg());
+        using var controller = new SydeRaRequestController(f.Service.Services.GetRequiredService<IHttpForwarder>(), accessor);
+        await controller.CatchAll();
+        Assert.Equal(StatusCodes.Status404NotFound, context.Response.StatusCode);
     }
 
     [Theory]

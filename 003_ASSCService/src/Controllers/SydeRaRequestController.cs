@@ -60,11 +60,13 @@ public class SydeRaRequestController : ControllerBase, IDisposable {
             string uid = Helper.GetUserId(_contextAccessor);
             if (uid == null) {
                 MetaLogging.Instance().LogError(null, "SydeRaRequestController", "user not found");
+                _contextAccessor.HttpContext.Response.StatusCode = 404;
                 return;
             }
             var data = ClientRegisterMap.GetPortsForUserId(uid);
             if (!data.ValidHttps()) {
                 MetaLogging.Instance().LogError(null, "SydeRaRequestController", "no ports registered for this user");
+                _contextAccessor.HttpContext.Response.StatusCode = 404;
                 return;
             }
             var builder = ForwardClient.getForwardingAddress(_contextAccessor, data);
