@@ -97,6 +97,16 @@ public class MainWindowTests
         Assert.False(Vm.verifyEnc("other data", CKM.CKM_SHA256, CKM.CKM_RSA_PKCS, Convert.FromBase64String(sig)));
     }
 
+    [AvaloniaFact]
+    public void TestEncryptionKey_HashAndSignMechanismVerifies()
+    {
+        Open(Vm);
+        Vm.cardIndex = 1;
+        Assert.True(Vm.signEnc("data", CKM.CKM_SHA256, CKM.CKM_SHA256_RSA_PKCS, out string sig));
+        Assert.True(Vm.verifyEnc("data", CKM.CKM_SHA256, CKM.CKM_SHA256_RSA_PKCS, Convert.FromBase64String(sig)));
+        Assert.False(Vm.verifyEnc("other data", CKM.CKM_SHA256, CKM.CKM_SHA256_RSA_PKCS, Convert.FromBase64String(sig)));
+    }
+
     [AvaloniaTheory]
     [InlineData(Card.CARD_APPL.SIG, true)]
     [InlineData(Card.CARD_APPL.ENC, true)]

@@ -482,7 +482,9 @@ public class MainViewModel : ViewModelBase
 
         try
         {
-            session.Verify(mech, pubKey, hash, sig, out bool verifyResult);
+            // the raw mechanisms verify the hash, as signSig and signEnc sign it; the others hash the data themselves
+            byte[] signedBytes = signMech == CKM.CKM_RSA_PKCS || signMech == CKM.CKM_RSA_PKCS_PSS || signMech == CKM.CKM_ECDSA ? hash : toBeSignedBytes;
+            session.Verify(mech, pubKey, signedBytes, sig, out bool verifyResult);
             if (verifyResult)
             {
                 MetaLogging.Instance().LogDebug("Verify returns true");
