@@ -104,6 +104,19 @@ public class ParserTests
     }
 
     [Theory]
+    [InlineData("00B0000010", 16)]
+    [InlineData("00B0000000", 256)]
+    [InlineData("00B00000000100", 256)]
+    public void ApduCmd_CommandWithLeOnly_HasNoLcAndData(string hex, int le)
+    {
+        var cmd = ApduCmd.fromHexString(hex);
+        Assert.Null(cmd.lc);
+        Assert.Null(cmd.data);
+        Assert.Equal(le, cmd.leInt());
+        Assert.Equal(hex, cmd.ToString());
+    }
+
+    [Theory]
     [InlineData("", true)]
     [InlineData("not base64!", false)]
     [InlineData("AAIAAC8BBAA=", false)] // two records announced, the first cut short

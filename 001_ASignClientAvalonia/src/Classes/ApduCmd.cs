@@ -248,10 +248,10 @@ namespace ASignClientAvalonia.Classes
             if (apduBytes.Length == 4) // no lc, no data, no le
                 return cmd;
 
-            if (apduBytes.Length == 5 && apduBytes[4] == 0)
+            if (apduBytes.Length == 5)
             {
-                // no lc, no data, le = 0 (short length apdu)
-                cmd.le = new byte[1];
+                // no lc, no data, le (short length apdu, 0 = 256)
+                cmd.le = new byte[1] { apduBytes[4] };
                 return cmd;
             }
 
@@ -259,6 +259,13 @@ namespace ASignClientAvalonia.Classes
             {
                 // no lc, no data, le= 0 0 (long length apdu)
                 cmd.le = new byte[2];
+                return cmd;
+            }
+
+            if (apduBytes.Length == 7 && apduBytes[4] == 0)
+            {
+                // no lc, no data, le = 0 XX XX (long length apdu)
+                cmd.le = apduBytes.Skip(4).ToArray();
                 return cmd;
             }
 
