@@ -6,6 +6,8 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Net.Pkcs11Interop.Common;
+using Net.Pkcs11Interop.HighLevelAPI;
+using System.Reflection;
 
 namespace ASignCards.Tests;
 
@@ -55,6 +57,32 @@ public class MainWindowTests
         Assert.Equal(new[] { "Max Mustermann", "Erika Musterfrau" }, cards.Select(c => c.Cardholder));
         Assert.All(cards, c => Assert.Equal("ACOS-ID v4.1", c.CardtypeStr));
         Assert.All(cards, c => Assert.Equal(Card.CARD_TYPE.ACOSID, c.cardType));
+    }
+
+    // a token's slot and token information with the given properties
+    public class Info<T> : DispatchProxy
+    {
+        private Dictionary<string, object?> values = new();
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => values[method!.Name.Substring(4)];
+        public static T With(Dictionary<string, object?> values)
+        {
+            T info = Create<T, Info<T>>();
+            ((Info<T>)(object)info!).values = values;
+            return info;
+        }
+    }
+
+    [AvaloniaTheory]
+    [InlineData("ATOS 5.3", "e-Card G4", SlotDataEx.TokenType.ECARDG04)]
+    [InlineData("Starcos SPK 3.1", "e-Card G2", SlotDataEx.TokenType.ECARDG02)]
+    public void CardList_ECardIsKnownByItsTokenLabel(string model, string label, SlotDataEx.TokenType type)
+    {
+        var p11 = typeof(MainViewModel).GetField("p11", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Vm);
+        var slotInfo = Info<ISlotInfo>.With(new() { ["SlotId"] = 7UL, ["SlotDescription"] = "Reader 0" });
+        var tokenInfo = Info<ITokenInfo>.With(new() { ["Label"] = "a.sign premium e-card", ["Model"] = model, ["SerialNumber"] = "1234567890123456" });
+        var slot = (SlotDataEx)typeof(P11Helper).GetMethod("getSlotEx", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(p11, new object?[] { slotInfo, tokenInfo, null, null })!;
+        Assert.Equal((type, label, true), (slot.tokenType, slot.label, slot.hasInfobox));
     }
 
     [AvaloniaTheory]

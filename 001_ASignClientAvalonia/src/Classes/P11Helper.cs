@@ -528,7 +528,7 @@ namespace ASignClientAvalonia.Classes
             }
 
             // special case e-cards
-            else if (retSlot.label.StartsWith("a.sign premium e"))
+            else if (tokenInfo.Label.StartsWith("a.sign premium e"))
             {
                 if (retSlot.model.StartsWith("ATOS 5.3"))
                 {
