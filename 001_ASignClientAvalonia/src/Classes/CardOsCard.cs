@@ -179,7 +179,7 @@ namespace ASignClientAvalonia.Classes
             pcsc.runAPDU(apduSelectEfDF01, out resp);
             ccEncCert = Util.bytesToHexString(resp.responseCode, false);
 
-            Byte[] apduSelectEFC008 = Util.HexStr2BinData("00A4000C022F01");
+            Byte[] apduSelectEFC008 = Util.HexStr2BinData("00A4000C02C008");
             pcsc.runAPDU(apduSelectEFC008, out resp);
             ccEncCaCert = Util.bytesToHexString(resp.responseCode, false);
 
