@@ -11,6 +11,7 @@ namespace ASignClientAvalonia.Classes
 {
     public static class WindowsHelper
     {
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct OSVERSIONINFOEX
         {
             public int dwOSVersionInfoSize;
@@ -32,6 +33,10 @@ namespace ASignClientAvalonia.Classes
         private const int TOKEN_READ = 131080;
 
         private const int TokenLinkedToken = 19;
+
+        private const int TokenElevationType = 18;
+
+        private const int TokenElevationTypeLimited = 3;
 
         [DllImport("ntdll.dll", SetLastError = true)]
         private static extern int RtlGetVersion(ref OSVERSIONINFOEX versionInfo);
@@ -108,7 +113,11 @@ namespace ASignClientAvalonia.Classes
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
                 int ct;
-                IntPtr ReadToken = GetTokenInformation(token, TokenLinkedToken, out LinkedToken, IntPtr.Size, out ct) ? LinkedToken : token;
+                // only a filtered (limited) token has the full token linked; otherwise check the process's own token,
+                // which CheckTokenMembership takes as an impersonation token when given none
+                IntPtr ReadToken = GetTokenInformation(token, TokenElevationType, out IntPtr elevationType, IntPtr.Size, out ct)
+                    && (int)elevationType == TokenElevationTypeLimited
+                    && GetTokenInformation(token, TokenLinkedToken, out LinkedToken, IntPtr.Size, out ct) ? LinkedToken : IntPtr.Zero;
                 
                 //convert S-1-5-32-544 to pointer
                 if (!ConvertStringSidToSid("S-1-5-32-544", out ptrSid))
