@@ -58,6 +58,7 @@ namespace ASignClientAvalonia.ViewModels
                 _removeOnRefresh = RegistryHelper.GetBoolRegVal("CleanCertsOnRefresh");
                 _showInForeground = RegistryHelper.GetBoolRegVal("MakeDialogsStayOnTop");
                 _deleteLogsAfterXDays = RegistryHelper.GetIntRegVal("DeleteLogfilesAfterXDays", -1);
+                _noProxy = RegistryHelper.NoProxy();
                 _useWindowsProxy = RegistryHelper.UseWindowsProxy();
                 _useDefaultCredentials = RegistryHelper.UseDefaultCredentials();
                 RegistryHelper.GetManualProxy(out _proxyServer, out int port, out _proxyUsername, out _proxyPassword);
