@@ -310,7 +310,7 @@ public partial class SettingsDialog : Window
         });
 
         if (file is null) return "";
-        return file.Path.AbsolutePath;
+        return file.Path.LocalPath;
     }
 
     public async void RestartAsAdminHandler(object sender, RoutedEventArgs args)
