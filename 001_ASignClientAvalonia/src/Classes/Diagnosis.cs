@@ -385,8 +385,8 @@ internal class Diagnosis
             "HKLM\\SOFTWARE\\Wow6432Node\\Microsoft\\Cryptography\\Defaults\\Provider\\Microsoft Base Smart Card Crypto Provider"));
         outputLine(RegistryHelper.GetRegistryTreeAsString("HKLM\\SYSTEM\\ControlSet001\\Control\\Cryptography\\Providers\\Microsoft Smart Card Key Storage Provider"));
         outputSeparator("CRL checking registry keys");
-        outputLine(RegistryHelper.GetRegistryTreeAsString("HKLM\\SYSTEM\\CCS\\Services\\Kdc\\CertProp"));
-        outputLine(RegistryHelper.GetRegistryTreeAsString("HKLM\\SYSTEM\\CCS\\Control\\LSA\\Kerberos\\Parameters"));
+        outputLine(RegistryHelper.GetRegistryTreeAsString("HKLM\\SYSTEM\\CurrentControlSet\\Services\\Kdc\\CertProp"));
+        outputLine(RegistryHelper.GetRegistryTreeAsString("HKLM\\SYSTEM\\CurrentControlSet\\Control\\LSA\\Kerberos\\Parameters"));
         outputSeparator("Additional smart card Group Policy settings and registry keys");
         outputLine(
             RegistryHelper.GetRegistryTreeAsString("HKLM\\SYSTEM\\ControlSet001\\Control\\Lsa\\Credssp\\PolicyDefaults"));

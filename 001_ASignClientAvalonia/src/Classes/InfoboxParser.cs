@@ -33,7 +33,7 @@ public class InfoboxParser
 
     public bool ParseInfoboxData(byte[] buffer)
     {
-        if (buffer == null || buffer.Length == 0)
+        if (buffer == null || buffer.Length < 4)
         {
             return false;
         }

@@ -41,7 +41,7 @@ namespace ASignClientAvalonia.Classes
         {
             if (PersoData.Length <= 0)
             {
-                return true;
+                return Parse(new byte[0], format);
             }
 
             byte[] data = null;

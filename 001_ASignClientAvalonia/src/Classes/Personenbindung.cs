@@ -122,7 +122,7 @@ namespace ASignClientAvalonia.Classes
             }
 
             ClearAll();
-            if (input[0] != 0x30)
+            if (input.Length == 0 || input[0] != 0x30)
             {
                 SolviDor.Logging.MetaLogging.Instance().LogError("No Personenbindungs data");
                 return false;

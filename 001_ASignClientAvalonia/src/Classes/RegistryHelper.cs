@@ -235,7 +235,10 @@ namespace ASignClientAvalonia.Classes
                             {
                                 try
                                 {
-                                    readers.Add((string)rk.OpenSubKey(subkey).GetValue("ReaderName"));
+                                    using (var sk = rk.OpenSubKey(subkey))
+                                    {
+                                        readers.Add((string)sk.GetValue("ReaderName"));
+                                    }
                                 }
                                 catch (Exception ex)
                                 {

@@ -69,6 +69,7 @@ namespace ASignClientAvalonia.Classes
 
         private void getReader(string slotDescription)
         {
+            reader?.Dispose();
             reader = null;
             bool flag = false;
             foreach (string readerName in ctx.GetReaders())

@@ -43,9 +43,9 @@ namespace ASignClientAvalonia.Classes
 
                 try
                 {
+                    using var fileStream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     var entry = archive.CreateEntry(entryName, CompressionLevel.Optimal);
                     using var entryStream = entry.Open();
-                    using var fileStream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     fileStream.CopyTo(entryStream);
                 }
                 catch (IOException ioEx)
