@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
@@ -78,10 +79,10 @@ public class MoaTests : IDisposable
         Assert.Throws<WebException>(() => new AuthenticationData().DoRequest("AAF1bmtub3du", down + "services/GetAuthenticationData"));
     }
 
-    static string SignedDocument()
+    static string SignedDocument(string data = "Hallo Welt")
     {
         var doc = new XmlDocument { PreserveWhitespace = true };
-        doc.LoadXml("<sl:CreateXMLSignatureResponse xmlns:sl='http://www.buergerkarte.at/namespaces/securitylayer/1.2#'><sl:Data>Hallo Welt</sl:Data></sl:CreateXMLSignatureResponse>");
+        doc.LoadXml("<sl:CreateXMLSignatureResponse xmlns:sl='http://www.buergerkarte.at/namespaces/securitylayer/1.2#'><sl:Data>" + data + "</sl:Data></sl:CreateXMLSignatureResponse>");
         var sx = new SignedXml(doc) { SigningKey = RSA.Create(DotNetUtilities.ToRSAParameters((RsaPrivateCrtKeyParameters)NetPki.LeafKey.Private)) };
         var reference = new Reference("");
         reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
@@ -98,9 +99,10 @@ public class MoaTests : IDisposable
     [InlineData("signature value changed", "Test", 2, 99, 99)]
     [InlineData("untrusted root", "Other", 0, 0, 1)]
     [InlineData("before validity", "Test", 0, 0, 2)]
+    [InlineData("umlauts", "Test", 0, 0, 0)]
     public void SignatureVerification(string variant, string profile, int signature, int manifest, int certificate)
     {
-        string doc = SignedDocument();
+        string doc = variant == "umlauts" ? SignedDocument("Grüß Gott, Jürgen Müller") : SignedDocument();
         if (variant == "content changed")
             doc = doc.Replace("Hallo Welt", "Hallo Welt!");
         if (variant == "signature value changed")
@@ -112,7 +114,7 @@ public class MoaTests : IDisposable
         var status = new SolviDor.Moa.SignatureVerification("127.0.0.1", sp.Port, MoaSpServer.ServicePath).VerifySignatureExt(request);
         Assert.Equal((true, true), (status.ConnectionOk, status.XmlResponseOK));
         Assert.Equal((signature, manifest, certificate), (status.SignatureCheck, status.SignatureManifestCheck, status.CertificateCheck));
-        Assert.Equal(variant == "valid", status.CheckOk());
+        Assert.Equal(variant is "valid" or "umlauts", status.CheckOk());
     }
 
     [Fact]
@@ -125,5 +127,36 @@ public class MoaTests : IDisposable
         status = new SolviDor.Moa.SignatureVerification("127.0.0.1", sp.Port, "/moa-spss/other").VerifySignatureExt(request);
         Assert.Equal((true, false), (status.ConnectionOk, status.XmlResponseOK));
         Assert.False(new SolviDor.Moa.SignatureVerification("127.0.0.1", NetPki.FreePort(), MoaSpServer.ServicePath).VerifySignature(request));
+
+        request = SolviDor.Moa.SignatureVerification.SignatureResponse2VerificationRequest(SignedDocument(), "Öffentlich");
+        status = new SolviDor.Moa.SignatureVerification("127.0.0.1", sp.Port, MoaSpServer.ServicePath).VerifySignatureExt(request);
+        Assert.Equal("TrustProfileID Öffentlich ist nicht konfiguriert", status.faultinfo);
+    }
+
+    [Fact]
+    public void SignatureVerificationReadsAReplySentInParts()
+    {
+        // a server that writes its reply in two parts (head and body apart, as servers often do)
+        var relay = new TcpListener(IPAddress.Loopback, 0);
+        relay.Start();
+        _ = Task.Run(() =>
+        {
+            using var client = relay.AcceptTcpClient();
+            using var upstream = new TcpClient("127.0.0.1", sp.Port);
+            _ = client.GetStream().CopyToAsync(upstream.GetStream());
+            var reply = new MemoryStream();
+            upstream.GetStream().CopyTo(reply);
+            byte[] bytes = reply.ToArray();
+            client.GetStream().Write(bytes, 0, bytes.Length / 2);
+            Thread.Sleep(300);
+            client.GetStream().Write(bytes, bytes.Length / 2, bytes.Length - bytes.Length / 2);
+        });
+        try
+        {
+            string request = SolviDor.Moa.SignatureVerification.SignatureResponse2VerificationRequest(SignedDocument(), "Test");
+            var status = new SolviDor.Moa.SignatureVerification("127.0.0.1", ((IPEndPoint)relay.LocalEndpoint).Port, MoaSpServer.ServicePath).VerifySignatureExt(request);
+            Assert.True(status.CheckOk());
+        }
+        finally { relay.Stop(); }
     }
 }

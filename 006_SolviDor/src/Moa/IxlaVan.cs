@@ -715,7 +715,7 @@ namespace SolviDor.Moa
             SignatureStatus status = new SignatureStatus();
 
             string request = PrepareXmlDoc(xml);
-            int clen = request.Length;
+            int clen = System.Text.Encoding.UTF8.GetByteCount(request);
             if (clen <= 1)
             {
                 status.XmlOK = false;
@@ -730,18 +730,21 @@ namespace SolviDor.Moa
             try
             {
                 // connect to the middleware
-                System.Net.Sockets.Socket sock = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.IP);
+                System.Net.Sockets.Socket sock = new System.Net.Sockets.Socket(ipaddress.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.IP);
                 sock.Connect(ipaddress, port);
                 if (sock.Connected)
                 {
                     // send the request
-                    byte[] byteSend = System.Text.Encoding.ASCII.GetBytes(header);
+                    byte[] byteSend = System.Text.Encoding.UTF8.GetBytes(header);
                     sock.Send(byteSend);
 
-                    // receive the response
+                    // receive the response, until the server closes the connection
                     Byte[] byteRecv = new Byte[clen * 2];
-                    int received = sock.Receive(byteRecv);
-                    strResponse = System.Text.Encoding.ASCII.GetString(byteRecv, 0, received);
+                    MemoryStream recv = new MemoryStream();
+                    int received;
+                    while ((received = sock.Receive(byteRecv)) > 0)
+                        recv.Write(byteRecv, 0, received);
+                    strResponse = System.Text.Encoding.UTF8.GetString(recv.ToArray());
                     sock.Disconnect(true);
                 }
                 // process the responses
