@@ -104,6 +104,13 @@ public class LogRecordTests
         Assert.True(CleanLogDir.CleanDir(newLog, 5));
         Assert.Equal(new[] { newLog }, Directory.GetFiles(dir));
         Assert.False(CleanLogDir.CleanDir(Path.Combine(dir, "missing", "x.log"), 5));
+
+        // a folder given without a trailing separator is the folder to clean, not its parent
+        string sub = Directory.CreateDirectory(Path.Combine(dir, "logs")).FullName;
+        string oldInSub = Make(Path.Combine("logs", "old.log"), 10), oldBeside = Make("old.txt", 10);
+        Assert.True(CleanLogDir.CleanDir(sub, 5));
+        Assert.False(File.Exists(oldInSub));
+        Assert.True(File.Exists(oldBeside));
     }
 
     [Fact]

@@ -883,7 +883,7 @@ namespace SolviDor.Logging
             {
                 string tmpPath = PathOrFile;
 
-                string dir = Path.GetDirectoryName(tmpPath);
+                string dir = Directory.Exists(tmpPath) ? tmpPath : Path.GetDirectoryName(tmpPath);
                 DirectoryInfo d = new DirectoryInfo(dir);
                 FileInfo[] Files = null;
                 if (d.Exists == false)
