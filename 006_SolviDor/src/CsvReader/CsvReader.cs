@@ -121,7 +121,7 @@ namespace SolviDor.CsvReader
 
 		public bool ParseFile(string filename)
 		{
-			FileStream stream = new FileStream(filename, FileMode.Open);
+			FileStream stream = new FileStream(filename, FileMode.Open, FileAccess.Read);
 
 			return Parse(stream);
 		}
@@ -184,6 +184,10 @@ namespace SolviDor.CsvReader
 							{
 								ignoreNextToken = true;
 								inQuote = false;
+							}
+							else if (34 == nextChar)
+							{
+								c = reader.Read(); // a doubled quote stands for one
 							}
 						}
 					}
