@@ -97,7 +97,7 @@ namespace SolviDor
 
         public override int GetHashCode()
         {
-            return this.AddToDateTime(DateTime.MinValue).GetHashCode();
+            return this.AddToDateTime(new DateTime(2001, 1, 1)).GetHashCode();
         }
 
         public static int Comparison(Iso8601Duration lhs, Iso8601Duration rhs)
@@ -108,8 +108,9 @@ namespace SolviDor
                 return 1;
             if ((object)lhs == null && (object)rhs == null)
                 return 0;
-            DateTime dtl = DateTime.MinValue;
-            DateTime dtr = DateTime.MinValue;
+            // 400 years after DateTime.MinValue: the same calendar, with room for negative durations
+            DateTime dtl = new DateTime(2001, 1, 1);
+            DateTime dtr = new DateTime(2001, 1, 1);
 
             dtl = lhs.AddToDateTime(dtl);
             dtr = rhs.AddToDateTime(dtr);
@@ -230,7 +231,7 @@ namespace SolviDor
                     }
                     catch(Exception)
                     {
-                        i = 0;
+                        return false;
                     }
                     switch(c)
                     {

@@ -50,7 +50,23 @@ public class UtilityTests
         csv.SplittingChars = new[] { '|' };
         Assert.True(csv.ParseFile(file));
         Assert.Equal(new[] { "a", "b|c" }, csv.Data[0]);
-        File.Delete(file);
+
+        Assert.True(csv.ParseString("\"sagte \"\"ja\"\"\"|x"));
+        Assert.Equal(new[] { "sagte \"ja\"", "x" }, csv.Data[0]);
+
+        // a read-only file (root passes the mode bits, not the immutable flag)
+        File.SetAttributes(file, FileAttributes.ReadOnly);
+        System.Diagnostics.Process.Start("chattr", ["+i", file]).WaitForExit();
+        try
+        {
+            Assert.True(csv.ParseFile(file));
+            Assert.Equal(new[] { "a", "b|c" }, csv.Data[0]);
+        }
+        finally
+        {
+            System.Diagnostics.Process.Start("chattr", ["-i", file]).WaitForExit();
+            File.Delete(file);
+        }
     }
 
     [Fact]
@@ -78,6 +94,9 @@ public class UtilityTests
         Assert.False(d.FromIso8601("X1D"));
         Assert.False(d.FromIso8601("P"));
         Assert.True(d.IsEmpty());
+
+        var negative = new Iso8601Duration(0, 0, 1) - new Iso8601Duration(0, 0, 2);
+        Assert.True(negative < Iso8601Duration.Empty && negative < minute && new Iso8601Duration(0, 0, -2) < negative);
     }
 
     [Theory]
