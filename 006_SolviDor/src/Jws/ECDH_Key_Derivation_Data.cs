@@ -71,6 +71,7 @@ namespace SolviDor.Jws {
 
                     ++roundCount;
                 }
+                total.SetLength(outputLen);
                 return total.ToArray();
             }
         }

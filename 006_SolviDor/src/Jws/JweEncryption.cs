@@ -105,7 +105,7 @@ namespace SolviDor.Jws
                 JoseHeader.Alg = alg;
                 JoseHeader.Enc = enc;
 
-                if (cek != null && cek.Length != 16 && cek.Length != 32)
+                if (cek != null && cek.Length != 16 && cek.Length != 32 && cek.Length != 64)
                 {
                     return false;
                 }
@@ -180,7 +180,7 @@ namespace SolviDor.Jws
                     BigInteger agreementValue = eCDHAgreement.CalculateAgreement(pkbParams);
 
                     ECDH_Key_Derivation_Data derivationData = new ECDH_Key_Derivation_Data();
-                    derivationData.agreement_data = agreementValue.ToByteArrayUnsigned();
+                    derivationData.agreement_data = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(eCDHAgreement.GetFieldSize(), agreementValue);
                     switch (JoseHeader.Enc)
                     {
                         case AlgEnc.A128CBC_HS256:
@@ -217,12 +217,12 @@ namespace SolviDor.Jws
                 {
                     if (AlgEnc.A128CBC_HS256 == enc || AlgEnc.A128GCM == enc)
                     {
-                        iv = new byte[16];
+                        iv = new byte[AlgEnc.A128GCM == enc ? 12 : 16];
                         random.NextBytes(iv);
                     }
                     else if (AlgEnc.A256CBC_HS512 == enc || AlgEnc.A256GCM == enc)
                     {
-                        iv = new byte[16];
+                        iv = new byte[AlgEnc.A256GCM == enc ? 12 : 16];
                         random.NextBytes(iv);
                     }
                     else
@@ -419,7 +419,7 @@ namespace SolviDor.Jws
             plaintext = null;
             try
             {
-                if (cek != null && cek.Length != 16 && cek.Length != 32)
+                if (cek != null && cek.Length != 16 && cek.Length != 32 && cek.Length != 64)
                 {
                     return false;
                 }
@@ -469,7 +469,7 @@ namespace SolviDor.Jws
                         BigInteger agreementValue = eCDHAgreement.CalculateAgreement(epkParams);
 
                         ECDH_Key_Derivation_Data derivationData = new ECDH_Key_Derivation_Data();
-                        derivationData.agreement_data = agreementValue.ToByteArrayUnsigned();
+                        derivationData.agreement_data = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(eCDHAgreement.GetFieldSize(), agreementValue);
                         switch (JoseHeader.Enc)
                         {
                             case AlgEnc.A128CBC_HS256:
@@ -607,7 +607,7 @@ namespace SolviDor.Jws
                         calculated_authTag = hash.Take(32).ToArray();
                     }
 
-                    if (!calculated_authTag.SequenceEqual(authTag))
+                    if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(calculated_authTag, authTag))
                     {
                         Logging.MetaLogging.Instance().LogError("JweEncryption", "authTag missmatch");
                         return false;
@@ -619,8 +619,8 @@ namespace SolviDor.Jws
 
                     byte[] rev_plaintext = new byte[cipher.GetOutputSize(ciphertext.Length)];
                     int out_len = cipher.ProcessBytes(ciphertext, 0, ciphertext.Length, rev_plaintext, 0);
-                    cipher.DoFinal(rev_plaintext, out_len);
-                    plaintext = rev_plaintext;
+                    out_len += cipher.DoFinal(rev_plaintext, out_len);
+                    plaintext = rev_plaintext.Take(out_len).ToArray();
                 }
                 else
                 {
@@ -660,7 +660,7 @@ namespace SolviDor.Jws
 
             JoseHeader = JweHeader.FromJSON(serializedHeader);
 
-            return Decrypt(ciphertext, tag, out plainTextBytes, key, null, null, null);
+            return Decrypt(ciphertext, tag, out plainTextBytes, key, Encoding.ASCII.GetBytes(jweParts[0]), null, null);
         }
 
         public string ProtectedHeader
