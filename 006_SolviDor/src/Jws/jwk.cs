@@ -280,7 +280,7 @@ namespace SolviDor.Jws {
                 writer.WriteString("x5u", x5u);
             if (rsa_n != null)
                 writer.WriteString("n", rsa_n);
-            if (rsa_d != null)
+            if (!string.IsNullOrEmpty(rsa_d))
                 writer.WriteString("d", rsa_d);
             if (rsa_e != null)
                 writer.WriteString("e", rsa_e);
@@ -290,7 +290,7 @@ namespace SolviDor.Jws {
                 writer.WriteString("x", ec_x);
             if (ec_y != null)
                 writer.WriteString("y", ec_y);
-            if (ec_d != null)
+            if (!string.IsNullOrEmpty(ec_d))
                 writer.WriteString("d", ec_d);
 
             writer.WriteEndObject();
@@ -320,12 +320,12 @@ namespace SolviDor.Jws {
             if (kid != null) jobj["kid"] = kid;
             if (x5u != null) jobj["x5u"] = x5u;
             if (rsa_n != null) jobj["n"] = rsa_n;
-            if (rsa_d != null) jobj["d"] = rsa_d;
+            if (!string.IsNullOrEmpty(rsa_d)) jobj["d"] = rsa_d;
             if (rsa_e != null) jobj["e"] = rsa_e;
             if (ec_crv != null) jobj["crv"] = ec_crv;
             if (ec_x != null) jobj["x"] = ec_x;
             if (ec_y != null) jobj["y"] = ec_y;
-            if (ec_d != null) jobj["d"] = ec_d;
+            if (!string.IsNullOrEmpty(ec_d)) jobj["d"] = ec_d;
             return jobj;
         }
 
@@ -342,15 +342,15 @@ namespace SolviDor.Jws {
 
             if (kp.IsPrivate)
             {
-                Modulus = Base64.Base64.Encode(kp.Modulus.ToByteArray(), b64Type);
-                PrivateExponent = Base64.Base64.Encode(kp.Exponent.ToByteArray(), b64Type);
+                Modulus = Base64.Base64.Encode(kp.Modulus.ToByteArrayUnsigned(), b64Type);
+                PrivateExponent = Base64.Base64.Encode(kp.Exponent.ToByteArrayUnsigned(), b64Type);
                 PublicExponent = "";
             }
             else
             {
-                Modulus = Base64.Base64.Encode(kp.Modulus.ToByteArray(), b64Type);
+                Modulus = Base64.Base64.Encode(kp.Modulus.ToByteArrayUnsigned(), b64Type);
                 PrivateExponent = "";
-                PublicExponent = Base64.Base64.Encode(kp.Exponent.ToByteArray(), b64Type);
+                PublicExponent = Base64.Base64.Encode(kp.Exponent.ToByteArrayUnsigned(), b64Type);
             }
 
             return new Jwk { kty = KeyType.RSA, rsa_n = Modulus, rsa_d = PrivateExponent, rsa_e = PublicExponent };
@@ -364,24 +364,24 @@ namespace SolviDor.Jws {
 
             if (privKey.IsPrivate)
             {
-                Modulus = Base64.Base64.Encode(privKey.Modulus.ToByteArray(), b64Type);
-                PrivateExponent = Base64.Base64.Encode(privKey.Exponent.ToByteArray(), b64Type);
+                Modulus = Base64.Base64.Encode(privKey.Modulus.ToByteArrayUnsigned(), b64Type);
+                PrivateExponent = Base64.Base64.Encode(privKey.Exponent.ToByteArrayUnsigned(), b64Type);
             }
             else
             {
-                Modulus = Base64.Base64.Encode(privKey.Modulus.ToByteArray(), b64Type);
-                PublicExponent = Base64.Base64.Encode(privKey.Exponent.ToByteArray(), b64Type);
+                Modulus = Base64.Base64.Encode(privKey.Modulus.ToByteArrayUnsigned(), b64Type);
+                PublicExponent = Base64.Base64.Encode(privKey.Exponent.ToByteArrayUnsigned(), b64Type);
             }
 
             if (pubKey.IsPrivate)
             {
-                Modulus = Base64.Base64.Encode(pubKey.Modulus.ToByteArray(), b64Type);
-                PrivateExponent = Base64.Base64.Encode(pubKey.Exponent.ToByteArray(), b64Type);
+                Modulus = Base64.Base64.Encode(pubKey.Modulus.ToByteArrayUnsigned(), b64Type);
+                PrivateExponent = Base64.Base64.Encode(pubKey.Exponent.ToByteArrayUnsigned(), b64Type);
             }
             else
             {
-                Modulus = Base64.Base64.Encode(pubKey.Modulus.ToByteArray(), b64Type);
-                PublicExponent = Base64.Base64.Encode(pubKey.Exponent.ToByteArray(), b64Type); ;
+                Modulus = Base64.Base64.Encode(pubKey.Modulus.ToByteArrayUnsigned(), b64Type);
+                PublicExponent = Base64.Base64.Encode(pubKey.Exponent.ToByteArrayUnsigned(), b64Type); ;
             }
             return new Jwk { kty = KeyType.RSA, rsa_n = Modulus, rsa_d = PrivateExponent, rsa_e = PublicExponent };
         }
@@ -414,8 +414,8 @@ namespace SolviDor.Jws {
             if (kty == KeyType.ECDSA)
             {
                 ECPublicKeyParameters pub = pubkey as ECPublicKeyParameters;
-                string ec_x = Base64.Base64.Encode(pub.Q.AffineXCoord.ToBigInteger().ToByteArray(), Base64.Base64Type.jws_signature);
-                string ec_y = Base64.Base64.Encode(pub.Q.AffineYCoord.ToBigInteger().ToByteArray(), Base64.Base64Type.jws_signature);
+                string ec_x = Base64.Base64.Encode(pub.Q.AffineXCoord.GetEncoded(), Base64.Base64Type.jws_signature);
+                string ec_y = Base64.Base64.Encode(pub.Q.AffineYCoord.GetEncoded(), Base64.Base64Type.jws_signature);
 
                 AlgorithmIdentifier algid = spki.Algorithm; // A.2.3.1
                 DerObjectIdentifier oid = algid.Parameters as DerObjectIdentifier;
@@ -426,9 +426,9 @@ namespace SolviDor.Jws {
             else if (kty == KeyType.RSA)
             {
                 RsaKeyParameters pub = pubkey as RsaKeyParameters;
-                string rsa_n = Base64.Base64.Encode(pub.Modulus.ToByteArray(), Base64.Base64Type.jws_signature);
+                string rsa_n = Base64.Base64.Encode(pub.Modulus.ToByteArrayUnsigned(), Base64.Base64Type.jws_signature);
                 string rsa_d = "";
-                string rsa_e = Base64.Base64.Encode(pub.Exponent.ToByteArray(), Base64.Base64Type.jws_signature);
+                string rsa_e = Base64.Base64.Encode(pub.Exponent.ToByteArrayUnsigned(), Base64.Base64Type.jws_signature);
 
                 return new Jwk { kty = kty, rsa_e = rsa_e, rsa_d = rsa_d, rsa_n = rsa_n };
             }
@@ -443,8 +443,8 @@ namespace SolviDor.Jws {
 
         public static Jwk FromEcPublicKey(ECPublicKeyParameters pub, string ec_curve)
         {
-            string ec_x = Base64.Base64.Encode(pub.Q.AffineXCoord.ToBigInteger().ToByteArray(), Base64.Base64Type.jws_signature);
-            string ec_y = Base64.Base64.Encode(pub.Q.AffineYCoord.ToBigInteger().ToByteArray(), Base64.Base64Type.jws_signature);
+            string ec_x = Base64.Base64.Encode(pub.Q.AffineXCoord.GetEncoded(), Base64.Base64Type.jws_signature);
+            string ec_y = Base64.Base64.Encode(pub.Q.AffineYCoord.GetEncoded(), Base64.Base64Type.jws_signature);
             return new Jwk { kty = KeyType.ECDSA, ec_crv = ec_curve, ec_x = ec_x, ec_y = ec_y };
         }
 
@@ -462,15 +462,15 @@ namespace SolviDor.Jws {
 
             if (pub != null)
             {
-                ec_x = Base64.Base64.Encode(pub.Q.AffineXCoord.ToBigInteger().ToByteArray(), Base64.Base64Type.jws_signature);
-                ec_y = Base64.Base64.Encode(pub.Q.AffineYCoord.ToBigInteger().ToByteArray(), Base64.Base64Type.jws_signature);
+                ec_x = Base64.Base64.Encode(pub.Q.AffineXCoord.GetEncoded(), Base64.Base64Type.jws_signature);
+                ec_y = Base64.Base64.Encode(pub.Q.AffineYCoord.GetEncoded(), Base64.Base64Type.jws_signature);
                 if (pub.PublicKeyParamSet != null)
                     ec_curve = NistNamedCurves.GetName(pub.PublicKeyParamSet);
             }
 
             if (priv != null)
             {
-                ec_d = Base64.Base64.Encode(priv.D.ToByteArray(), Base64.Base64Type.jws_signature);
+                ec_d = Base64.Base64.Encode(Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray((priv.Parameters.N.BitLength + 7) / 8, priv.D), Base64.Base64Type.jws_signature);
                 if (priv.PublicKeyParamSet != null)
                     ec_curve = NistNamedCurves.GetName(priv.PublicKeyParamSet);
             }
@@ -645,6 +645,7 @@ namespace SolviDor.Jws {
             catch (Exception ex)
             {
                 MetaLogging.Instance().LogError("FromJSON exception", ex);
+                return false;
             }
             return true;
         }
