@@ -38,21 +38,22 @@ static class NetPki
         gen.SetPublicKey(key);
         if (ca)
             gen.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(true));
-        if (crlDp != null)
-            gen.AddExtension(X509Extensions.CrlDistributionPoints, false, new CrlDistPoint([new DistributionPoint(
-                new DistributionPointName(new GeneralNames(new GeneralName(GeneralName.UniformResourceIdentifier, crlDp))), null, null)]));
+        if (crlDp != null) // one distribution point for each URL (separated by spaces)
+            gen.AddExtension(X509Extensions.CrlDistributionPoints, false, new CrlDistPoint(crlDp.Split(' ').Select(dp => new DistributionPoint(
+                new DistributionPointName(new GeneralNames(new GeneralName(GeneralName.UniformResourceIdentifier, dp))), null, null)).ToArray()));
         return gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", CaKey.Private));
     }
 
-    // a CRL of the test CA with the one serial revoked (reason keyCompromise)
-    public static byte[] Crl(long revokedSerial)
+    // a CRL of the test CA with the one serial revoked (reason keyCompromise; 0: no reason code, only an invalidity date),
+    // signed by the CA's key or another one, next update in a day or the given hours
+    public static byte[] Crl(long revokedSerial, int reason = CrlReason.KeyCompromise, AsymmetricKeyParameter? signer = null, int nextUpdateHours = 24)
     {
         var gen = new X509V2CrlGenerator();
         gen.SetIssuerDN(Ca.SubjectDN);
-        gen.SetThisUpdate(DateTime.UtcNow.AddHours(-1));
-        gen.SetNextUpdate(DateTime.UtcNow.AddDays(1));
-        gen.AddCrlEntry(BigInteger.ValueOf(revokedSerial), RevokedAt, CrlReason.KeyCompromise);
-        return gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", CaKey.Private)).GetEncoded();
+        gen.SetThisUpdate(DateTime.UtcNow.AddDays(-2));
+        gen.SetNextUpdate(DateTime.UtcNow.AddHours(nextUpdateHours));
+        gen.AddCrlEntry(BigInteger.ValueOf(revokedSerial), RevokedAt, reason, RevokedAt);
+        return gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", signer ?? CaKey.Private)).GetEncoded();
     }
 
     public static int FreePort()
@@ -116,5 +117,35 @@ public class CrlTests : IDisposable
         };
         served = "<html>no CRL here</html>"u8.ToArray();
         Assert.Equal(expected, CertificateCrlCheck.CheckCrl(NetPki.Issue("CN=Leaf", NetPki.LeafKey.Public, 7, dp), out _, out _));
+    }
+
+    [Fact]
+    public void RevokedEntryWithoutReasonCodeStaysRevoked()
+    {
+        served = NetPki.Crl(7, reason: 0);
+        var revoked = NetPki.Issue("CN=Revoked", NetPki.LeafKey.Public, 7, url + "ca.crl");
+        Assert.Equal(ValidationResult.Revoked, CertificateCrlCheck.CheckCrl(revoked, out int reason, out DateTime time));
+        Assert.Equal(0, reason);
+        Assert.Equal(NetPki.RevokedAt, time);
+    }
+
+    [Fact]
+    public void NextDistributionPointIsTriedWhenTheFirstFails()
+    {
+        var revoked = NetPki.Issue("CN=Revoked", NetPki.LeafKey.Public, 7, $"http://127.0.0.1:{NetPki.FreePort()}/ca.crl {url}ca.crl");
+        Assert.Equal(ValidationResult.Revoked, CertificateCrlCheck.CheckCrl(revoked, out _, out _));
+    }
+
+    [Fact]
+    public void OutdatedCrlOrOneTheIssuerDidNotSignIsNoAnswer()
+    {
+        var cert = NetPki.Issue("CN=Revoked", NetPki.LeafKey.Public, 7, url + "ca.crl");
+        Assert.Equal(ValidationResult.Revoked, CertificateCrlCheck.CheckCrl(null, cert, out _, out _, NetPki.Ca));
+
+        served = NetPki.Crl(8, nextUpdateHours: -1);
+        Assert.Equal(ValidationResult.GeneralError, CertificateCrlCheck.CheckCrl(cert, out _, out _));
+
+        served = NetPki.Crl(8, signer: NetPki.LeafKey.Private);
+        Assert.Equal(ValidationResult.GeneralError, CertificateCrlCheck.CheckCrl(null, cert, out _, out _, NetPki.Ca));
     }
 }

@@ -17,7 +17,7 @@ namespace SolviDor.Certificate
             return CheckCrl(null, cert, out RevokeReason, out RevokeTime);
         }
 
-        public static ValidationResult CheckCrl(string sessionid, X509Certificate cert, out int RevokeReason, out DateTime RevokeTime)
+        public static ValidationResult CheckCrl(string sessionid, X509Certificate cert, out int RevokeReason, out DateTime RevokeTime, X509Certificate issuer = null)
         {
             RevokeReason = 0;
             RevokeTime = DateTime.MinValue;
@@ -35,8 +35,8 @@ namespace SolviDor.Certificate
 
                 foreach (string uri in Uris)
                 {
-                    result = CheckCrl(sessionid, cert, uri, out RevokeReason, out RevokeTime);
-                    if (ValidationResult.Unknown != result)
+                    result = CheckCrl(sessionid, cert, uri, out RevokeReason, out RevokeTime, issuer);
+                    if (ValidationResult.Valid == result || ValidationResult.Revoked == result)
                     {
                         //definitive result
                         break;
@@ -58,7 +58,7 @@ namespace SolviDor.Certificate
             return CheckCrl(null, cert, uri, out RevokeReason, out RevokeTime);
         }
 
-        public static ValidationResult CheckCrl(string sessionid, X509Certificate cert, string uri, out int RevokeReason, out DateTime RevokeTime)
+        public static ValidationResult CheckCrl(string sessionid, X509Certificate cert, string uri, out int RevokeReason, out DateTime RevokeTime, X509Certificate issuer = null)
         {
             RevokeReason = 0;
             RevokeTime = DateTime.MinValue;
@@ -106,7 +106,7 @@ namespace SolviDor.Certificate
                     }
                 }
 
-                return CheckCrl(sessionid, cert, rawCrl, out RevokeReason, out RevokeTime);
+                return CheckCrl(sessionid, cert, rawCrl, out RevokeReason, out RevokeTime, issuer);
             }
             catch (Exception ex)
             {
@@ -121,7 +121,7 @@ namespace SolviDor.Certificate
             return CheckCrl(null, cert, rawCrl, out RevokeReason, out RevokeTime);
         }
 
-        public static ValidationResult CheckCrl(string sessionid, X509Certificate cert, byte[] rawCrl, out int RevokeReason, out DateTime RevokeTime)
+        public static ValidationResult CheckCrl(string sessionid, X509Certificate cert, byte[] rawCrl, out int RevokeReason, out DateTime RevokeTime, X509Certificate issuer = null)
         {
             RevokeReason = 0;
             RevokeTime = DateTime.MinValue;
@@ -140,6 +140,8 @@ namespace SolviDor.Certificate
                 {
                     X509CrlParser parser = new X509CrlParser();
                     crl = parser.ReadCrl(rawCrl);
+                    if (issuer != null)
+                        crl?.Verify(issuer.GetPublicKey()); // the list must be signed by the certificate's issuer
                 }
                 catch (Exception ex)
                 {
@@ -150,6 +152,12 @@ namespace SolviDor.Certificate
                 if (crl == null)
                 {
                     MetaLogging.Instance().LogError(sessionid, "error loading crl (null)");
+                    return ValidationResult.GeneralError;
+                }
+
+                if (crl.NextUpdate != null && crl.NextUpdate.Value < DateTime.UtcNow)
+                {
+                    MetaLogging.Instance().LogError(sessionid, "error crl outdated");
                     return ValidationResult.GeneralError;
                 }
 
@@ -168,7 +176,7 @@ namespace SolviDor.Certificate
                     if (revok.HasExtensions)
                     {
                         Asn1OctetString octs = revok.GetExtensionValue(X509Extensions.ReasonCode);
-                        Asn1Object asn1Object = Asn1Object.FromByteArray(octs.GetOctets());
+                        Asn1Object asn1Object = octs == null ? null : Asn1Object.FromByteArray(octs.GetOctets());
                         DerEnumerated reasonCode = asn1Object as DerEnumerated;
                         if (reasonCode != null)
                         {

@@ -377,7 +377,7 @@ namespace SolviDor.Certificate
 
             // get issuer certificate
             var tmpIssuerCertBag = FindIssuer(certToCheckForRevocation);
-            X509Certificate tmpIssuerCert;
+            X509Certificate tmpIssuerCert = null;
 
             if (tmpIssuerCertBag.Count > 0 && tmpIssuerCertBag.TryTake(out tmpIssuerCert))
             {
@@ -413,7 +413,7 @@ namespace SolviDor.Certificate
             {
                 // OCSP failed
                 // fallback : try crl
-                tmpResult = CertificateCrlCheck.CheckCrl(certToCheckForRevocation, out tmpReason, out tmpRevotationTime);
+                tmpResult = CertificateCrlCheck.CheckCrl(null, certToCheckForRevocation, out tmpReason, out tmpRevotationTime, tmpIssuerCert);
 
                 if (tmpResult == ValidationResult.Valid)
                 {

@@ -631,7 +631,7 @@ namespace SolviDor.Certificate
         /// <returns></returns>
         public ValidationResult CheckCrl(string? sessionid, out int RevokeReason, out DateTime RevokeTime)
         {
-            return CertificateCrlCheck.CheckCrl(sessionid, X509, out RevokeReason, out RevokeTime);
+            return CertificateCrlCheck.CheckCrl(sessionid, X509, out RevokeReason, out RevokeTime, this.ValidChain ? this.Chain[0] : null);
         }
 
         /// <summary>
