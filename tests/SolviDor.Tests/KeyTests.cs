@@ -89,6 +89,20 @@ public class KeyTests
     }
 
     [Fact]
+    public void P12ChainHoldsEachCaCertificateOnceAndASecondLoadKeepsNothingOfTheFirst()
+    {
+        var p12 = new SolviDorP12();
+        Assert.True(p12.LoadFromBinaryData(P12("1234"), "1234"));
+        Assert.Equal([Ca], p12.Chain);
+
+        var certOnly = new Pkcs12StoreBuilder().Build();
+        certOnly.SetCertificateEntry("ca", new X509CertificateEntry(Ca));
+        Assert.False(p12.LoadFromPkcs12Store(certOnly));
+        Assert.Null(p12.PrivateKey);
+        Assert.Null(p12.Certificate);
+    }
+
+    [Fact]
     public void EcdsaKeyMakesARequestAndSignsWithTheSameKey()
     {
         var key = new ECDSAKey("sid");

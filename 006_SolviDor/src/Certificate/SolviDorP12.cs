@@ -132,6 +132,9 @@ namespace SolviDor.Certificate
             }
 
             Chain.Clear();
+            PrivateKey = null;
+            Certificate = null;
+            Alias = null;
 
             try
             {
@@ -192,7 +195,9 @@ namespace SolviDor.Certificate
                     {
                         foreach (X509CertificateEntry i in chain)
                         {
-                            Chain.Add(i.Certificate);
+                            // the chain holds the other certificates, each once
+                            if (!i.Certificate.Equals(Certificate) && !Chain.Contains(i.Certificate))
+                                Chain.Add(i.Certificate);
                         }
                     }
                 }
