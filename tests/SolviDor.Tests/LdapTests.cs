@@ -11,7 +11,7 @@ namespace SolviDor.Tests;
 // holding the test CA's CRL (one serial revoked) and a certificate found by its serial number.
 public sealed class SlapdFixture : IDisposable
 {
-    public const string Base = "dc=solvidor,dc=test", CrlEntry = "cn=crl-ca," + Base;
+    public const string Base = "dc=solvidor,dc=test", CrlEntry = "cn=crl-ca," + Base, SpacedCrlEntry = "cn=crl of ca," + Base;
     public readonly int Port = NetPki.FreePort();
     public readonly byte[] Certificate = NetPki.Issue("CN=Directory Leaf", NetPki.LeafKey.Public, 21).GetEncoded();
     readonly Process slapd;
@@ -35,6 +35,8 @@ public sealed class SlapdFixture : IDisposable
         conn.SendRequest(new AddRequest(Base, new DirectoryAttribute("objectClass", "organization", "dcObject"),
             new DirectoryAttribute("o", "solvidor"), new DirectoryAttribute("dc", "solvidor")));
         conn.SendRequest(new AddRequest(CrlEntry, new DirectoryAttribute("objectClass", "cRLDistributionPoint"),
+            new DirectoryAttribute("certificateRevocationList;binary", NetPki.Crl(21))));
+        conn.SendRequest(new AddRequest(SpacedCrlEntry, new DirectoryAttribute("objectClass", "cRLDistributionPoint"),
             new DirectoryAttribute("certificateRevocationList;binary", NetPki.Crl(21))));
         conn.SendRequest(new AddRequest("cn=leaf-21," + Base, new DirectoryAttribute("objectClass", "eidCertificate"),
             new DirectoryAttribute("eidCertificateSerialNumber", "21"), new DirectoryAttribute("userCertificate;binary", Certificate)));
@@ -61,6 +63,13 @@ public class LdapTests(SlapdFixture slapd) : IClassFixture<SlapdFixture>
         Assert.Equal(NetPki.RevokedAt, time);
         var valid = NetPki.Issue("CN=Valid", NetPki.LeafKey.Public, 22, Url(SlapdFixture.CrlEntry));
         Assert.Equal(ValidationResult.Valid, CertificateCrlCheck.CheckCrl(valid, out _, out _));
+    }
+
+    [Fact]
+    public void CrlOverLdapWithSpacesInTheEntryName()
+    {
+        var revoked = NetPki.Issue("CN=Revoked", NetPki.LeafKey.Public, 21, Url(SlapdFixture.SpacedCrlEntry.Replace(" ", "%20")));
+        Assert.Equal(ValidationResult.Revoked, CertificateCrlCheck.CheckCrl(revoked, out _, out _));
     }
 
     [Fact]

@@ -211,7 +211,7 @@ namespace SolviDor.Certificate.LDAP {
                 UriBuilder builder = new UriBuilder(uri);
                 
                 server = uri.IsDefaultPort ? builder.Host : builder.Host + ":" + builder.Port;
-                path = builder.Path.TrimStart(new char[] {'/'});
+                path = Uri.UnescapeDataString(builder.Path.TrimStart(new char[] {'/'}));
                 query = builder.Query.TrimStart(new char[] { '?' });
 
                 retVal = true;
