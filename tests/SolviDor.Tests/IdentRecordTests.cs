@@ -19,6 +19,15 @@ public class IdentRecordTests
     };
 
     [Fact]
+    public void ProviderConfigurationReadsTheClaimsLocalesArray()
+    {
+        var provider = Newtonsoft.Json.JsonConvert.DeserializeObject<SolviDor.OIDC.WellKnownProviderConfiguration>(
+            """{ "issuer": "https://id.example", "claims_parameter_supported": true, "claims_locales_supported": ["de-AT", "en"] }""");
+        Assert.Equal("https://id.example", provider!.issuer);
+        Assert.Equal(["de-AT", "en"], provider.claims_locales_supported);
+    }
+
+    [Fact]
     public void InternalIdentRecordCreatesAndParsesBack()
     {
         var record = NewRecord();

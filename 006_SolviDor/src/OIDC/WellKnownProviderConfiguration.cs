@@ -170,9 +170,9 @@ Servers SHOULD support none and RS256.*/
         public bool? claims_parameter_supported;
 
         /* OIDC:
-         * OPTIONAL.  Boolean value specifying whether the OP can handle requests where the Claims being requested are from one or more different End-User accounts.  For instance, this might be used in an application using the Resource Owner Password Credentials Grant [RFC6749], where a user is providing credentials that may not be its own. */
+         * OPTIONAL.  Languages and scripts supported for values in Claims being returned, represented as a JSON array of BCP47 [RFC5646] language tag values.  Not all languages and scripts are necessarily supported for all Claim values. */
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
-        public bool? claims_locales_supported;
+        public List<string> claims_locales_supported;
 
         /* OIDC:
          * OPTIONAL.  Boolean value specifying whether the OP supports use of the request parameter, with true indicating support. If omitted, the default value is false. */
