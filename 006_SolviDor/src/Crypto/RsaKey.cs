@@ -155,7 +155,8 @@ namespace SolviDor.Crypto
                 for ( int i = 0; i < blocks; i++ )
                 {
                     byte[] outTmp = cipher.ProcessBlock( inBuf, i * szIn, szIn );
-                    Array.Copy( outTmp, 0, outBuf, i * szOut, szOut );
+                    // a block that starts with zero bytes comes back without them
+                    Array.Copy( outTmp, 0, outBuf, i * szOut + szOut - outTmp.Length, outTmp.Length );
                 }
 
                 int endIndx = outBuf.Length;
