@@ -85,7 +85,7 @@ namespace SolviDor.Certificate.OCSP
                 return null;
             }
 
-            return OCSPCheck(sessionid, uri, id);
+            return OCSPCheck(sessionid, uri, id, issuer);
         }
 
         public static OcspResult OCSPCheck(string uri, CertificateID certId)
@@ -93,7 +93,7 @@ namespace SolviDor.Certificate.OCSP
             return OCSPCheck(null, uri, certId);
         }
         
-        public static OcspResult OCSPCheck(string sessionid, string uri, CertificateID certId)
+        public static OcspResult OCSPCheck(string sessionid, string uri, CertificateID certId, X509Certificate issuer = null)
         {
             if (String.IsNullOrWhiteSpace(uri))
             {
@@ -113,7 +113,7 @@ namespace SolviDor.Certificate.OCSP
                 return null;
             }
             
-            return ParseOCSPResponse(sessionid, resp);
+            return ParseOCSPResponse(sessionid, resp, certId, issuer);
         }
 
         private static byte[] GetOCSPPackage(string sessionid, CertificateID certId)
@@ -232,15 +232,31 @@ namespace SolviDor.Certificate.OCSP
             return ocspResp;
         }
 
-        private static OcspResult ParseOCSPResponse(string sessionid, OcspResp resp)
+        private static OcspResult ParseOCSPResponse(string sessionid, OcspResp resp, CertificateID certId, X509Certificate issuer)
         {
             OcspResult res = null;
 
             try
             {
                 BasicOcspResp basicResp = (BasicOcspResp)resp.GetResponseObject();
+
+                // the response must be signed by the issuer or by a responder certificate the issuer made for OCSP signing
+                X509Certificate signer = issuer;
+                foreach (X509Certificate responder in basicResp.GetCerts())
+                {
+                    if (issuer != null && responder.IssuerDN.Equivalent(issuer.SubjectDN) && responder.GetExtendedKeyUsage()?.Contains(KeyPurposeID.id_kp_OCSPSigning) == true)
+                    {
+                        responder.Verify(issuer.GetPublicKey());
+                        signer = responder;
+                    }
+                }
+                if (signer == null || !basicResp.Verify(signer.GetPublicKey()))
+                {
+                    throw new OcspException("ocsp response not signed by the issuer");
+                }
+
                 SingleResp[] sresp = basicResp.Responses;
-                SingleResp single = sresp[0];
+                SingleResp single = Array.Find(sresp, r => r.GetCertID().Equals(certId)); // the answer for the certificate asked about
                 CertificateStatus status = (CertificateStatus)single.GetCertStatus();
 
                 if (null == status)//https://github.com/bcgit/bc-csharp/blob/master/crypto/src/ocsp/CertificateStatus.cs]
