@@ -96,6 +96,40 @@ public class XccpTests : IDisposable
     }
 
     [Fact]
+    public void ReplyHeaderSplitOverSegmentsIsRead()
+    {
+        // a server whose 18-byte reply header arrives in two TCP segments
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var serve = Task.Run(() =>
+        {
+            using var client = listener.AcceptTcpClient();
+            var stream = client.GetStream();
+            var header = new byte[14];
+            stream.ReadExactly(header);
+            stream.ReadExactly(new byte[header[10] << 24 | header[11] << 16 | header[12] << 8 | header[13]]);
+            byte[] reply = Encoding.UTF8.GetBytes("<XCCPResponse><Status Statuscode=\"0\" Statustext=\"ok\"/></XCCPResponse>");
+            byte[] replyHeader = Encoding.ASCII.GetBytes("XCCPSRSP01\0\0\0\00000");
+            replyHeader[13] = (byte)reply.Length;
+            stream.Write(replyHeader, 0, 6);
+            stream.Flush();
+            Thread.Sleep(200);
+            stream.Write(replyHeader, 6, 12);
+            stream.Write(reply);
+        });
+        try
+        {
+            string response = new XCCP(null, "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port).SendUnsigned(Request);
+            Assert.Equal((true, "0", "ok"), Status(response));
+            serve.Wait();
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
+    [Fact]
     public void Errors()
     {
         int down = NetPki.FreePort();

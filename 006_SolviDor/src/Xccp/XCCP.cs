@@ -477,7 +477,13 @@ namespace SolviDor.Xccp
 
       try
       {
-        var recevied = socket.Receive(header, header.Length, SocketFlags.None);
+        var recevied = 0;
+        var part = 1;
+        while (part > 0 && recevied < header.Length)
+        {
+          part = socket.Receive(header, recevied, header.Length - recevied, SocketFlags.None);
+          recevied += part;
+        }
         if (header.Length != recevied)
         {
           MetaLogging.Instance().LogError(m_sid, "XCCP::Receive", "xccp receive invalid response header length");
