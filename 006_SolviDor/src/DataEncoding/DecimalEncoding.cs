@@ -43,7 +43,7 @@ namespace SolviDor.DataEncoding
 					{
 						var (success, codePoint) = ParseNumber(input, start, end);
 
-						if (success)
+						if (success && codePoint >= 0 && codePoint <= 0x10FFFF)
 						{
 							if (codePoint <= 0xFFFF)  // BMP character
 							{
