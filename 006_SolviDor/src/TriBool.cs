@@ -52,9 +52,9 @@ namespace SolviDor
         public static bool operator !=(TriBool x, TriBool y)
         {
             if (x.state == TriboolState.Unknown)
-                return false;
+                return y.state != TriboolState.Unknown;
             if (y.state == TriboolState.Unknown)
-                return false;
+                return true;
 
             return x.state != y.state;
         }
