@@ -126,6 +126,7 @@ public class UtilityTests
         Assert.Equal("a<&#252;&#128512;", DecimalEncoding.EncodeMissingSpecialCharacter("a<ü😀"));
         Assert.Equal("a<ü😀\"", DecimalEncoding.Decode("a&#60;&#252;&#128512;&#34;"));
         Assert.Equal("AB&#zz;&#12", DecimalEncoding.Decode("&#x41;&#66;&#zz;&#12"));
+        Assert.Equal("&#1114112;&#-65;&#xFFFFFFFF;A", DecimalEncoding.Decode("&#1114112;&#-65;&#xFFFFFFFF;&#65;"));
         Assert.Equal("", DecimalEncoding.Decode(" "));
         Assert.Equal("", DecimalEncoding.Encode(null!));
     }
@@ -191,6 +192,7 @@ public class UtilityTests
         Assert.Equal(new[] { "s1", "s2", "s3", "s1" }, new[] { rr.GetNext(), rr.GetNext(), rr.GetNext(), rr.GetNext() });
         Assert.Equal(rr.GetList()[(int)(StringHash.ComputeUnsigned("user-42") % 3)], rr.GetShard("user-42"));
         Assert.Equal("s2", rr.GetShard(4));
+        Assert.Equal("s1", rr.GetShard(-7)); // taken unsigned, as the string overload takes its hash
         Assert.Equal("s3", rr.GetNext("s2"));
         Assert.Equal("s1", rr.GetNext(null!));
         Assert.Null(new RoundRobinTemplate<string>(new[] { "only" }).GetOther("only"));
@@ -265,7 +267,8 @@ public class UtilityTests
     {
         TriBool yes = true, unknown = TriBool.Unknown;
         Assert.True(yes == TriBool.True && yes != TriBool.False);
-        Assert.False(unknown == TriBool.True || unknown != TriBool.True);
+        Assert.False(unknown == TriBool.True || unknown != TriBool.Unknown);
+        Assert.True(unknown != TriBool.True && TriBool.False != unknown);
         Assert.True(unknown.Equals(TriBool.Unknown));
         Assert.Equal("Unknown", unknown.ToString());
         Assert.False((bool)TriBool.False);

@@ -48,7 +48,7 @@ namespace SolviDor.DataStructures
             int length = Length;
             if(length > 0)
             {
-                int index = val % length;
+                int index = (int)((uint)val % (uint)length);
                 return m_Buffer.Buffer[index];
             }
             return GetNext();
