@@ -126,6 +126,24 @@ public class XmlTests
         Assert.False(validator.Validate("xmltests-card", Load("<card><cin>ab</cin></card>")));
         Assert.Single(validator.GetErrorList());
         Assert.False(validator.Validate("xmltests-unknown", Load("<card/>")));
+
+        // schemas added for new ids while other threads validate through the cache
+        string[] ids = Enumerable.Range(0, 20000).Select(i => "xmltests-more-" + i).ToArray();
+        int added = 0;
+        bool missed = false;
+        var readers = Enumerable.Range(0, 2).Select(_ => new Thread(() =>
+        {
+            for (int n; (n = Volatile.Read(ref added)) < ids.Length;)
+                missed |= n > 0 && !cache.Containes(ids[n - 1]);
+        })).ToList();
+        readers.ForEach(r => r.Start());
+        for (int i = 0; i < ids.Length; i++)
+        {
+            cache.AddSchema(ids[i], new[] { "pin.xsd" });
+            Volatile.Write(ref added, i + 1);
+        }
+        readers.ForEach(r => r.Join());
+        Assert.False(missed);
     }
 
     static System.Xml.XmlDocument Load(string xml)

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Xml;
 using System.Xml.Schema;
@@ -14,13 +15,13 @@ namespace SolviDor.Xml.Schema
         private static readonly object SchemaAddLock = new object();
 
 
-        private Dictionary<string, List<XmlSchema>> SchemaCacheDic;
+        private ConcurrentDictionary<string, List<XmlSchema>> SchemaCacheDic;
         private string TheSchemaPath;
 		private bool m_error;
 
         private SchemaCache()
         {
-            SchemaCacheDic = new Dictionary<string, List<XmlSchema>>();
+            SchemaCacheDic = new ConcurrentDictionary<string, List<XmlSchema>>();
         }
 
         public static SchemaCache Instance()
@@ -71,7 +72,7 @@ namespace SolviDor.Xml.Schema
                     }
                     if (temp.Count > 0)
                     {
-                        SchemaCacheDic.Add(idf, temp);
+                        SchemaCacheDic.TryAdd(idf, temp);
                     }
                 }
             }
