@@ -43,7 +43,7 @@ namespace SolviDor.ID
 
             long timestamp = ((long)guid[3] << 40) | ((long)guid[2] << 32) | ((long)guid[1] << 24) | ((long)guid[0] << 16) | ((long)guid[5] << 8) | guid[4];
             DateTimeOffset dt = DateTimeOffset.FromUnixTimeMilliseconds(timestamp);
-            return dt.DateTime;
+            return dt.UtcDateTime;
         }
 
         public static int GetVersion(byte[] guid) 
