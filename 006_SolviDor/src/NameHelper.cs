@@ -27,7 +27,7 @@ namespace SolviDor
                 string[] arr1 = SplitName(t1);
                 string[] arr2 = SplitName(t2);
 
-                bool succ = true;
+                bool succ = arr1.Length == arr2.Length;
                 int mi = Math.Min(arr1.Length, arr2.Length);
                 for (int i = 0; i < mi; i++)
                 {
