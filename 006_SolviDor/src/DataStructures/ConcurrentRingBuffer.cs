@@ -88,7 +88,7 @@ namespace SolviDor.DataStructures
         public T Get()
         {
             int next = m_Counter.GetNext();
-            return Buffer[next];
+            return next < 0 ? default : Buffer[next];
         }
 
         public T[] GetList()
