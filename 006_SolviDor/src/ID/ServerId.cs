@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -10,9 +11,9 @@ namespace SolviDor.ID
 {
     public static class ServerId
     {
-        static private Dictionary<long, long> m_LongWithModifier = new Dictionary<long, long>();
+        static private ConcurrentDictionary<long, long> m_LongWithModifier = new ConcurrentDictionary<long, long>();
         static private long? m_LongCachedId = null;
-        private static Dictionary<long, int> m_IntWithModifier = new Dictionary<long, int>();
+        private static ConcurrentDictionary<long, int> m_IntWithModifier = new ConcurrentDictionary<long, int>();
         static private int? m_IntCachedId = null;
 
         public static long GetLong(long modifier)
