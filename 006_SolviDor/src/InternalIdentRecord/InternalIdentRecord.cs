@@ -201,7 +201,7 @@ namespace SolviDor.InternalIdentRecord
         public string SignCertificate {
             get
             {
-                return SigningCertificateSerial.ToString();
+                return SigningCertificateSerial ?? "";
             }
         }
 
