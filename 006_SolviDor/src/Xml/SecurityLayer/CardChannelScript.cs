@@ -72,7 +72,7 @@ namespace SolviDor.Xml.SecurityLayer
             for (int i = 0; i < ApduList.Count; i++)
             {
                 script.AppendFormat("<CommandAPDU sequence='{0}' of='{1}' ", (StartIdx + i), EndIdx);
-                if (ApduList[i].expectedSW.Length > 0)
+                if (!string.IsNullOrEmpty(ApduList[i].expectedSW))
                 {
                     script.AppendFormat("expectedSW='{0}' ", ApduList[i].expectedSW);
                 }
