@@ -115,7 +115,7 @@ namespace SolviDor.Xml.SimpleParser
                 }
             }
 
-            return true;
+            return current_ele == this.Document;
         }
     }
 
