@@ -614,6 +614,8 @@ namespace SolviDor.Logging
 
         public void CleanUp()
         {
+            m_EvtLog?.Dispose();
+            m_EvtLog = null;
         }
 
         public bool Init(string level, string ProgramName, bool logAssemblies = true)
@@ -666,6 +668,7 @@ namespace SolviDor.Logging
                 EventLogName = System.Diagnostics.EventLog.LogNameFromSourceName(m_ProgramName, ".");
             }
 
+            CleanUp();
             try
             {
                 m_EvtLog = new System.Diagnostics.EventLog(EventLogName, ".", m_ProgramName);
