@@ -146,6 +146,7 @@ namespace SolviDor.Xml
 			}
 			catch
 			{
+				returnValue = null;
 			}
 			xwriter.Close();
 			strWriter.Close();
