@@ -731,13 +731,13 @@ namespace SolviDor.Logging
                 case LogLevel.SYSERROR: message.Append("SYSERROR\n"); llevl = System.Diagnostics.EventLogEntryType.Error; break;
                 case LogLevel.SYSWARNING: message.Append("SYSWARNING\n"); llevl = System.Diagnostics.EventLogEntryType.Warning; break;
             }
-            if (sid.Length > 0)
+            if (!string.IsNullOrEmpty(sid))
             {
                 message.Append("sid: ");
                 message.Append(sid);
                 message.Append("\n");
             }
-            if (function.Length > 0)
+            if (!string.IsNullOrEmpty(function))
             {
                 message.Append("function: ");
                 message.Append(function);
