@@ -279,10 +279,6 @@ namespace PelmeVex
             {
                 autoStartItem.CheckOnClick = true;
                 autoStartItem.Checked = IsAutoStartEnabled();
-                autoStartItem.CheckedChanged += (s, e) =>
-                {
-                    SetAutoStart(autoStartItem.Checked);
-                };
 
                 submenu.DropDownItems.Add(autoStartItem);
             }
@@ -290,10 +286,6 @@ namespace PelmeVex
             {
                 autoUpdateItem.CheckOnClick = true;
                 autoUpdateItem.Checked = IsAutoUpdateEnabled();
-                autoUpdateItem.CheckedChanged += (s, e) =>
-                {
-                    SetAutoUpdate(autoUpdateItem.Checked);
-                };
 
                 submenu.DropDownItems.Add(autoUpdateItem);
             }
@@ -358,6 +350,14 @@ namespace PelmeVex
 
             submenu.DropDownItems.Add(startStopItem);
             getSubmenu();
+            autoStartItem.CheckedChanged += (s, e) =>
+            {
+                SetAutoStart(autoStartItem.Checked);
+            };
+            autoUpdateItem.CheckedChanged += (s, e) =>
+            {
+                SetAutoUpdate(autoUpdateItem.Checked);
+            };
 
             trayIcon.ContextMenuStrip.Items.Add(submenu);
 

@@ -1,6 +1,9 @@
+using System.ComponentModel;
 using System.Diagnostics;
+using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
+using System.Windows.Forms;
 using PelmeVex;
 using Xunit;
 
@@ -11,6 +14,7 @@ namespace PelmeVex.Tests;
 public class LauncherTests
 {
     static readonly string Root = Path.Combine(Path.GetTempPath(), "PelmeVex.Tests");
+    static Process? xvfb;
 
     static LauncherTests()
     {
@@ -40,6 +44,37 @@ public class LauncherTests
         var menu = (BkuMainMenu)Activator.CreateInstance(typeof(BkuMainMenu), nonPublic: true);
 
         Assert.Equal(disabled, menu.GetRegValBool("DisableFunctions_CertStore"));
+    }
+
+    // Each opening of the tray menu rebuilds the BKU submenu; AutoStart and AutoUpdate keep one handler each, so that
+    // a click writes the registry once.
+    [Fact]
+    public void AutoStartAndAutoUpdateKeepOneHandlerAfterTheMenuOpenedAgain()
+    {
+        UseDisplay();
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\SolviDor GmbH\Bürgerkartensoftware"))
+            key.SetValue("InstallDir", Path.Combine(Root, "bku"));
+        using (RegistryKey run = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"))
+            run.SetValue("acSecurityLayer", Path.Combine(Root, "bku", "acSecurityLayer.exe"));
+        var menu = (BkuMainMenu)Activator.CreateInstance(typeof(BkuMainMenu), nonPublic: true);
+        var trayIcon = new NotifyIcon { ContextMenuStrip = new ContextMenuStrip() };
+        menu.addToMenuInternal(trayIcon);
+        MethodInfo onOpening = typeof(ContextMenuStrip).GetMethod("OnOpening", BindingFlags.Instance | BindingFlags.NonPublic);
+        for (int i = 0; i < 3; i++)
+            onOpening.Invoke(trayIcon.ContextMenuStrip, new object[] { new CancelEventArgs() });
+        var items = ((ToolStripMenuItem)trayIcon.ContextMenuStrip.Items[0]).DropDownItems.OfType<ToolStripMenuItem>();
+        ToolStripMenuItem autoStart = items.Single(item => item.Text == "AutoStart"), autoUpdate = items.Single(item => item.Text == "AutoUpdate");
+
+        // the handlers of CheckedChanged: Mono keeps them under CheckedChangedEvent, .NET Framework under EventCheckedChanged
+        var events = typeof(Component).GetProperty("Events", BindingFlags.Instance | BindingFlags.NonPublic);
+        object checkedChanged = (typeof(ToolStripMenuItem).GetField("CheckedChangedEvent", BindingFlags.Static | BindingFlags.NonPublic)
+            ?? typeof(ToolStripMenuItem).GetField("EventCheckedChanged", BindingFlags.Static | BindingFlags.NonPublic)).GetValue(null);
+        Assert.Single(((EventHandlerList)events.GetValue(autoStart))[checkedChanged].GetInvocationList());
+        Assert.Single(((EventHandlerList)events.GetValue(autoUpdate))[checkedChanged].GetInvocationList());
+
+        autoStart.PerformClick();
+        using (RegistryKey run = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"))
+            Assert.Null(run.GetValue("acSecurityLayer"));
     }
 
     [Theory]
@@ -110,6 +145,16 @@ public class LauncherTests
             }
         }
         return cert.Thumbprint;
+    }
+
+    // WinForms under mono needs an X server: without DISPLAY an Xvfb of its own, ended when this process ends
+    static void UseDisplay()
+    {
+        if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+            return;
+        var si = new ProcessStartInfo("sh", "-c \"Xvfb -displayfd 1 -nolisten tcp 2>/dev/null & read _; kill $!; wait\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+        xvfb = Process.Start(si);
+        Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
     }
 
     static void Run(string program, string args)
