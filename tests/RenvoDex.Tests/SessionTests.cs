@@ -123,6 +123,36 @@ public class SessionTests
         Assert.Equal(5, (int)posted[1]["statusCode"]!);
     }
 
+    [AvaloniaFact]
+    public async Task Sign_with_no_refUrl_answers_statusCode_5()
+    {
+        var opened = Opened(out var handler);
+        using (handler)
+        {
+            var session = Session(
+                Batch($"{{\"type\":13,\"slotId\":{FirstSlot()}}}", "{\"type\":7,\"toBeSignedB64\":[\"AAAA\"],\"refUrl\":[]}"),
+                Batch("{\"type\":3}"));
+            while (!session.IsCompleted)
+            {
+                opened.OfType<BrowserViewer>().FirstOrDefault(w => w.IsVisible)?.Close();
+                await Task.Delay(20);
+            }
+            var (_, posted) = await session;
+            Assert.Equal(5, (int)posted[1]["statusCode"]!);
+        }
+    }
+
+    [Theory]
+    [InlineData("http://evil.example/bku")]
+    [InlineData("http://test1.certvendor.example.evil.example/bku")]
+    [InlineData("http://www.certvendor.example@evil.example/bku")]
+    public async Task A_cmdurl_outside_the_whitelist_gets_nothing_posted(string cmdurl)
+    {
+        var (result, posted) = await SessionAt(cmdurl, Batch("{\"type\":3}"));
+        Assert.Empty(posted);
+        Assert.Equal(Vendor, Url(result));
+    }
+
     [Fact]
     public async Task A_server_answering_an_error_redirects_to_the_vendor_page()
     {

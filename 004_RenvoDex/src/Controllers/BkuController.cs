@@ -105,7 +105,12 @@ namespace RenvoDex.Controllers
 
 
 
-                //send post request to cmdurl
+                //send post request to cmdurl, if its host is in the whitelist
+                string cmdHost = new Uri(cmdurl).Host.ToLower();
+                if (!BkuCmdSign.refUrlWhitelist.Contains(cmdHost) && !cmdHost.EndsWith(".certvendor.example"))
+                {
+                    return "https://www.certvendor.example";
+                }
                 HttpResponseMessage postResp = await httpClient.PostAsync(cmdurl, httpContent);
                 if (!postResp.IsSuccessStatusCode)
                 {

@@ -260,6 +260,8 @@ namespace RenvoDex.Data
         public List<string> RefUrl { get; set; }
         [DataMember(Name = "format")]//PKCS1 or PKCS7
         public string Format { get; set; } = "pkcs1";
+        //RefUrl whitelist (also the hosts a session's cmdurl may have)
+        public static readonly List<string> refUrlWhitelist = new List<string> { "www.certvendor.example", "www.mobilesig.example", "test1.certvendor.example", "hs-abnahme.certvendor.example", "service.certvendor.example", "api.certvendor.example", "ca1.certvendor.example" };
 
         public override async Task<bool> run(Smartcard sc, BkuResp resp, Window owner)
         {
@@ -286,7 +288,12 @@ namespace RenvoDex.Data
             try
             {
                 //RefUrl whitelist
-                List<string> refUrlWhitelist = new List<string> { "www.certvendor.example", "www.mobilesig.example", "test1.certvendor.example", "hs-abnahme.certvendor.example", "service.certvendor.example", "api.certvendor.example", "ca1.certvendor.example" };
+                if (RefUrl.Count == 0)
+                {
+                    resp.statusCode = 5;
+                    resp.errorMsg = "RefURL not allowed";
+                    return false;
+                }
                 foreach (string url in RefUrl)
                 {
                     string refUrl = new Uri(url).Host.ToLower();
