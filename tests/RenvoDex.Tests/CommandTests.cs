@@ -54,6 +54,24 @@ public class CommandTests
         }
     }
 
+    [Fact]
+    public void Selecting_another_card_gives_that_cards_certificates()
+    {
+        var sc = new Smartcard();
+        sc.Init();
+        var slots = sc.ReadAllCards();
+        Assert.True(slots.Count >= 2, "needs two cards: stubs/card/setup.sh 2");
+        foreach (var keyId in new[] { BKU_KEYID.SIG, BKU_KEYID.ENC })
+        {
+            Assert.True(sc.selectSlot(slots[0].slotId) && sc.getCertificate(keyId, out _));
+            var other = new Smartcard();
+            Assert.True(sc.selectSlot(slots[1].slotId) && other.selectSlot(slots[1].slotId));
+            Assert.True(other.getCertificate(keyId, out string own));
+            Assert.True(sc.getCertificate(keyId, out string selected));
+            Assert.Equal(own, selected);
+        }
+    }
+
     [Theory]
     [InlineData(false, "{\"type\":13,\"slotId\":-1}", "Error selecting slot")]
     [InlineData(false, "{\"type\":5}", "Error resetting card")]

@@ -43,6 +43,7 @@ namespace RenvoDex.Cards
         public bool selectSlot(ISlot slot)
         {
             currentSlot = slot;
+            encCertB64 = (sigCertB64 = "");
             if (currentSlot != null)
             {
                 var info = currentSlot.GetSlotInfo();
