@@ -38,6 +38,7 @@ namespace RenvoDex.Cards
         public bool selectSlot(ISlot slot)
         {
             currentSlot = slot;
+            encCertB64 = sigCertB64 = "";
             if (currentSlot != null)
             {
                 var slotInfo = currentSlot.GetSlotInfo();
