@@ -33,7 +33,10 @@ public partial class BrowserViewer : Window
     async void ShowInBrowserClickHandler(object? sender, RoutedEventArgs e) {
       try {
         foreach (string url in cmd.RefUrl) {
-          await Launcher.LaunchUriAsync(new Uri(url));
+          Uri uri = new Uri(url);
+          if (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp) {
+            await Launcher.LaunchUriAsync(uri);
+          }
         }
       } catch (Exception ex) {
         MetaLogging.Instance().LogError("Exception opening refUrl", ex);
@@ -43,7 +46,7 @@ public partial class BrowserViewer : Window
     void SignClickHandler(object? sender, RoutedEventArgs e) {
       sigList.Clear();
       foreach (string toBeSignedB64 in cmd.ToBeSignedB64) {
-        if (!smartcard.signSig(toBeSignedB64, out string sigB64)) {
+        if (cmd.KeyId != (int)BKU_KEYID.SIG || !smartcard.signSig(toBeSignedB64, out string sigB64)) {
           MetaLogging.Instance().LogError("Signing failed");
           sigList.Clear();
           Close(false);

@@ -73,6 +73,23 @@ public class SessionTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task Sign_with_the_advanced_key_gives_no_qualified_signature()
+    {
+        var opened = Opened(out var handler);
+        using (handler)
+        {
+            var session = Session(
+                Batch($"{{\"type\":13,\"slotId\":{FirstSlot()}}}", "{\"type\":7,\"keyId\":1,\"toBeSignedB64\":[\"AAAA\"],\"refUrl\":[\"https://www.certvendor.example/doc\"]}"),
+                Batch("{\"type\":3}"));
+            Click((await WaitFor<BrowserViewer>(opened)).btnSign);
+            var (_, posted) = await session;
+
+            Assert.Equal((4, "Sign failed"), ((int)posted[1]["statusCode"]!, (string)posted[1]["errorMsg"]!));
+            Assert.DoesNotContain(posted[1]["responses"]!, r => (int)r["type"]! == 7);
+        }
+    }
+
     [AvaloniaTheory]
     [InlineData(false, "Signer card not found")]
     [InlineData(true, "Sign failed")]
