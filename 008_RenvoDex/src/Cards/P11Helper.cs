@@ -483,7 +483,7 @@ namespace RenvoDex.Cards
 
 			try
 			{
-				ISession session = slot.OpenSession(SessionType.ReadOnly);
+				using ISession session = slot.OpenSession(SessionType.ReadWrite);
 
 				// search sig-key
 				List<IObjectAttribute> searchAttributes = new List<IObjectAttribute>();
@@ -521,7 +521,7 @@ namespace RenvoDex.Cards
 			idLinkB64 = "";
 			try
 			{
-				ISession session = slot.OpenSession(SessionType.ReadOnly);
+				using ISession session = slot.OpenSession(SessionType.ReadOnly);
 
 				List<IObjectAttribute> searchAttributes = new List<IObjectAttribute>();
 				searchAttributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_DATA));
