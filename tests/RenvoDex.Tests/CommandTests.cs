@@ -72,6 +72,13 @@ public class CommandTests
         }
     }
 
+    [Fact]
+    public void A_five_byte_command_apdu_has_its_last_byte_as_Le()
+    {
+        ApduCmd cmd = ApduCmd.fromHexString("00B0000010");
+        Assert.Equal((16, 0, "00B0000010"), (cmd.leInt(), cmd.lcInt(), cmd.ToString()));
+    }
+
     [Theory]
     [InlineData(false, "{\"type\":13,\"slotId\":-1}", "Error selecting slot")]
     [InlineData(false, "{\"type\":5}", "Error resetting card")]

@@ -229,9 +229,9 @@ namespace RenvoDex.Cards
             apduResult.p2 = apduBytes[3];
             
             if (apduBytes.Length == 4) return apduResult;
-            if ((apduBytes.Length == 5) && (apduBytes[4] == 0x00))
+            if (apduBytes.Length == 5)
             {
-                apduResult.le = new byte[] { 0x00 };
+                apduResult.le = new byte[] { apduBytes[4] };
                 return apduResult;
             }
             if ((apduBytes.Length == 6) && (apduBytes[4] == 0x00) && (apduBytes[5] == 0x00))
