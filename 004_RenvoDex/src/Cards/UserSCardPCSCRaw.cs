@@ -179,7 +179,7 @@ namespace RenvoDex.Cards
         public void runAPDU(byte[] apdu, out ApduResp resp)
         {
             resp = new ApduResp();
-            byte[] ReceiveBuffer = new byte[256];
+            byte[] ReceiveBuffer = new byte[258];
             try
             {
                 int outLen = reader.Transmit(apdu, ReceiveBuffer);
