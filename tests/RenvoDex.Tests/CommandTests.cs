@@ -84,6 +84,7 @@ public class CommandTests
     [InlineData(false, "{\"type\":5}", "Error resetting card")]
     [InlineData(false, "{\"type\":6,\"apdus\":[{\"apdu\":\"00A4000C023F00\"}]}", "Error running APDU")]
     [InlineData(true, "{\"type\":6,\"apdus\":[{\"apdu\":\"00A4000C020001\",\"expectedSW\":\"9000\"}]}", "Error running APDU")]
+    [InlineData(true, "{\"type\":6,\"apdus\":[{\"apdu\":\"zz\"}]}", "Error running APDU")]
     [InlineData(false, "{\"type\":8,\"keyId\":0}", "Error reading certificate")]
     [InlineData(false, "{\"type\":9}", "Error reading id link")]
     [InlineData(false, "{\"type\":11}", "Error reading chip id")]

@@ -378,7 +378,7 @@ namespace RenvoDex.Cards
                 }
                 else
                 {
-                    expectedResp = true;
+                    expectedResp = apduResp.responseCode != null;
                 }
                 if (expectedResp)
                 {
