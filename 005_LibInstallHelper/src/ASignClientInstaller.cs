@@ -102,12 +102,12 @@ public class ASignClientInstaller
 
         try
         {
-            if (GetPKCS11SourceInstallPathForArch(archType, out string destFile))
+            if (GetPKCS11SourceInstallPathForArch(archType, out string sourceFile))
             {
-                destFile = Path.Combine(destFile, "asignp11.dll");
-                FileVersionInfo info = FileVersionInfo.GetVersionInfo(destFile);
+                sourceFile = Path.Combine(sourceFile, "asignp11.dll");
+                FileVersionInfo info = FileVersionInfo.GetVersionInfo(sourceFile);
                 version = info.FileVersion;
-                path = destFile;
+                path = sourceFile;
                 return true;
             }
         } catch(Exception ) { } // don't want to crash the installer
