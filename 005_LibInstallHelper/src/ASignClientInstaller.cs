@@ -140,11 +140,11 @@ public class ASignClientInstaller
 
         MetaLogging.Instance().LogDebug($"Destination: {destinationFolder}");
 
-        bool bAs1 = installIfDifferent(asignP11FileSource, asignP11FileDestination);
-        bool bAs2 = installIfDifferent(asignP11FileSource, asignP11AFileDestination);
+        bool asignP11Installed = installIfDifferent(asignP11FileSource, asignP11FileDestination);
+        bool asignP11AInstalled = installIfDifferent(asignP11FileSource, asignP11AFileDestination);
 
-        bool res = bAs1 && bAs2;
-        if (bAs1 && bAs2)
+        bool res = asignP11Installed && asignP11AInstalled;
+        if (asignP11Installed && asignP11AInstalled)
         {
             MetaLogging.Instance().LogMessage($"Updated ASignClient to system dir");
         }
