@@ -66,23 +66,23 @@ public static class Iphlpapi {
         return connections;
     }
 
-    private static List<ITcpConnection> GetTCPConnections<TTable, TRow>(int ipVersion) where TRow : struct, ITcpConnection {
+    private static List<ITcpConnection> GetTCPConnections<TTable, TRow>(int addressFamily) where TRow : struct, ITcpConnection {
         var rows = new List<ITcpConnection>();
         uint bufferSize = 0;
-        uint result = GetExtendedTcpTable(IntPtr.Zero, ref bufferSize, true, ipVersion, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
+        uint result = GetExtendedTcpTable(IntPtr.Zero, ref bufferSize, true, addressFamily, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
         IntPtr tcpTable = IntPtr.Zero;
         try {
             while (result == ERROR_INSUFFICIENT_BUFFER) {
                 Marshal.FreeHGlobal(tcpTable);
                 tcpTable = Marshal.AllocHGlobal((int)bufferSize);
-                result = GetExtendedTcpTable(tcpTable, ref bufferSize, true, ipVersion, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
+                result = GetExtendedTcpTable(tcpTable, ref bufferSize, true, addressFamily, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
             }
             if (result != 0) {
-                MetaLogging.Instance().LogError(null, "GetTCPConnections", $"error GetExtendedTcpTable af={ipVersion} err={result}");
+                MetaLogging.Instance().LogError(null, "GetTCPConnections", $"error GetExtendedTcpTable af={addressFamily} err={result}");
                 return rows;
             }
             int numEntries = Marshal.ReadInt32(tcpTable);
-            IntPtr rowPtr = tcpTable + (int)Marshal.OffsetOf<TTable>("table");
+            IntPtr rowPtr = tcpTable + Marshal.OffsetOf<TTable>("table");
             for (int i = 0; i < numEntries; i++) {
                 rows.Add(Marshal.PtrToStructure<TRow>(rowPtr));
                 rowPtr += Marshal.SizeOf<TRow>();
