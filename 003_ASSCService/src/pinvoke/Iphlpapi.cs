@@ -51,7 +51,7 @@ public struct MIB_TCP6ROW_OWNER_PID : ITcpConnection {
 public static class Iphlpapi {
     private const int AF_INET = 2;
     private const int AF_INET6 = 23;
-    private const uint ERROR_INSUFFICIENT_BUFFER = 122;
+    internal const uint ERROR_INSUFFICIENT_BUFFER = 122;
 
     [DllImport("iphlpapi.dll", SetLastError = true)]
     private static extern uint GetExtendedTcpTable(IntPtr pTcpTable, ref uint pdwSize, bool bOrder, int ulAf, TCP_TABLE_CLASS tableClass, uint reserved = 0);

@@ -43,7 +43,7 @@ public static class SocketToUserId {
             bool bSuccess = false;
             if (!Advapi32.GetTokenInformation(hToken, TOKEN_INFORMATION_CLASS.TokenUser, IntPtr.Zero, tokenSize, out tokenSize)) {
                 int lastError = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-                if (lastError == 122 && tokenSize > 0) { // ERROR_INSUFFICIENT_BUFFER = 122
+                if (lastError == Iphlpapi.ERROR_INSUFFICIENT_BUFFER && tokenSize > 0) {
                     bSuccess = true;
                 } else {
                     MetaLogging.Instance().LogError(null, "GetUserIdFromPid", $"error get token information (1), err={lastError}");
