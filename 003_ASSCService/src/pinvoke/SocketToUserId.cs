@@ -40,16 +40,16 @@ public static class SocketToUserId {
             }
 
             uint tokenSize = 0;
-            bool bSuccess = false;
+            bool gotTokenSize = false;
             if (!Advapi32.GetTokenInformation(hToken, TOKEN_INFORMATION_CLASS.TokenUser, IntPtr.Zero, tokenSize, out tokenSize)) {
                 int lastError = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
                 if (lastError == Iphlpapi.ERROR_INSUFFICIENT_BUFFER && tokenSize > 0) {
-                    bSuccess = true;
+                    gotTokenSize = true;
                 } else {
                     MetaLogging.Instance().LogError(null, "GetUserIdFromPid", $"error get token information (1), err={lastError}");
                 }
             }
-            if (bSuccess) {
+            if (gotTokenSize) {
                 IntPtr pTokenInfo = System.Runtime.InteropServices.Marshal.AllocHGlobal((int)tokenSize);
                 if (Advapi32.GetTokenInformation(hToken, TOKEN_INFORMATION_CLASS.TokenUser, pTokenInfo, tokenSize, out tokenSize)) {
                     TOKEN_USER? tokenUser = System.Runtime.InteropServices.Marshal.PtrToStructure<TOKEN_USER>(pTokenInfo);
