@@ -73,9 +73,6 @@ public class SydeRaRequestController : ControllerBase, IDisposable {
 
             context = _contextAccessor.HttpContext;
 
-            var remoteIp = context.Connection.RemoteIpAddress;
-            var remotePort = context.Connection.RemotePort;
-
             string forwardAddress = $"{builder.Scheme}://{builder.Host}:{builder.Port}";
             Uri uri = builder.Uri;
             MetaLogging.Instance().LogDebug(null, "SydeRaRequestController", $"forward request to {uri}");
