@@ -118,10 +118,8 @@ namespace RenvoDex.Cards
         }
         public static byte[] arrayWithLen(byte[] data, bool forceLengthByte = false)
         {
-            DerOctetString nuDer = new DerOctetString(data);
-            byte[] derEncNu = nuDer.GetEncoded().Skip(1).ToArray();
-
-            return derEncNu;
+            DerOctetString derOctetString = new DerOctetString(data);
+            return derOctetString.GetEncoded().Skip(1).ToArray();
         }
         private static byte[] asn1Len(byte[] data, bool forceLengthByte = false)
         {

@@ -64,7 +64,6 @@ namespace RenvoDex.Cards
             var cards = new List<CardSlot>();
             try
             {
-                ISlot cardSlot = null;
                 UserSCardPCSCRaw p = null;
                 var allSlots = p11.LoadSlotList(true);
 
@@ -80,12 +79,12 @@ namespace RenvoDex.Cards
                     var (slotInfo, tokenInfo) = pair;
 
                     var aktSlotId = (int)slotInfo.SlotId;
-                    var aktSerNo = tokenInfo.Label;
+                    var aktLabel = tokenInfo.Label;
                     var aktCinCsn = tokenInfo.SerialNumber;
                     p = new UserSCardPCSCRaw(slotInfo.SlotDescription, "UserSCardPCSCRaw");
                     var aktChipId = p.GetChipId();
 
-                    cards.Add(new CardSlot() {slotId = aktSlotId, label = aktSerNo, serial = aktCinCsn, chipId = aktChipId});
+                    cards.Add(new CardSlot() {slotId = aktSlotId, label = aktLabel, serial = aktCinCsn, chipId = aktChipId});
                 }
 
                 var slotsWithRealCards = allSlotInfos.Where(st => st.TokenInfo.SerialNumber != "0000000000000000");
@@ -111,12 +110,10 @@ namespace RenvoDex.Cards
             cardList = new List<CardSelectInfo>();
             try
             {
-                ISlot cardSlot = null;
                 UserSCardPCSC pcsc = null;
                 var allSlots = p11.LoadSlotList(true);
                 foreach (var slot in allSlots)
                 {
-                    cardSlot = slot;
                     MetaLogging.Instance().LogDebug($"Reading slot {slot.SlotId}");
                     
                     var info = slot.GetSlotInfo();

@@ -154,9 +154,7 @@ namespace RenvoDex.Cards
 
             byte[] data = new byte[resp.data.Length];
             Array.Copy(resp.data, 0, data, 0, resp.data.Length);
-            string res = Util.bytesToHexString(data);
-
-            return res;
+            return Util.bytesToHexString(data);
         }
 
         /// <summary>
@@ -168,8 +166,8 @@ namespace RenvoDex.Cards
             resp = new ApduResp();
             try
             {
-                byte[] apdyBinary = Util.HexStr2BinData(apduHex);
-                runAPDU(apdyBinary, out resp);
+                byte[] apduBinary = Util.HexStr2BinData(apduHex);
+                runAPDU(apduBinary, out resp);
             }
             catch (Exception)
             {

@@ -69,10 +69,8 @@ namespace RenvoDex.Cards
         public static byte[] getTaggedArray(byte tag, byte[] data)
         {
             DerOctetString derOctetString = new DerOctetString(data);
-            byte[] derEncoded = derOctetString.GetEncoded().Skip(1).ToArray();
-            byte[] derEncoded1 = derOctetString.GetDerEncoded().Skip(1).ToArray();
-            byte[] taggetData = new byte[] { tag }.Concat(derEncoded1).ToArray();
-            return taggetData;
+            byte[] derEncoded = derOctetString.GetDerEncoded().Skip(1).ToArray();
+            return new byte[] { tag }.Concat(derEncoded).ToArray();
         }
     }
 }
