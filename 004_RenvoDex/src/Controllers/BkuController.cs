@@ -39,7 +39,7 @@ namespace RenvoDex.Controllers
         [Route("start")]
         public async Task<IActionResult> Start([Required] string sessionid, [Required] string cmdurl)
         {
-            BkuResp resp = new BkuResp() { statusCode = 0, errorMsg = "OK", sessionId = sessionid };
+            BkuResp resp = new BkuResp() { statusCode = (int)BKU_ERR.OK, errorMsg = "OK", sessionId = sessionid };
             resp.responses.Add(new BkuRespStart());
             string resp_json = Newtonsoft.Json.JsonConvert.SerializeObject(resp);
 
@@ -48,11 +48,11 @@ namespace RenvoDex.Controllers
             smartcard.Init();
             int failed = 0;
 
-            string? x = await DoSession(resp_json, sessionid, cmdurl, failed);
-            if (!string.IsNullOrWhiteSpace(x))
+            string? redirectUrl = await DoSession(resp_json, sessionid, cmdurl, failed);
+            if (!string.IsNullOrWhiteSpace(redirectUrl))
             {
                 Response.Headers["Connection"] = "close";
-                return Redirect(x);
+                return Redirect(redirectUrl);
             }
             else
             {
@@ -75,18 +75,18 @@ namespace RenvoDex.Controllers
                 StringContent httpContent = new StringContent(resp);
 
                 //proxy handling
-                bool userWindowsProxy = RegistryHelper.UseWindowsProxy();
+                bool useWindowsProxy = RegistryHelper.UseWindowsProxy();
                 bool useDefaultCredentials = RegistryHelper.UseDefaultCredentials();
                 RegistryHelper.GetManualProxy(out string? proxyServer, out int proxyPort, out string proxyUser, out string proxyPass);
 
                 //modify httpClient if proxyWindows setting needs to be used
-                if (userWindowsProxy && useDefaultCredentials)
+                if (useWindowsProxy && useDefaultCredentials)
                 {
                     httpHandler.DefaultProxyCredentials = CredentialCache.DefaultCredentials;
                     httpClient = new HttpClient(httpHandler);
                 }
                 //if not use proxyWindows, then try to use proxyManual if proxy exists
-                if (!userWindowsProxy && !string.IsNullOrWhiteSpace(proxyServer) && proxyPort > 0)
+                if (!useWindowsProxy && !string.IsNullOrWhiteSpace(proxyServer) && proxyPort > 0)
                 {
                     WebProxy proxy = new WebProxy()
                     {
@@ -126,7 +126,7 @@ namespace RenvoDex.Controllers
                     Converters = { new BkuCmdConverter() }
                 });
 
-                BkuResp bkuResp = new BkuResp() { statusCode = 0, errorMsg = "OK", sessionId = sessionid };
+                BkuResp bkuResp = new BkuResp() { statusCode = (int)BKU_ERR.OK, errorMsg = "OK", sessionId = sessionid };
                 if (bkuCmd != null)
                 {
                     foreach (BaseCmd cmd in bkuCmd.Commands)
@@ -145,11 +145,10 @@ namespace RenvoDex.Controllers
             {
                 MetaLogging.Instance().LogError("Exception in BKU DoSession", ex);
                 failed++;
-                BkuResp tmp = new BkuResp() { statusCode = 6, errorMsg = "Unknown error", sessionId = sessionid };
-                resp = Newtonsoft.Json.JsonConvert.SerializeObject(tmp);
+                BkuResp errorResp = new BkuResp() { statusCode = 6, errorMsg = "Unknown error", sessionId = sessionid };
+                resp = Newtonsoft.Json.JsonConvert.SerializeObject(errorResp);
             }
-            string? return_url = await DoSession(resp, sessionid, cmdurl, failed);
-            return return_url;
+            return await DoSession(resp, sessionid, cmdurl, failed);
         }
     }
 }

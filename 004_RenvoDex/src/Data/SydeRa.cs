@@ -232,14 +232,14 @@ namespace RenvoDex.Data
  
         public override async Task<bool> run(Smartcard sc, BkuResp resp, Window owner)
         {
-            BkuRespSelectSlot brsz = new BkuRespSelectSlot();
+            BkuRespSelectSlot brss = new BkuRespSelectSlot();
             if (sc.selectSlot(slotId))
             {
-                resp.responses.Add(brsz);
+                resp.responses.Add(brss);
             }
             else
             {
-                resp.statusCode = 6;
+                resp.statusCode = (int)BKU_ERR.ERR_SEL_SLOT;
                 resp.errorMsg = "Error selecting slot";
                 return false;
             }
@@ -279,7 +279,7 @@ namespace RenvoDex.Data
                 });
                 if (!sc.IsSelected)
                 {
-                    resp.statusCode = 4;
+                    resp.statusCode = (int)BKU_ERR.ERR_SIGN_DATA;
                     resp.errorMsg = "Signer card not found";
                     return false;
                 }
@@ -290,18 +290,18 @@ namespace RenvoDex.Data
                 //RefUrl whitelist
                 if (RefUrl.Count == 0)
                 {
-                    resp.statusCode = 5;
+                    resp.statusCode = (int)BKU_ERR.ERR_BAD_REF_URL;
                     resp.errorMsg = "RefURL not allowed";
                     return false;
                 }
                 foreach (string url in RefUrl)
                 {
-                    string refUrl = new Uri(url).Host.ToLower();
+                    string refHost = new Uri(url).Host.ToLower();
                     bool isValid = false;
-                    if (refUrlWhitelist.Contains(refUrl) || refUrl.EndsWith(".certvendor.example")) isValid = true;
+                    if (refUrlWhitelist.Contains(refHost) || refHost.EndsWith(".certvendor.example")) isValid = true;
                     if (!isValid)
                     {
-                        resp.statusCode = 5;
+                        resp.statusCode = (int)BKU_ERR.ERR_BAD_REF_URL;
                         resp.errorMsg = "RefURL not allowed";
                         return false;
                     }
@@ -318,13 +318,13 @@ namespace RenvoDex.Data
                 }
                 else
                 {
-                    resp.statusCode = 4;
+                    resp.statusCode = (int)BKU_ERR.ERR_SIGN_DATA;
                     resp.errorMsg = "Sign failed";
                 }
             }
             catch (Exception)
             {
-                resp.statusCode = 4;
+                resp.statusCode = (int)BKU_ERR.ERR_SIGN_DATA;
                 resp.errorMsg = "Error signing data";
             }
             return false;
