@@ -141,23 +141,23 @@ namespace RenvoDex.Cards
 		/// Get certificate from card with SerialNumer
 		/// </summary>
 		/// <param name="serialNumber"></param>
-		/// <param name="qualified">True if requested certificate is the qualified (SIGNATURE) certificate</param>
+		/// <param name="certType">Type of the requested certificate (SIG is the qualified certificate)</param>
 		/// <param name="certDataB64">returns the certificate data in PEM format, Base64 encoded</param>
 		/// <returns>true if getCertificate was successfull</returns>
-		public bool GetCertificate(String serialNumber, P11Helper.CERT_TYPE qualified, out String certDataB64)
+		public bool GetCertificate(String serialNumber, P11Helper.CERT_TYPE certType, out String certDataB64)
 		{
-			ISlot slot = GetTokenWithSerialNumber(Pkcs11, serialNumber, qualified);
-			return GetCertificateForSlot(slot, qualified, out certDataB64);
+			ISlot slot = GetTokenWithSerialNumber(Pkcs11, serialNumber, certType);
+			return GetCertificateForSlot(slot, certType, out certDataB64);
 		}
 
 		/// <summary>
 		/// Extracts the certificate as Base64 encoded string from PKCS#11
 		/// </summary>
 		/// <param name="slot">The slot to get the certificate</param>
-		/// <param name="qualified">Type of the certificate, true for signing certificate</param>
+		/// <param name="certType">Type of the certificate, SIG for the signing certificate</param>
 		/// <param name="certDataB64">Base64 encoded string of the certificate</param>
 		/// <returns></returns>
-		public bool GetCertificateForSlot(ISlot slot, P11Helper.CERT_TYPE qualified, out String certDataB64)
+		public bool GetCertificateForSlot(ISlot slot, P11Helper.CERT_TYPE certType, out String certDataB64)
 		{
 			certDataB64 = null;
 			if (slot == null)
@@ -193,8 +193,8 @@ namespace RenvoDex.Cards
 						var name = nameAttribute[0].GetValueAsString();
 						Console.WriteLine(name);
 
-						if ((qualified == P11Helper.CERT_TYPE.SIG && name.Equals("C.CH.SIG"))
-							|| (qualified == P11Helper.CERT_TYPE.ENC && name.Equals("C.CH.EKEY")))
+						if ((certType == P11Helper.CERT_TYPE.SIG && name.Equals("C.CH.SIG"))
+							|| (certType == P11Helper.CERT_TYPE.ENC && name.Equals("C.CH.EKEY")))
 						{
 							if (nameAttribute[1].CannotBeRead == false)
 							{
@@ -219,17 +219,17 @@ namespace RenvoDex.Cards
 		/// Check if token with sn has the signing private key object.
 		/// </summary>
 		/// <param name="serialNumber"></param>
-		/// <param name="qualified">True if requested certificate is the qualified (SIGNATURE) certificate</param>
+		/// <param name="certType">Type of the requested certificate (SIG is the qualified certificate)</param>
 		/// <returns>true if token has signing PKCS#11 attribute, otherwise false</returns>
-		public bool HasSigningAttribute(String serialNumber, P11Helper.CERT_TYPE qualified)
+		public bool HasSigningAttribute(String serialNumber, P11Helper.CERT_TYPE certType)
 		{
-			ISlot slot = GetTokenWithSerialNumber(Pkcs11, serialNumber, qualified);
+			ISlot slot = GetTokenWithSerialNumber(Pkcs11, serialNumber, certType);
 			if (slot == null)
 			{
 				return false;
 			}
 
-			bool hasCritAttribute = false;
+			bool hasSignAttribute = false;
 
 			using (ISession session = slot.OpenSession(SessionType.ReadOnly))
 			{
@@ -252,16 +252,16 @@ namespace RenvoDex.Cards
 					List<IObjectAttribute> flagsAttribute = session.GetAttributeValue(obj, attributes);
 					string name = flagsAttribute[1].GetValueAsString();
 					bool isSignAttributeSet = flagsAttribute[0].GetValueAsBool();
-					if ((((qualified == P11Helper.CERT_TYPE.SIG && name.Equals("SK.CH.SIG"))) && isSignAttributeSet)
-						|| (((qualified == P11Helper.CERT_TYPE.ENC && name.Equals("SK.CH.EKEY"))) && isSignAttributeSet))
+					if ((((certType == P11Helper.CERT_TYPE.SIG && name.Equals("SK.CH.SIG"))) && isSignAttributeSet)
+						|| (((certType == P11Helper.CERT_TYPE.ENC && name.Equals("SK.CH.EKEY"))) && isSignAttributeSet))
 					{
-						hasCritAttribute = true;
+						hasSignAttribute = true;
 						break;
 					}
 				}
 
 				session.CloseSession();
-				return hasCritAttribute;
+				return hasSignAttribute;
 			}
 		}
 
@@ -437,9 +437,9 @@ namespace RenvoDex.Cards
 		/// Returns a slot with a token with given serial number
 		/// </summary>
 		/// <param name="serialNumber">Serial number of token/card for which to find a slot</param>
-		/// <param name="qualified">Type of the certificate</param>
+		/// <param name="certType">Type of the certificate</param>
 		/// <returns>A slot with a token with given serial number or null, if no such slot can be found</returns>
-		private ISlot GetTokenWithSerialNumber(IPkcs11Library pkcs11, string serialNumber, P11Helper.CERT_TYPE qualified)
+		private ISlot GetTokenWithSerialNumber(IPkcs11Library pkcs11, string serialNumber, P11Helper.CERT_TYPE certType)
 		{
 			List<ISlot> slots = GetSlotList(pkcs11);
 
