@@ -57,7 +57,7 @@ public partial class SelectCardsDlg : Window
         try {
           MetaLogging.Instance().LogDebug("SelectedIndexChanged");
           CardSelectInfo? item = (CardSelectInfo?)this.lbCards.SelectedItem;
-          this.selectedCard = item;;
+          this.selectedCard = item;
           if(selectedCard != null)
           {
             this.lblContract.Content = "Contract: " + item.cinCsn;

@@ -11,7 +11,7 @@ namespace RenvoDex.Cards
 	public class SlotDataEx
 	{
 		///<summary>
-		/// The description of the slot
+		/// The label of the token
 		///</summary>
 		public string? label;
 		///<summary>

@@ -89,7 +89,6 @@ namespace RenvoDex.Cards
                     int slotId = (int)info.SlotId;
                     string label = tokenInfo.Label;
                     string serial = tokenInfo.SerialNumber;
-                    // cin
                     var userReader = new UserSCardPCSCRaw(info.SlotDescription);
                     string chipId = userReader.GetChipId();
                     cardList.Add(new CardSlot { slotId = slotId, label = label, serial = serial, chipId = chipId });
@@ -98,8 +97,7 @@ namespace RenvoDex.Cards
                 var cardSlots = readerSlots.Where(st => st.tokenInfo.SerialNumber != "0000000000000000");
                 if (cardSlots.Count() == 1)
                 {
-                    var ti = cardSlots.First();
-                    var info = ti.info;
+                    var info = cardSlots.First().info;
                     currentSlot = slots.Where(x => x.SlotId == info.SlotId).First();
                     pcsc = new UserSCardPCSCRaw(info.SlotDescription);
                 }
@@ -118,9 +116,7 @@ namespace RenvoDex.Cards
             {
                 foreach (ISlot item in p11.LoadSlotList(true))
                 {
-                    LoggingBase instance = MetaLogging.Instance();
-                    ILogging obj = instance;
-                    obj.LogDebug($"Reading slot {item.SlotId}");
+                    MetaLogging.Instance().LogDebug($"Reading slot {item.SlotId}");
                     try
                     {
                         var info = item.GetSlotInfo();
@@ -128,9 +124,9 @@ namespace RenvoDex.Cards
                         if (tokenInfo != null && tokenInfo.SerialNumber.All((char c) => Char.IsDigit(c)) && tokenInfo.SerialNumber.Length == 16)
                         {
                             int slotId = (int)item.SlotId;
-                            string my_cin = tokenInfo.SerialNumber;
+                            string cin = tokenInfo.SerialNumber;
                             var pcsc = new UserSCardPCSC(info.SlotDescription);
-                            string my_chipId = pcsc.GetChipId();
+                            string chipId = pcsc.GetChipId();
                             X509Certificate cert = null;
                             string certB64 = "";
                             if (p11.GetCertificateForSlot(item, P11Helper.CERT_TYPE.ENC, out certB64))
@@ -149,24 +145,20 @@ namespace RenvoDex.Cards
                             cardList.Add(new CardSelectInfo
                             {
                                 slot = item,
-                                cinCsn = my_cin,
+                                cinCsn = cin,
                                 commonName = commonName
                             });
                         }
                     }
                     catch (Exception e)
                     {
-                        LoggingBase instance2 = MetaLogging.Instance();
-                        ILogging obj2 = instance2;
-                        obj2.LogError("Error reading slot", e);
+                        MetaLogging.Instance().LogError("Error reading slot", e);
                     }
                 }
             }
             catch (Exception ex)
             {
-                LoggingBase instance3 = MetaLogging.Instance();
-                ILogging obj3 = instance3;
-                obj3.LogError("Exception reading cards",ex);
+                MetaLogging.Instance().LogError("Exception reading cards",ex);
             }
         }
 
@@ -294,12 +286,12 @@ namespace RenvoDex.Cards
                 string keyLabel = "SK.CH.SIG";
                 IMechanism mech = new Pkcs11InteropFactories().MechanismFactory.Create(sigMech);
                 byte[] toBeSigned = Convert.FromBase64String(toBeSignedB64);
-                byte[] sig2 = null;
-                if (!signData(keyLabel, toBeSigned, mech, out sig2))
+                byte[] sig = null;
+                if (!signData(keyLabel, toBeSigned, mech, out sig))
                 {
                     return false;
                 }
-                sigB64 = Convert.ToBase64String(sig2);
+                sigB64 = Convert.ToBase64String(sig);
                 return true;
             }
             catch (Exception)
@@ -393,8 +385,7 @@ namespace RenvoDex.Cards
             }
             catch (Exception ex)
             {
-                LoggingBase instance3 = MetaLogging.Instance();
-                instance3.LogError("Exception",ex);
+                MetaLogging.Instance().LogError("Exception",ex);
             }
             return false;
         }

@@ -146,9 +146,8 @@ namespace RenvoDex.Cards
 
         public void runAPDU(ApduCmd apduIn, out ApduResp resp, bool expectData=false)
         {
-            ApduCmd apdu = apduIn;
             resp = new ApduResp();
-            apdu.log();
+            apduIn.log();
             CommandApdu CAPDU = null;
             
             int lc = apduIn.lcInt();

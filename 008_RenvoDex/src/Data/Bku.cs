@@ -86,8 +86,7 @@ public class BkuCmdActivatePin : BaseCmd
 {
     public override async System.Threading.Tasks.Task<bool> run(Smartcard sc, BkuResp resp, Window owner)
     {
-      bool r = sc.activatePIN();
-      if (r)
+      if (sc.activatePIN())
       {
         resp.responses.Add(new BkuRespActivatePin(0));
       }
