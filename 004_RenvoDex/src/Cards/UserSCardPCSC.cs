@@ -146,9 +146,9 @@ namespace RenvoDex.Cards
                 return "";
             }
 
-            var newDt = new byte[resp.data.Length];
-            Array.Copy(resp.data, 0, newDt, 0, resp.data.Length);
-            var chipId = Util.bytesToHexString(newDt);
+            var chipIdBytes = new byte[resp.data.Length];
+            Array.Copy(resp.data, 0, chipIdBytes, 0, resp.data.Length);
+            var chipId = Util.bytesToHexString(chipIdBytes);
             return chipId;
         }
 
