@@ -138,11 +138,11 @@ namespace ASignClientAvalonia.Classes
         /// <summary>
         /// returns a list of the found slots.
         /// </summary>
-        /// <param name="withOrWithoutTokenPresent">token present or not.</param>
+        /// <param name="withTokenPresent">only slots with a token present.</param>
         /// <returns>list of slots.</returns>
-        public List<ISlot> LoadSlotList(bool withOrWithoutTokenPresent = false)
+        public List<ISlot> LoadSlotList(bool withTokenPresent = false)
         {
-            SlotsType stype = withOrWithoutTokenPresent ? SlotsType.WithTokenPresent : SlotsType.WithOrWithoutTokenPresent;
+            SlotsType stype = withTokenPresent ? SlotsType.WithTokenPresent : SlotsType.WithOrWithoutTokenPresent;
             return Pkcs11.GetSlotList(stype);
         }
 
@@ -176,24 +176,24 @@ namespace ASignClientAvalonia.Classes
         /// GethCertificate for a card specified by the <paramref name="serialNumber"/>.
         /// </summary>
         /// <param name="serialNumber">the card serial number.</param>
-        /// <param name="qualified">Type of the certificate.</param>
+        /// <param name="certType">Type of the certificate.</param>
         /// <param name="certDataB64">(out) b64 encoded certificate.</param>
         /// <returns>Operation sucessful.</returns>
-        public bool GetCertificate(string serialNumber, CERT_TYPE qualified, out string certDataB64)
+        public bool GetCertificate(string serialNumber, CERT_TYPE certType, out string certDataB64)
         {
-            var slot = GetTokenWithSerialNumber(Pkcs11, serialNumber, qualified);
+            var slot = GetTokenWithSerialNumber(Pkcs11, serialNumber, certType);
 
-            return GetCertificateForSlot(slot, qualified, out certDataB64);
+            return GetCertificateForSlot(slot, certType, out certDataB64);
         }
 
         /// <summary>
         /// loads a certificate of a specific slot.
         /// </summary>
         /// <param name="slot">slot.</param>
-        /// <param name="qualified">qualified or not.</param>
+        /// <param name="certType">type of the certificate.</param>
         /// <param name="certDataB64">certificate as base64.</param>
         /// <returns>operation sucessful or not.</returns>
-        public bool GetCertificateForSlot(ISlot slot, CERT_TYPE qualified, out string certDataB64)
+        public bool GetCertificateForSlot(ISlot slot, CERT_TYPE certType, out string certDataB64)
         {
             certDataB64 = null;
 
@@ -210,11 +210,11 @@ namespace ASignClientAvalonia.Classes
                     Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true),
                 };
 
-                if (qualified == CERT_TYPE.SIG)
+                if (certType == CERT_TYPE.SIG)
                 {
                     certAttribs.Add(Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, "C.CH.SIG"));
                 }
-                else if (qualified == CERT_TYPE.ENC)
+                else if (certType == CERT_TYPE.ENC)
                 {
                     certAttribs.Add(Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, "C.CH.EKEY"));
                 }
@@ -250,11 +250,11 @@ namespace ASignClientAvalonia.Classes
         /// Checks if a DNIE key (signing of encryption) is present for a specific card.
         /// </summary>
         /// <param name="serialNumber">the serial number of the card.</param>
-        /// <param name="qualified">qualified or not.</param>
+        /// <param name="certType">type of the certificate.</param>
         /// <returns>true if present, false otherwise.</returns>
-        public bool HasSigningAttribute(string serialNumber, CERT_TYPE qualified)
+        public bool HasSigningAttribute(string serialNumber, CERT_TYPE certType)
         {
-            var slot = GetTokenWithSerialNumber(Pkcs11, serialNumber, qualified);
+            var slot = GetTokenWithSerialNumber(Pkcs11, serialNumber, certType);
 
             if (slot == null)
             {
@@ -277,16 +277,16 @@ namespace ASignClientAvalonia.Classes
                     foreach (var o in objects)
                     {
                         var attrs = sess.GetAttributeValue(o, attribList);
-                        var id = attrs[1].GetValueAsString();
+                        var label = attrs[1].GetValueAsString();
                         var canSign = attrs[0].GetValueAsBool();
 
                         // only return true if the label matches exactly
-                        if (qualified == CERT_TYPE.SIG && (id.Equals("SK.CH.SIG") && canSign))
+                        if (certType == CERT_TYPE.SIG && (label.Equals("SK.CH.SIG") && canSign))
                         {
                             hasSigningOp = true;
                             break;
                         }
-                        else if (qualified == CERT_TYPE.ENC && (id.Equals("SK.CH.EKEY") && canSign))
+                        else if (certType == CERT_TYPE.ENC && (label.Equals("SK.CH.EKEY") && canSign))
                         {
                             hasSigningOp = true;
                             break;
@@ -433,7 +433,7 @@ namespace ASignClientAvalonia.Classes
         /// <summary>
         /// get list of <see cref="SlotDataEx"/> slot description (descriptions of C.ds and others do not have a token).
         /// </summary>
-        /// <param name="withOrWithoutTokenPresent">if only the slots WITH tokens should be returned.</param>
+        /// <param name="withOrWithoutTokenPresent">include ones without token?</param>
         /// <returns>a list of slot descriptions.</returns>
         public List<string> GetSlotDescriptions(bool withOrWithoutTokenPresent = true)
         {
@@ -607,9 +607,9 @@ namespace ASignClientAvalonia.Classes
         /// </summary>
         /// <param name="pkcs11">P11 provider.</param>
         /// <param name="serialNumber">the card serialnumber.</param>
-        /// <param name="qualified">qualified or not.</param>
+        /// <param name="certType">type of the certificate.</param>
         /// <returns>the slot (null if not found).</returns>
-        private ISlot? GetTokenWithSerialNumber(IPkcs11Library pkcs11, string serialNumber, CERT_TYPE qualified)
+        private ISlot? GetTokenWithSerialNumber(IPkcs11Library pkcs11, string serialNumber, CERT_TYPE certType)
         {
             foreach (var s in GetSlotList(pkcs11))
             {
