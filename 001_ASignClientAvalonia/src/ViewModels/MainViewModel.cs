@@ -474,11 +474,11 @@ public class MainViewModel : ViewModelBase
             CKA.CKA_LABEL,
             CKA.CKA_KEY_TYPE
         };
-        var privKeyAttrResults = session.GetAttributeValue(pubKey, pubKeyAttrValue);
+        var pubKeyAttrResults = session.GetAttributeValue(pubKey, pubKeyAttrValue);
 
         MetaLogging.Instance().LogDebug($"Hash mech: {hashMech}, signMech: {signMech}");
         MetaLogging.Instance().LogDebug($"Slot: {slot.SlotId}");
-        MetaLogging.Instance().LogDebug("Key label: " + privKeyAttrResults[0].GetValueAsString());
+        MetaLogging.Instance().LogDebug("Key label: " + pubKeyAttrResults[0].GetValueAsString());
 
         try
         {
@@ -514,9 +514,7 @@ public class MainViewModel : ViewModelBase
         }
         
         string keyLabel = privKeyDic[cardAppl];
-        CKA ck = CKA.CKA_SECONDARY_AUTH;
-        
-        return pinCommand(keyLabel, ck);
+        return pinCommand(keyLabel, CKA.CKA_SECONDARY_AUTH);
     }
     
     public bool unblockPin(int index, Card.CARD_APPL cardAppl)
@@ -528,9 +526,7 @@ public class MainViewModel : ViewModelBase
         }
 
         string keyLabel = privKeyDic[cardAppl];
-        CKA ck = CKA.CKA_AUTH_PIN_FLAGS;
-
-        return pinCommand(keyLabel, ck);
+        return pinCommand(keyLabel, CKA.CKA_AUTH_PIN_FLAGS);
     }
 
     private bool pinCommand(string keyLabel, CKA cmdType)
