@@ -226,8 +226,6 @@ namespace ASignClientAvalonia.Classes
 
         public static ApduCmd fromHexString(string apduHex)
         {
-            ApduCmd cmd = new ApduCmd();
-
             return fromBytes(Util.HexStr2BinData(apduHex));
         }
 
@@ -274,7 +272,7 @@ namespace ASignClientAvalonia.Classes
             // get lc
             int lcValue = 0;
             int dataIndex = 0;
-            if (apduBytes[4] != (byte)0)
+            if (apduBytes[4] != 0)
             {
                 cmd.lc = new byte[1] { apduBytes[4] };
                 lcValue = apduBytes[4];

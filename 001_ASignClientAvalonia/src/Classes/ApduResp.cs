@@ -76,9 +76,9 @@ namespace ASignClientAvalonia.Classes
             try
             {
                 String strData = "NULL";
-                if (data != null) strData = "0x" + BitConverter.ToString(data).Replace("-", string.Empty); ;
+                if (data != null) strData = "0x" + BitConverter.ToString(data).Replace("-", string.Empty);
                 String strResp = "NULL";
-                if (responseCode != null) strResp = "0x" + BitConverter.ToString(responseCode).Replace("-", string.Empty); ;
+                if (responseCode != null) strResp = "0x" + BitConverter.ToString(responseCode).Replace("-", string.Empty);
                 MetaLogging.Instance().LogDebug("APDU Response Code: " + strResp + ", Data: " + strData);
             }
             catch (Exception ex)

@@ -21,8 +21,7 @@ namespace ASignClientAvalonia.Classes
             {
                 initReaderContext();
                 getReader(slotDescription);
-                var gmf = MonitorFactory.Instance;
-                monitor = gmf.Create(SCardScope.System);
+                monitor = MonitorFactory.Instance.Create(SCardScope.System);
                 monitor.StatusChanged += new StatusChangeEvent((Object sender, StatusChangeEventArgs args) => reconnect(args));
                 monitor.Start(reader.ReaderName);
             }
@@ -72,7 +71,7 @@ namespace ASignClientAvalonia.Classes
                     readerFound = true;
 
                     MetaLogging.Instance().LogDebug("Found reader: " + readerName);
-                    using (var isoReader = ctx.ConnectReader(readerName, SCardShareMode.Shared, SCardProtocol.T0 | SCardProtocol.T1))
+                    using (var cardReader = ctx.ConnectReader(readerName, SCardShareMode.Shared, SCardProtocol.T0 | SCardProtocol.T1))
                     {
                         reader = new IsoReader(
                             context: ctx,
@@ -123,8 +122,6 @@ namespace ASignClientAvalonia.Classes
             MetaLogging.Instance().LogDebug("Raw Command: " + apduIn.ToString());
             ApduCmd apduOut = sm.getSmApdu(apduIn);
 
-            apduOut.ToString();
-           
             runAPDU(apduOut, out ApduResp smResp, true);
 
             sm.incrementSSC();
@@ -179,10 +176,10 @@ namespace ASignClientAvalonia.Classes
             {
                 if (expectData)
                 {
-                    cmd = new CommandApdu(IsoCase.Case4Short, reader.ActiveProtocol); ;
+                    cmd = new CommandApdu(IsoCase.Case4Short, reader.ActiveProtocol);
                 } else
                 {
-                    cmd = new CommandApdu(IsoCase.Case3Short, reader.ActiveProtocol); ;
+                    cmd = new CommandApdu(IsoCase.Case3Short, reader.ActiveProtocol);
 
                 }
                 
@@ -190,7 +187,7 @@ namespace ASignClientAvalonia.Classes
             }
             else if (lc <= 255 && le <= 256)
             {
-                cmd = new CommandApdu(IsoCase.Case4Short, reader.ActiveProtocol); ;
+                cmd = new CommandApdu(IsoCase.Case4Short, reader.ActiveProtocol);
                 cmd.Data = apduIn.data;
                 if (le < 256)
                 {
@@ -218,11 +215,11 @@ namespace ASignClientAvalonia.Classes
             {
                 if (expectData)
                 {
-                    cmd = new CommandApdu(IsoCase.Case4Extended, reader.ActiveProtocol); ;
+                    cmd = new CommandApdu(IsoCase.Case4Extended, reader.ActiveProtocol);
                 }
                 else
                 {
-                    cmd = new CommandApdu(IsoCase.Case3Extended, reader.ActiveProtocol); ;
+                    cmd = new CommandApdu(IsoCase.Case3Extended, reader.ActiveProtocol);
                 }
 
                 cmd.Data = apduIn.data;

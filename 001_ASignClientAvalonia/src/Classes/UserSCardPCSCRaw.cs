@@ -22,8 +22,7 @@ namespace ASignClientAvalonia.Classes
             {
                 initReaderContext();
                 getReader(slotDescription);
-                IMonitorFactory instance = MonitorFactory.Instance;
-                monitor = instance.Create(SCardScope.System);
+                monitor = MonitorFactory.Instance.Create(SCardScope.System);
                 monitor.StatusChanged += delegate (object sender, StatusChangeEventArgs args)
                 {
                     reconnect(args);
@@ -54,8 +53,7 @@ namespace ASignClientAvalonia.Classes
         private void initReaderContext()
         {
             DisposeCtx();
-            IContextFactory instance = ContextFactory.Instance;
-            ctx = instance.Establish(SCardScope.System);
+            ctx = ContextFactory.Instance.Establish(SCardScope.System);
         }
 
         private void DisposeCtx()
@@ -71,7 +69,7 @@ namespace ASignClientAvalonia.Classes
         {
             reader?.Dispose();
             reader = null;
-            bool flag = false;
+            bool readerFound = false;
             foreach (string readerName in ctx.GetReaders())
             {
                 try
@@ -80,7 +78,7 @@ namespace ASignClientAvalonia.Classes
                     {
                         continue;
                     }
-                    flag = true;
+                    readerFound = true;
                     MetaLogging.Instance().LogDebug("Found reader: " + readerName);
                     this.reader = ctx.ConnectReader(readerName, SCardShareMode.Shared, SCardProtocol.Any);
                     slotName = slotDescription;
@@ -93,7 +91,7 @@ namespace ASignClientAvalonia.Classes
                 }
                 break;
             }
-            if (!flag)
+            if (!readerFound)
             {
                 MetaLogging.Instance().LogError("Reader " + slotDescription + " not found.");
             }
@@ -160,10 +158,10 @@ namespace ASignClientAvalonia.Classes
             byte[] receiveBuffer = new byte[8192];
             try
             {
-                int num = reader.Transmit(apdu, receiveBuffer);
-                if (num >= 2)
+                int received = reader.Transmit(apdu, receiveBuffer);
+                if (received >= 2)
                 {
-                    (byte[], byte[]) tuple = ParseApduResponse(receiveBuffer.Take(num).ToArray());
+                    (byte[], byte[]) tuple = ParseApduResponse(receiveBuffer.Take(received).ToArray());
                     resp.data = tuple.Item1;
                     resp.responseCode = tuple.Item2;
                 }
