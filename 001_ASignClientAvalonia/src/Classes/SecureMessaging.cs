@@ -60,7 +60,7 @@ namespace ASignClientAvalonia.Classes
         private string cipherStrZeroPadding = "AES/CBC/ISO9797_1PADDING";
         private string macStr               = "AESCMAC";
 
-        private byte[] iv = new byte[16]; // Initialization vector
+        private byte[] iv = new byte[AES_BLOCK_SIZE]; // Initialization vector
 
         public SecureMessaging() { }
 
@@ -212,9 +212,9 @@ namespace ASignClientAvalonia.Classes
             // ssc = last 8 bytes of rndIcc || last 8 bytes of rndIfd
             this.ssc = new byte[AES_BLOCK_SIZE];
 
-            var sn_icc_tail = rndIcc.Skip(8).Take(8);
-            var sn_ifd_tail = rndIfd.Skip(8).Take(8);
-            this.ssc = sn_icc_tail.Concat(sn_ifd_tail).ToArray();
+            var rnd_icc_tail = rndIcc.Skip(8).Take(8);
+            var rnd_ifd_tail = rndIfd.Skip(8).Take(8);
+            this.ssc = rnd_icc_tail.Concat(rnd_ifd_tail).ToArray();
             MetaLogging.Instance().LogDevelop("  ssc init: " + Util.bytesToHexString(this.ssc, false));
             // 2.3. Increment everytime when you receive/transmit an APDU command
             incrementSSC();
@@ -231,8 +231,8 @@ namespace ASignClientAvalonia.Classes
 
         public void incrementSSC()
         {
-            BigInteger bisscDash      = new BigInteger(1, this.ssc);
-            this.ssc                  = bisscDash.Add(BigInteger.One).ToByteArray();
+            BigInteger sscValue       = new BigInteger(1, this.ssc);
+            this.ssc                  = sscValue.Add(BigInteger.One).ToByteArray();
 
             // Pad with 0 if length of SSC is shorter than the AES_BLOCK_SIZE
             if (this.ssc.Length < AES_BLOCK_SIZE)
@@ -256,7 +256,7 @@ namespace ASignClientAvalonia.Classes
         public ApduCmd getSmApdu(ApduCmd apdu)
         {
             ApduCmd   smApdu   = new ApduCmd();
-            int      new_cla  = (int)apdu.cla + 12;
+            int      new_cla  = apdu.cla + 12;
             smApdu.cla        = (byte)new_cla;
             smApdu.ins        = apdu.ins;
             smApdu.p1         = apdu.p1;
@@ -316,11 +316,11 @@ namespace ASignClientAvalonia.Classes
             // if there is still data in the cryptogram, parse the data from DO'87'
             if (smResp.data[0] == 0x87)
             {
-                int iLenLen     = 0;
+                int encDataLen  = 0;
                 int dataOffset  = 3;
                 if (smResp.data[1]<0x80)
                 {
-                    iLenLen     = smResp.data[1] - 1;
+                    encDataLen  = smResp.data[1] - 1;
                     if (smResp.data[2]!=0x01)
                     {
                         throw new Exception("Unexpected format in SM APDU Response (missing 0x01)");
@@ -330,7 +330,7 @@ namespace ASignClientAvalonia.Classes
                 {
                     throw new Exception("TODO: handle multiple length bytes");
                 }
-                byte[] encData = smResp.data.Skip(dataOffset).Take(iLenLen).ToArray();
+                byte[] encData = smResp.data.Skip(dataOffset).Take(encDataLen).ToArray();
                 // decrypt data
                 resp.data      = decryptWithIV(encData, ksEnc);
             }
@@ -527,9 +527,9 @@ namespace ASignClientAvalonia.Classes
         public byte[] getIV(byte[] enckey)
         {
             var keyParam = ParameterUtilities.CreateKeyParameter("AES", enckey);
-            IBufferedCipher cipher1 = CipherUtilities.GetCipher("AES/ECB/NoPadding");
-            cipher1.Init(true, keyParam);
-            byte[] data = cipher1.DoFinal(ssc);
+            IBufferedCipher cipher = CipherUtilities.GetCipher("AES/ECB/NoPadding");
+            cipher.Init(true, keyParam);
+            byte[] data = cipher.DoFinal(ssc);
             return data;
         }
 
