@@ -168,15 +168,15 @@ namespace ASignClientAvalonia.Classes
                 return false;
 
             // Select the DF 0xDF02. (Command: 00A4000C02DF02).
-            Byte[] apduSelect2F02 = Util.HexStr2BinData("00A4000C02DF02");
+            Byte[] apduSelectDF02 = Util.HexStr2BinData("00A4000C02DF02");
 
-            pcsc.runAPDU(apduSelect2F02, out resp);
+            pcsc.runAPDU(apduSelectDF02, out resp);
             if (!resp.isOK())
                 return false;
 
             // verschluesselung Zertifikat auslesen
-            Byte[] apduSelectEfDF01 = Util.HexStr2BinData("00A4000C022F01");
-            pcsc.runAPDU(apduSelectEfDF01, out resp);
+            Byte[] apduSelectEf2F01 = Util.HexStr2BinData("00A4000C022F01");
+            pcsc.runAPDU(apduSelectEf2F01, out resp);
             ccEncCert = Util.bytesToHexString(resp.responseCode, false);
 
             Byte[] apduSelectEFC008 = Util.HexStr2BinData("00A4000C02C008");
@@ -224,14 +224,14 @@ namespace ASignClientAvalonia.Classes
 
             List<SMResponse> apdus = parser.GenerateApduList();
 
-            foreach (SMResponse smrespo in apdus)
+            foreach (SMResponse smResponse in apdus)
             {
-                Byte[] apdu = Util.HexStr2BinData(smrespo.apdu);
+                Byte[] apdu = Util.HexStr2BinData(smResponse.apdu);
 
                 ApduResp resp;
                 pcsc.runAPDU(apdu, out resp);
 
-                if (smrespo.isSmSig && !resp.checkSmSig(smrespo.expectedSmSig))
+                if (smResponse.isSmSig && !resp.checkSmSig(smResponse.expectedSmSig))
                         return false;
 
                 if (!resp.isOK())
