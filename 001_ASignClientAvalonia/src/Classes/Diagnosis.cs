@@ -22,11 +22,11 @@ internal class Diagnosis
 
     public string run()
     {
-        string key = getProdVersion();
+        string prodVersion = getProdVersion();
         string text = "a.sign Client Diagnose";
-        if (!string.IsNullOrEmpty(key))
+        if (!string.IsNullOrEmpty(prodVersion))
         {
-            text = text + " (" + key + ")";
+            text = text + " (" + prodVersion + ")";
         }
 
         outputLine(text);
@@ -139,60 +139,57 @@ internal class Diagnosis
                 var value = registryKey.GetValue("Version");
                 if (value != null)
                 {
-                    string text = (string)value;
-                    output("Version", text);
+                    output("Version", (string)value);
                 }
             }
         }
 
-        using (RegistryKey registryKey2 = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings"))
+        using (RegistryKey internetSettingsKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings"))
         {
-            if (registryKey2 == null)
+            if (internetSettingsKey == null)
             {
                 output("Error opening 'HKCU\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings'");
             }
             else
             {
-                var value2 = registryKey2.GetValue("ProxyEnable");
-                if (value2 != null)
+                var proxyEnable = internetSettingsKey.GetValue("ProxyEnable");
+                if (proxyEnable != null)
                 {
-                    output("ProxyEnable", $"{(int)value2}");
+                    output("ProxyEnable", $"{(int)proxyEnable}");
                 }
 
-                var value3 = registryKey2.GetValue("ProxyServer");
-                if (value3 != null)
+                var proxyServer = internetSettingsKey.GetValue("ProxyServer");
+                if (proxyServer != null)
                 {
-                    output("ProxyServer", (string)value3);
+                    output("ProxyServer", (string)proxyServer);
                 }
 
-                var value4 = registryKey2.GetValue("ProxyOverride");
-                if (value4 != null)
+                var proxyOverride = internetSettingsKey.GetValue("ProxyOverride");
+                if (proxyOverride != null)
                 {
-                    output("ProxyOverride", (string)value4);
+                    output("ProxyOverride", (string)proxyOverride);
                 }
             }
         }
 
-        using (RegistryKey registryKey3 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\JavaSoft\\Java Runtime Environment"))
+        using (RegistryKey javaKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\JavaSoft\\Java Runtime Environment"))
         {
-            if (registryKey3 == null)
+            if (javaKey == null)
             {
                 output("Error opening 'HKLM\\SOFTWARE\\JavaSoft\\Java Runtime Environment'");
                 return;
             }
 
-            var value5 = registryKey3.GetValue("CurrentVersion");
-            if (value5 != null)
+            var currentVersion = javaKey.GetValue("CurrentVersion");
+            if (currentVersion != null)
             {
-                string text2 = (string)value5;
-                output("CurrentVersion", text2);
+                output("CurrentVersion", (string)currentVersion);
             }
 
-            var value6 = registryKey3.GetValue("BrowserJavaVersion");
-            if (value6 != null)
+            var browserJavaVersion = javaKey.GetValue("BrowserJavaVersion");
+            if (browserJavaVersion != null)
             {
-                string text3 = (string)value6;
-                output("BrowserJavaVersion", text3);
+                output("BrowserJavaVersion", (string)browserJavaVersion);
             }
         }
     }
@@ -414,10 +411,10 @@ internal class Diagnosis
             var apath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"SolviDor GmbH\Bürgerkartensoftware\certstore");
             if (!Path.Exists(cpath) || !Path.Exists(apath)) return;
             outputSeparator("BKU Certificate Store");
-            var userList = Directory.GetFiles(cpath);
+            var programFilesList = Directory.GetFiles(cpath);
             var appdataList = Directory.GetFiles(apath);
             var bothList = new List<string>();
-            foreach (var path in userList) bothList.Add(Path.GetFileName(path));
+            foreach (var path in programFilesList) bothList.Add(Path.GetFileName(path));
             foreach (var path in appdataList)
             {
                 var fileName = Path.GetFileName(path);
