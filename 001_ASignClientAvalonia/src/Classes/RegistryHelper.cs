@@ -327,21 +327,21 @@ namespace ASignClientAvalonia.Classes
             port = -1;
             try
             {
-                if (GetRegStringValue("HKLM", RegistryHelper.asignClientProxyRegBranch, "Server", out var val) && !string.IsNullOrWhiteSpace(val))
+                if (GetRegStringValue("HKLM", RegistryHelper.asignClientProxyRegBranch, "Server", out var serverVal) && !string.IsNullOrWhiteSpace(serverVal))
                 {
-                    server = AesEncryptDecrypt.Decrypt(val);
+                    server = AesEncryptDecrypt.Decrypt(serverVal);
                 }
-                if (GetRegStringValue("HKLM", RegistryHelper.asignClientProxyRegBranch, "Port", out var val2) && !string.IsNullOrWhiteSpace(val2))
+                if (GetRegStringValue("HKLM", RegistryHelper.asignClientProxyRegBranch, "Port", out var portVal) && !string.IsNullOrWhiteSpace(portVal))
                 {
-                    port = int.Parse(AesEncryptDecrypt.Decrypt(val2));
+                    port = int.Parse(AesEncryptDecrypt.Decrypt(portVal));
                 }
-                if (GetRegStringValue("HKLM", RegistryHelper.asignClientProxyRegBranch, "Username", out var val3) && !string.IsNullOrWhiteSpace(val3))
+                if (GetRegStringValue("HKLM", RegistryHelper.asignClientProxyRegBranch, "Username", out var usernameVal) && !string.IsNullOrWhiteSpace(usernameVal))
                 {
-                    username = AesEncryptDecrypt.Decrypt(val3);
+                    username = AesEncryptDecrypt.Decrypt(usernameVal);
                 }
-                if (GetRegStringValue("HKLM", RegistryHelper.asignClientProxyRegBranch, "Password", out var val4) && !string.IsNullOrWhiteSpace(val4))
+                if (GetRegStringValue("HKLM", RegistryHelper.asignClientProxyRegBranch, "Password", out var passwordVal) && !string.IsNullOrWhiteSpace(passwordVal))
                 {
-                    password = AesEncryptDecrypt.Decrypt(val4);
+                    password = AesEncryptDecrypt.Decrypt(passwordVal);
                 }
             }
             catch

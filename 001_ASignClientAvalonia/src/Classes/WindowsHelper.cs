@@ -70,29 +70,29 @@ namespace ASignClientAvalonia.Classes
         public static List<string> GetSmartcardReaders()
         {
             List<string> list = new List<string>();
-            int num = SCardEstablishContext(0u, IntPtr.Zero, IntPtr.Zero, out var phContext);
-            if (num != 0)
+            int result = SCardEstablishContext(SCARD_SCOPE_USER, IntPtr.Zero, IntPtr.Zero, out var phContext);
+            if (result != 0)
             {
-                MetaLogging.Instance().LogError($"Failed to establish context: 0x{num:X}");
+                MetaLogging.Instance().LogError($"Failed to establish context: 0x{result:X}");
                 return list;
             }
             try
             {
                 uint pcchReaders = 0u;
-                num = SCardListReaders(phContext, null, null, ref pcchReaders);
-                if (num != 0)
+                result = SCardListReaders(phContext, null, null, ref pcchReaders);
+                if (result != 0)
                 {
-                    MetaLogging.Instance().LogError($"Failed to list readers: 0x{num:X}");
+                    MetaLogging.Instance().LogError($"Failed to list readers: 0x{result:X}");
                     return list;
                 }
-                byte[] array = new byte[pcchReaders];
-                num = SCardListReaders(phContext, null, array, ref pcchReaders);
-                if (num != 0)
+                byte[] readersBuffer = new byte[pcchReaders];
+                result = SCardListReaders(phContext, null, readersBuffer, ref pcchReaders);
+                if (result != 0)
                 {
-                    MetaLogging.Instance().LogError($"Failed to list readers: 0x{num:X}");
+                    MetaLogging.Instance().LogError($"Failed to list readers: 0x{result:X}");
                     return list;
                 }
-                list = Encoding.ASCII.GetString(array).Split('\0', StringSplitOptions.RemoveEmptyEntries).ToList();
+                list = Encoding.ASCII.GetString(readersBuffer).Split('\0', StringSplitOptions.RemoveEmptyEntries).ToList();
                 return list;
             }
             finally
@@ -169,12 +169,12 @@ namespace ASignClientAvalonia.Classes
         {
             ServiceController sc = new ServiceController(serviceName);
             bool serviceRunning = false;
-            int TimeoutMilliseconds = 20;
+            int TimeoutSeconds = 20;
             try
             {
                 if (sc.Status == ServiceControllerStatus.StartPending || sc.Status == ServiceControllerStatus.ContinuePending)
                 {
-                    sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(TimeoutMilliseconds));
+                    sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(TimeoutSeconds));
                 }
                 
                 if (sc.Status == ServiceControllerStatus.Running)
@@ -193,12 +193,12 @@ namespace ASignClientAvalonia.Classes
         {
             ServiceController sc = new ServiceController(serviceName);
             bool serviceRunning = false;
-            int TimeoutMilliseconds = 20;
+            int TimeoutSeconds = 20;
             try
             {
                 using (var svc = new ServiceController(serviceName))
                 {
-                    var timeout = TimeSpan.FromSeconds(TimeoutMilliseconds);
+                    var timeout = TimeSpan.FromSeconds(TimeoutSeconds);
 
                     if (svc.Status != ServiceControllerStatus.Stopped &&
                         svc.Status != ServiceControllerStatus.StopPending)
