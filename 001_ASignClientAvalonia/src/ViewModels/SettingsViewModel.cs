@@ -592,7 +592,7 @@ namespace ASignClientAvalonia.ViewModels
             }
         }
 
-        // ✅ File‑independent restart
+        // File-independent restart
         public void Restart(bool restartAsAdmin = false)
         {
             // First: try entry assembly (works for dotnet app.dll)

@@ -204,7 +204,7 @@ public partial class SettingsDialog : Window
         catch { }
     }
 
-    public async void OpenMTLogDirHandler(object sender, RoutedEventArgs args)
+    public async void OpenMinidriverLogDirHandler(object sender, RoutedEventArgs args)
     {
         try
         {
