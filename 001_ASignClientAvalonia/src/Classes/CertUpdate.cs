@@ -52,12 +52,12 @@ namespace ASignClientAvalonia.Classes
             SolviDor.Logging.MetaLogging.Instance().LogMessage("CardStep0");
 
             bool ok;
-            string certs, ifdCert, iccCert, pin;
-            ok = card.CardStep0(out certs, out ifdCert, out iccCert, out pin);
+            string efVersion, ccSigCert, ccSigCaCert, sigRndIcc;
+            ok = card.CardStep0(out efVersion, out ccSigCert, out ccSigCaCert, out sigRndIcc);
 
-            string pubKeyCard = "";
-            string signedCmd = "";
-            string pubKeyAL = "";
+            string authIfd = "";
+            string authIcc = "";
+            string macRequest = "";
 
             // Process signing certificate first.
             if (newSigCert)
@@ -66,7 +66,7 @@ namespace ASignClientAvalonia.Classes
                 if (ok)
                 {
                     SolviDor.Logging.MetaLogging.Instance().LogMessage("Begin server CertUpdateAcosId0");
-                    if (!server.AcosId0(card.idIcc, certs, ifdCert, iccCert, pin, rndIfd, out pubKeyCard))
+                    if (!server.AcosId0(card.idIcc, efVersion, ccSigCert, ccSigCaCert, sigRndIcc, rndIfd, out authIfd))
                     {
                         SolviDor.Logging.MetaLogging.Instance().LogError("CertUpdateAcosId0 failed");
                         ok = false;
@@ -76,13 +76,13 @@ namespace ASignClientAvalonia.Classes
 
                 if (ok)
                 {
-                    ok = card.CardStep1(pubKeyCard, out signedCmd);
+                    ok = card.CardStep1(authIfd, out authIcc);
                 }
 
                 if (ok)
                 {
                     SolviDor.Logging.MetaLogging.Instance().LogMessage("Begin server CertUpdateAcosId1");
-                    if (!server.AcosId1(signedCmd, out pubKeyAL))
+                    if (!server.AcosId1(authIcc, out macRequest))
                     {
                         SolviDor.Logging.MetaLogging.Instance().LogError("CertUpdateAcosId1 failed");
                         ok = false;
@@ -90,17 +90,17 @@ namespace ASignClientAvalonia.Classes
                     SolviDor.Logging.MetaLogging.Instance().LogMessage("End server CertUpdateAcosId1");
                 }
 
-                string serverSignature = "";
+                string smPubKey = "";
                 if (ok)
                 {
-                    ok = card.CardStep2(pubKeyAL, out serverSignature);
+                    ok = card.CardStep2(macRequest, out smPubKey);
                 }
 
-                string ef_cv = "";
+                string persDataCert = "";
                 if (ok)
                 {
                     SolviDor.Logging.MetaLogging.Instance().LogMessage("Begin server CertUpdateAcosId2");
-                    if (!server.AcosId2(serverSignature, out ef_cv))
+                    if (!server.AcosId2(smPubKey, out persDataCert))
                     {
                         SolviDor.Logging.MetaLogging.Instance().LogError("CertUpdateAcosId2 failed");
                         ok = false;
@@ -110,20 +110,20 @@ namespace ASignClientAvalonia.Classes
 
                 if (ok)
                 {
-                    ok = card.CardStep3(ef_cv);
+                    ok = card.CardStep3(persDataCert);
                 }
             }
             
             // Process encryption certificate second.
             if (newEncCert)
             {
-                pubKeyCard = signedCmd = "";
+                authIfd = authIcc = "";
 
                 // If not updating signature cert, send the client cert chain to the server.
                 if (ok && !newSigCert)
                 {
                     SolviDor.Logging.MetaLogging.Instance().LogMessage("Begin server CertUpdateAcosId0a");
-                    if (!server.AcosId0a(card.idIcc, certs))
+                    if (!server.AcosId0a(card.idIcc, efVersion))
                     {
                         SolviDor.Logging.MetaLogging.Instance().LogError("CertUpdateAcosId0a failed");
                         ok = false;
@@ -131,19 +131,19 @@ namespace ASignClientAvalonia.Classes
                     SolviDor.Logging.MetaLogging.Instance().LogMessage("End server CertUpdateAcosId0a");
                 }
                 
-                string dataRefE = "", keyrefE = "";
-                string kdf1 = "";
+                string ccEncCert = "", ccEncCaCert = "";
+                string encRndIcc = "";
 
                 if (ok)
                 {
-                    ok = card.CardStep4(out dataRefE, out keyrefE, out kdf1);
+                    ok = card.CardStep4(out ccEncCert, out ccEncCaCert, out encRndIcc);
                 }
 
                 if (ok)
                 {
                     string rndIfd = card.getRndIfd();
                     SolviDor.Logging.MetaLogging.Instance().LogMessage("Begin server CertUpdateAcosId3");
-                    if (!server.AcosId3(card.idIcc, certs, dataRefE, keyrefE, kdf1, rndIfd, out pubKeyCard))
+                    if (!server.AcosId3(card.idIcc, efVersion, ccEncCert, ccEncCaCert, encRndIcc, rndIfd, out authIfd))
                     {
                         SolviDor.Logging.MetaLogging.Instance().LogError("CertUpdateAcosId3 failed");
                         ok = false;
@@ -153,15 +153,15 @@ namespace ASignClientAvalonia.Classes
                 
                 if (ok)
                 {
-                    ok = card.CardStep5(pubKeyCard, out signedCmd);
+                    ok = card.CardStep5(authIfd, out authIcc);
                 }
 
-                string certs2 = "", ifdCert2 = "";
+                string persDataCert = "", persDataKey = "";
                 
                 if (ok)
                 {
                     SolviDor.Logging.MetaLogging.Instance().LogMessage("Begin server CertUpdateAcosId4");
-                    if (!server.AcosId4(signedCmd, out certs2, out ifdCert2))
+                    if (!server.AcosId4(authIcc, out persDataCert, out persDataKey))
                     {
                         SolviDor.Logging.MetaLogging.Instance().LogError("CertUpdateAcosId4 failed");
                         ok = false;
@@ -171,24 +171,24 @@ namespace ASignClientAvalonia.Classes
 
                 if (ok)
                 {
-                    ok = card.CardStep6(certs2, ifdCert2);
+                    ok = card.CardStep6(persDataCert, persDataKey);
                 }
             }
 
-            string ef_capin = "";
-            signedCmd = pubKeyAL = pubKeyCard = "";
+            string capinRndIcc = "";
+            authIcc = macRequest = authIfd = "";
 
             // Get CAPIN from card.
             if (ok)
             {
-                ok = card.CardStep7(out ef_capin);
+                ok = card.CardStep7(out capinRndIcc);
             }
             
             if (ok)
             {
                 string rndIfd = card.getRndIfd();
                 SolviDor.Logging.MetaLogging.Instance().LogMessage("Begin server CertUpdateAcosId5");
-                if (!server.AcosId5(card.idIcc, ef_capin, rndIfd, out pubKeyCard))
+                if (!server.AcosId5(card.idIcc, capinRndIcc, rndIfd, out authIfd))
                 {
                     SolviDor.Logging.MetaLogging.Instance().LogError("CertUpdateAcosId5 failed");
                     ok = false;
@@ -198,13 +198,13 @@ namespace ASignClientAvalonia.Classes
             
             if (ok)
             {
-                ok = card.CardStep8(pubKeyCard, out signedCmd);
+                ok = card.CardStep8(authIfd, out authIcc);
             }
                 
             if (ok)
             {
                 SolviDor.Logging.MetaLogging.Instance().LogMessage("Begin server CertUpdateAcosId6");
-                if (!server.AcosId6(signedCmd, out pubKeyAL))
+                if (!server.AcosId6(authIcc, out macRequest))
                 {
                     SolviDor.Logging.MetaLogging.Instance().LogError("CertUpdateAcosId6 failed");
                     ok = false;
@@ -214,7 +214,7 @@ namespace ASignClientAvalonia.Classes
             
             if (ok)
             {
-                ok = card.CardStep9(pubKeyAL);
+                ok = card.CardStep9(macRequest);
             }
 
             if (ok)
@@ -249,12 +249,12 @@ namespace ASignClientAvalonia.Classes
             SolviDor.Logging.MetaLogging.Instance().LogMessage("CardStep0");
 
             bool ok;
-            string certs, ifdCert, iccCert, pin;
-            ok = card.CardStep0(out certs, out ifdCert, out iccCert, out pin);
+            string efVersion, ccSigCert, ccSigCaCert, sigRndIcc;
+            ok = card.CardStep0(out efVersion, out ccSigCert, out ccSigCaCert, out sigRndIcc);
 
-            string pubKeyCard = "";
-            string signedCmd = "";
-            string pubkeyAL = "";
+            string authIfd = "";
+            string authIcc = "";
+            string macRequest = "";
 
             // Process signing certificate first.
             if (newSigCert)
@@ -263,7 +263,7 @@ namespace ASignClientAvalonia.Classes
                 if (ok)
                 {
                     SolviDor.Logging.MetaLogging.Instance().LogMessage("Begin server CertUpdateCardos0");
-                    if (!server.Cardos0(card.idIcc, certs, ifdCert, iccCert, pin, rndIfd, out pubKeyCard))
+                    if (!server.Cardos0(card.idIcc, efVersion, ccSigCert, ccSigCaCert, sigRndIcc, rndIfd, out authIfd))
                     {
                         SolviDor.Logging.MetaLogging.Instance().LogError("CertUpdateCardos0 failed");
                         ok = false;
@@ -273,13 +273,13 @@ namespace ASignClientAvalonia.Classes
 
                 if (ok)
                 {
-                    ok = card.CardStep1(pubKeyCard, out signedCmd);
+                    ok = card.CardStep1(authIfd, out authIcc);
                 }
 
                 if (ok)
                 {
                     SolviDor.Logging.MetaLogging.Instance().LogMessage("Begin server CertUpdateCardos1");
-                    if (!server.Cardos1(signedCmd, out pubkeyAL))
+                    if (!server.Cardos1(authIcc, out macRequest))
                     {
                         SolviDor.Logging.MetaLogging.Instance().LogError("CertUpdateCardos1 failed");
                         ok = false;
@@ -287,17 +287,17 @@ namespace ASignClientAvalonia.Classes
                     SolviDor.Logging.MetaLogging.Instance().LogMessage("End server CertUpdateCardos1");
                 }
 
-                string serverSignature = "";
+                string smPubKey = "";
                 if (ok)
                 {
-                    ok = card.CardStep2(pubkeyAL, out serverSignature);
+                    ok = card.CardStep2(macRequest, out smPubKey);
                 }
 
-                string ef_cv = "";
+                string persDataCert = "";
                 if (ok)
                 {
                     SolviDor.Logging.MetaLogging.Instance().LogMessage("Begin server CertUpdateCardos2");
-                    if (!server.Cardos2(serverSignature, out ef_cv))
+                    if (!server.Cardos2(smPubKey, out persDataCert))
                     {
                         SolviDor.Logging.MetaLogging.Instance().LogError("CertUpdateCardos2 failed");
                         ok = false;
@@ -307,20 +307,20 @@ namespace ASignClientAvalonia.Classes
 
                 if (ok)
                 {
-                    ok = card.CardStep3(ef_cv);
+                    ok = card.CardStep3(persDataCert);
                 }
             }
             
             // Process encryption certificate second.
             if (newEncCert)
             {
-                pubKeyCard = signedCmd = "";
+                authIfd = authIcc = "";
 
                 // If not updating signature cert, send the client cert chain to the server.
                 if (ok && !newSigCert)
                 {
                     SolviDor.Logging.MetaLogging.Instance().LogMessage("Begin server CertUpdateCardos0a");
-                    if (!server.Cardos0a(card.idIcc, certs))
+                    if (!server.Cardos0a(card.idIcc, efVersion))
                     {
                         SolviDor.Logging.MetaLogging.Instance().LogError("CertUpdateCardos0a failed");
                         ok = false;
@@ -328,19 +328,19 @@ namespace ASignClientAvalonia.Classes
                     SolviDor.Logging.MetaLogging.Instance().LogMessage("End server CertUpdateCardos0a");
                 }
                 
-                string dataRefE = "", keyrefE = "";
-                string kdf1 = "";
+                string ccEncCert = "", ccEncCaCert = "";
+                string encRndIcc = "";
 
                 if (ok)
                 {
-                    ok = card.CardStep4(out dataRefE, out keyrefE, out kdf1);
+                    ok = card.CardStep4(out ccEncCert, out ccEncCaCert, out encRndIcc);
                 }
 
                 if (ok)
                 {
                     string rndIfd = card.getRndIfd();
                     SolviDor.Logging.MetaLogging.Instance().LogMessage("Begin server CertUpdateCardos3");
-                    if (!server.Cardos3(card.idIcc, certs, dataRefE, keyrefE, kdf1, rndIfd, out pubKeyCard))
+                    if (!server.Cardos3(card.idIcc, efVersion, ccEncCert, ccEncCaCert, encRndIcc, rndIfd, out authIfd))
                     {
                         SolviDor.Logging.MetaLogging.Instance().LogError("CertUpdateCardos3 failed");
                         ok = false;
@@ -350,15 +350,15 @@ namespace ASignClientAvalonia.Classes
                 
                 if (ok)
                 {
-                    ok = card.CardStep5(pubKeyCard, out signedCmd);
+                    ok = card.CardStep5(authIfd, out authIcc);
                 }
 
-                string certs2 = "", ifdCert2 = "";
+                string persDataCert = "", persDataKey = "";
                 
                 if (ok)
                 {
                     SolviDor.Logging.MetaLogging.Instance().LogMessage("Begin server CertUpdateCardos4");
-                    if (!server.Cardos4(signedCmd, out certs2, out ifdCert2))
+                    if (!server.Cardos4(authIcc, out persDataCert, out persDataKey))
                     {
                         SolviDor.Logging.MetaLogging.Instance().LogError("CertUpdateCardos4 failed");
                         ok = false;
@@ -368,24 +368,24 @@ namespace ASignClientAvalonia.Classes
 
                 if (ok)
                 {
-                    ok = card.CardStep6(certs2, ifdCert2);
+                    ok = card.CardStep6(persDataCert, persDataKey);
                 }
             }
 
-            string ef_capin = "";
-            signedCmd = pubkeyAL = pubKeyCard = "";
+            string capinRndIcc = "";
+            authIcc = macRequest = authIfd = "";
 
             // Get CAPIN from card.
             if (ok)
             {
-                ok = card.CardStep7(out ef_capin);
+                ok = card.CardStep7(out capinRndIcc);
             }
             
             if (ok)
             {
                 string rndIfd = card.getRndIfd();
                 SolviDor.Logging.MetaLogging.Instance().LogMessage("Begin server CertUpdateCardos5");
-                if (!server.Cardos5(card.idIcc, ef_capin, rndIfd, out pubKeyCard))
+                if (!server.Cardos5(card.idIcc, capinRndIcc, rndIfd, out authIfd))
                 {
                     SolviDor.Logging.MetaLogging.Instance().LogError("CertUpdateCardos5 failed");
                     ok = false;
@@ -395,13 +395,13 @@ namespace ASignClientAvalonia.Classes
             
             if (ok)
             {
-                ok = card.CardStep8(pubKeyCard, out signedCmd);
+                ok = card.CardStep8(authIfd, out authIcc);
             }
                 
             if (ok)
             {
                 SolviDor.Logging.MetaLogging.Instance().LogMessage("Begin server CertUpdateCardos6");
-                if (!server.Cardos6(signedCmd, out pubkeyAL))
+                if (!server.Cardos6(authIcc, out macRequest))
                 {
                     SolviDor.Logging.MetaLogging.Instance().LogError("CertUpdateCardos6 failed");
                     ok = false;
@@ -411,7 +411,7 @@ namespace ASignClientAvalonia.Classes
             
             if (ok)
             {
-                ok = card.CardStep9(pubkeyAL);
+                ok = card.CardStep9(macRequest);
             }
 
             if (ok)
