@@ -632,8 +632,8 @@ namespace ASignClientAvalonia.Classes
         /// <returns>List of slot names.</returns>
         private List<ISlot> GetSlotList(IPkcs11Library pkcs11, bool withOrWithoutTokenPresent = false)
         {
-            var slotWithTokenPresent = withOrWithoutTokenPresent ? SlotsType.WithOrWithoutTokenPresent : SlotsType.WithTokenPresent;
-            return pkcs11.GetSlotList(slotWithTokenPresent);
+            var slotsType = withOrWithoutTokenPresent ? SlotsType.WithOrWithoutTokenPresent : SlotsType.WithTokenPresent;
+            return pkcs11.GetSlotList(slotsType);
         }
 
         /// <summary>
