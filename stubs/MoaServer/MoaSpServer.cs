@@ -1,5 +1,5 @@
 // Stand-in for MOA-SP's SignatureVerification service as SolviDor's SignatureVerification (006_SolviDor/src/Moa/
-// IxlaVan.cs) calls it: HTTP/1.0 POST of a SOAP VerifyXMLSignatureRequest on a raw socket, answered in one write.
+// MoaClients.cs) calls it: HTTP/1.0 POST of a SOAP VerifyXMLSignatureRequest on a raw socket, answered in one write.
 // It finds the signature at VerifySignatureLocation in XMLContent and checks it: SignatureCheck 0 (valid),
 // 1 (a reference's digest fails), 2 (references fine, signature value fails); CertificateCheck 0 (chain to a
 // root of the trust profile, valid at DateTime), 1 (no chain), 2 (outside validity), 99 when the signature failed;
