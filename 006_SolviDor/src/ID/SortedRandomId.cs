@@ -64,7 +64,7 @@ namespace SolviDor.ID
                 span[idx + i] = (byte)(timestamp & 0xFF);
                 timestamp >>= 8;
             }
-            idx += 6;
+            idx += TimestampBytes;
 
             // Machine ID: 4 bytes
             span[idx++] = (byte)((m_machineId >> 24) & 0xFF);
