@@ -38,7 +38,7 @@ namespace SolviDor.DataStructures
             if(length > 0)
             {
                 var hash = StringHash.ComputeUnsigned(shardingToken);
-                int index = (int)(hash % (ulong)(long)length);
+                int index = (int)(hash % (ulong)length);
                 return m_Buffer.Buffer[index];
             }
             return GetNext();
