@@ -97,12 +97,12 @@ namespace PelmeVex
             try
             {
                 regKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
-                using (var klicenten = Registry.CurrentUser.OpenSubKey(regKey, true))
+                using (var runKey = Registry.CurrentUser.OpenSubKey(regKey, true))
                 {
 
-                    if (klicenten != null)
+                    if (runKey != null)
                     {
-                        string val = klicenten?.GetValue(BkuExeName)?.ToString();
+                        string val = runKey?.GetValue(BkuExeName)?.ToString();
                         if (!String.IsNullOrWhiteSpace(val) && val.Length > 4)
                         {
                             return true;
@@ -121,11 +121,11 @@ namespace PelmeVex
         {
             try
             {
-                using (var clicenten = Registry.CurrentUser.OpenSubKey(BkuRegKey, true))
+                using (var bkuKey = Registry.CurrentUser.OpenSubKey(BkuRegKey, true))
                 {
-                    if (clicenten != null)
+                    if (bkuKey != null)
                     {
-                        var val = clicenten?.GetValue("autoUpdate")?.ToString();
+                        var val = bkuKey?.GetValue("autoUpdate")?.ToString();
                         if (val != null)
                         {
                             if (val.ToLower().StartsWith("no"))
@@ -158,17 +158,17 @@ namespace PelmeVex
             try
             {
                 String fileName = getPathToExe(BkuExeName);
-                using (RegistryKey klicenten = AutoStartRegKey())
+                using (RegistryKey runKey = AutoStartRegKey())
                 {
-                    if (klicenten != null)
+                    if (runKey != null)
                     {
                         if (activate)
                         {
-                            klicenten.SetValue(BkuExeName, fileName);
+                            runKey.SetValue(BkuExeName, fileName);
                         }
                         else
                         {
-                            klicenten.DeleteValue(BkuExeName);
+                            runKey.DeleteValue(BkuExeName);
                         }
                     }
                 }
@@ -183,17 +183,17 @@ namespace PelmeVex
             try
             {
                 string key = "autoUpdate";
-                using (var clicenten = AutoUpdateRegKey())
+                using (var bkuKey = AutoUpdateRegKey())
                 {
-                    if (clicenten != null)
+                    if (bkuKey != null)
                     {
                         if (activate)
                         {
-                            clicenten.SetValue(key, "YES");
+                            bkuKey.SetValue(key, "YES");
                         }
                         else
                         {
-                            clicenten.SetValue(key, "NO");
+                            bkuKey.SetValue(key, "NO");
                         }
                     }
                 }
