@@ -62,9 +62,7 @@ namespace PelmeVex
 
         protected String getInstallPath()
         {
-            String installDir = RegistryUtils.GetRegistryValueBothViews(RegistryHive.LocalMachine, ASignClientRegKey, "InstallDir");
-
-            return installDir;
+            return RegistryUtils.GetRegistryValueBothViews(RegistryHive.LocalMachine, ASignClientRegKey, "InstallDir");
         }
 
         protected String getPathToExe(String programName)

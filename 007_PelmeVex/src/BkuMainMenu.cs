@@ -86,18 +86,14 @@ namespace PelmeVex
 
         protected String getInstallPath()
         {
-            String installDir = GetRegistryValueBothViews(RegistryHive.LocalMachine, BkuRegKey, "InstallDir");
-
-            return installDir;
+            return GetRegistryValueBothViews(RegistryHive.LocalMachine, BkuRegKey, "InstallDir");
         }
 
         protected bool IsAutoStartEnabled()
         {
-            string regKey;
             try
             {
-                regKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
-                using (var runKey = Registry.CurrentUser.OpenSubKey(regKey, true))
+                using (var runKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true))
                 {
 
                     if (runKey != null)
@@ -145,8 +141,7 @@ namespace PelmeVex
         }
         protected RegistryKey AutoStartRegKey()
         {
-            string regKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
-            return Registry.CurrentUser.OpenSubKey(regKey, true);
+            return Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
         }
         protected RegistryKey AutoUpdateRegKey()
         {
@@ -231,10 +226,7 @@ namespace PelmeVex
 
         protected String getPathToExe(String programName)
         {
-            String installDir = getInstallPath();
-            String path = Path.Combine(installDir, programName + ".exe");
-
-            return path;
+            return Path.Combine(getInstallPath(), programName + ".exe");
         }
 
         public bool isInstalled()
@@ -455,8 +447,7 @@ namespace PelmeVex
         }
         private bool IsBkuProcessRunning()
         {
-            Process[] procs = Process.GetProcessesByName(BkuExeName);
-            return procs.Any();
+            return Process.GetProcessesByName(BkuExeName).Any();
         }
 
 

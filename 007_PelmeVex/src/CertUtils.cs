@@ -113,7 +113,6 @@ namespace PelmeVex
 
                 var info = Marshal.PtrToStructure<CRYPT_KEY_PROV_INFO>(pData);
 
-                string container = Marshal.PtrToStringUni(info.pwszContainerName);
                 string provider = Marshal.PtrToStringUni(info.pwszProvName);
 
                 var isSmartCard =
