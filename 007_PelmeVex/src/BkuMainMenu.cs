@@ -257,7 +257,7 @@ namespace PelmeVex
         }
 
 
-        private void getSubmenu()
+        private void addSubmenuItems()
         {
             if (disableMenu)
             {
@@ -300,7 +300,7 @@ namespace PelmeVex
             GetPermissions();
             submenu.DropDownItems.Clear();
             submenu.DropDownItems.Add(startStopItem);
-            getSubmenu();
+            addSubmenuItems();
         }
 
         public void addToMenuInternal(NotifyIcon trayIcon)
@@ -341,7 +341,7 @@ namespace PelmeVex
             };
 
             submenu.DropDownItems.Add(startStopItem);
-            getSubmenu();
+            addSubmenuItems();
             autoStartItem.CheckedChanged += (s, e) =>
             {
                 SetAutoStart(autoStartItem.Checked);
