@@ -101,10 +101,10 @@ namespace PelmeVex
             InitP11();
         }
 
-        public List<ISlot> LoadSlotList(bool withOrWithoutTokenPresent = false)
+        public List<ISlot> LoadSlotList(bool onlyWithToken = false)
         {
             
-            Net.Pkcs11Interop.Common.SlotsType slotsType = withOrWithoutTokenPresent ? Net.Pkcs11Interop.Common.SlotsType.WithTokenPresent : Net.Pkcs11Interop.Common.SlotsType.WithOrWithoutTokenPresent;
+            Net.Pkcs11Interop.Common.SlotsType slotsType = onlyWithToken ? Net.Pkcs11Interop.Common.SlotsType.WithTokenPresent : Net.Pkcs11Interop.Common.SlotsType.WithOrWithoutTokenPresent;
             return Pkcs11.GetSlotList(slotsType);
         }
 
