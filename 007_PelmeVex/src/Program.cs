@@ -45,8 +45,8 @@ namespace PelmeVex
                     Visible = true
                 };
 
-                BkuInterfaceMenu m = new BkuInterfaceMenu();
-                if (m.start())
+                BkuInterfaceMenu bkuInterfaceMenu = new BkuInterfaceMenu();
+                if (bkuInterfaceMenu.start())
                 {
                     MetaLogging.Instance().LogMessage("ASignLauncher", "Started BKU Interface");
                 }
