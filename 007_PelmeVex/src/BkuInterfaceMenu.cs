@@ -308,13 +308,13 @@ namespace PelmeVex
         {
             if (!IsProcessRunning())
             {
-                startStopMenuItem.Text = Properties.Resources.StartBKU;
+                startStopMenuItem.Text = Properties.Resources.StartBkuInterface;
                 statusMenuItem.Text = "Status: " + Properties.Resources.InactiveStatus;
                 statusMenuItem.Image = SystemIcons.Error.ToBitmap();
             }
             else
             {
-                startStopMenuItem.Text = Properties.Resources.StopBKU;
+                startStopMenuItem.Text = Properties.Resources.StopBkuInterface;
                 statusMenuItem.Text = "Status: " + Properties.Resources.ActiveStatus;
                 statusMenuItem.Image = SystemIcons.Information.ToBitmap();
             }

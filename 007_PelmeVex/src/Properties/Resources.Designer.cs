@@ -296,9 +296,9 @@ namespace PelmeVex.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Start BKU Interface.
         /// </summary>
-        public static string StartBKU {
+        public static string StartBkuInterface {
             get {
-                return ResourceManager.GetString("StartBKU", resourceCulture);
+                return ResourceManager.GetString("StartBkuInterface", resourceCulture);
             }
         }
         
@@ -341,9 +341,9 @@ namespace PelmeVex.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Stop BKU Interface.
         /// </summary>
-        public static string StopBKU {
+        public static string StopBkuInterface {
             get {
-                return ResourceManager.GetString("StopBKU", resourceCulture);
+                return ResourceManager.GetString("StopBkuInterface", resourceCulture);
             }
         }
         
