@@ -115,14 +115,14 @@ namespace PelmeVex
 
 
         //-------------------------------------------------------------------------------------
-        public bool GetCertificate(string serialNumber, CERT_TYPE qualified, out string certDataB64)
+        public bool GetCertificate(string serialNumber, CERT_TYPE certType, out string certDataB64)
         {
-            ISlot slot = GetTokenWithSerialNumber(Pkcs11, serialNumber, qualified);
-            return GetCertificateForSlot(slot, qualified, out certDataB64);
+            ISlot slot = GetTokenWithSerialNumber(Pkcs11, serialNumber, certType);
+            return GetCertificateForSlot(slot, certType, out certDataB64);
         }
 
         //-------------------------------------------------------------------------------------
-        public bool GetCertificateForSlot(ISlot slot, CERT_TYPE qualified, out string certDataB64)
+        public bool GetCertificateForSlot(ISlot slot, CERT_TYPE certType, out string certDataB64)
         {
             certDataB64 = null;
             if (slot == null)
@@ -153,8 +153,8 @@ namespace PelmeVex
 
                     Console.WriteLine(labelValue);
 
-                    if (qualified == CERT_TYPE.SIG && labelValue.Equals("C.CH.SIG") ||
-                        qualified == CERT_TYPE.ENC && labelValue.Equals("C.CH.EKEY"))
+                    if (certType == CERT_TYPE.SIG && labelValue.Equals("C.CH.SIG") ||
+                        certType == CERT_TYPE.ENC && labelValue.Equals("C.CH.EKEY"))
                     {
                         if (!certAttributeValues[1].CannotBeRead)
                         {
@@ -172,9 +172,9 @@ namespace PelmeVex
         }
 
         //-------------------------------------------------------------------------------------
-        public bool HasSigningAttribute(string serialNumber, CERT_TYPE qualified)
+        public bool HasSigningAttribute(string serialNumber, CERT_TYPE certType)
         {
-            ISlot slot = GetTokenWithSerialNumber(Pkcs11, serialNumber, qualified);
+            ISlot slot = GetTokenWithSerialNumber(Pkcs11, serialNumber, certType);
 
             if (slot == null)
             {
@@ -205,12 +205,12 @@ namespace PelmeVex
                     string labelValue = keyAttributeValues[1].GetValueAsString();
                     bool signValue = keyAttributeValues[0].GetValueAsBool();
 
-                    if (qualified == CERT_TYPE.SIG && labelValue.Equals("SK.CH.SIG") && signValue)
+                    if (certType == CERT_TYPE.SIG && labelValue.Equals("SK.CH.SIG") && signValue)
                     {
                         hasAttribute = true;
                         break;
                     }
-                    else if (qualified == CERT_TYPE.ENC && labelValue.Equals("SK.CH.EKEY") && signValue)
+                    else if (certType == CERT_TYPE.ENC && labelValue.Equals("SK.CH.EKEY") && signValue)
                     {
                         hasAttribute = true;
                         break;
@@ -253,7 +253,7 @@ namespace PelmeVex
         }
 
         //------------------------------------------------------------------------------------------
-        private ISlot GetTokenWithSerialNumber(IPkcs11Library pkcs11, string serialNumber, CERT_TYPE qualified)
+        private ISlot GetTokenWithSerialNumber(IPkcs11Library pkcs11, string serialNumber, CERT_TYPE certType)
         {
             List<ISlot> slots = GetSlotList(pkcs11);
 
