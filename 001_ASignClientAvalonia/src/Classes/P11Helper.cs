@@ -138,11 +138,11 @@ namespace ASignClientAvalonia.Classes
         /// <summary>
         /// returns a list of the found slots.
         /// </summary>
-        /// <param name="withTokenPresent">only slots with a token present.</param>
+        /// <param name="onlyWithToken">only slots with a token present.</param>
         /// <returns>list of slots.</returns>
-        public List<ISlot> LoadSlotList(bool withTokenPresent = false)
+        public List<ISlot> LoadSlotList(bool onlyWithToken = false)
         {
-            SlotsType stype = withTokenPresent ? SlotsType.WithTokenPresent : SlotsType.WithOrWithoutTokenPresent;
+            SlotsType stype = onlyWithToken ? SlotsType.WithTokenPresent : SlotsType.WithOrWithoutTokenPresent;
             return Pkcs11.GetSlotList(stype);
         }
 
